@@ -35,7 +35,7 @@ namespace BrataDex
                 using (Brush f = new SolidBrush(grund)) g.FillRectangle(f, 0, 0, w, h);
 
                 Bitmap bild = Theme.Bild("heldenbild");
-                if (art == Grund.Voll)
+                if (art == Grund.Start)
                 {
                     Rectangle held = Theme.R(0, 0, HeldB, HeldH);
                     Theme.Deckend(g, bild, held, 0.82f, 0.0f);
@@ -206,7 +206,7 @@ namespace BrataDex
             if (serverzeile == null) return;
             KontoLage lage;
             if (!z.KontoLagen.TryGetValue(AnmeldeWelt(), out lage)) return;
-            serverzeile.Setze(lage.Da ? Serverzeile.Stand.Vor : Serverzeile.Stand.Nicht,
+            serverzeile.Setze(lage.Da ? Serverzeile.Stand.Online : Serverzeile.Stand.Fort,
                               lage.Spieler);
         }
 
@@ -287,7 +287,7 @@ namespace BrataDex
                 return;
             }
             lege(kAnmeldung, 0, 0, SpB, 28);
-            if (neu == Anzeige.Anmeldung)
+            if (neu == Anzeige.Anmelden)
             {
                 kAnmeldung.Text = "Anmeldung";
                 lFeld1.Text = "Kontoname";

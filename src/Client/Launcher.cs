@@ -16,10 +16,6 @@ namespace BrataDex
 {
     partial class Launcher : Form
     {
-        // Die Ansicht im Anmeldefeld.
-        enum Anzeige { Anmelden, Registrieren, Angemeldet, Passwort,
-            Email, EmailCode, Vergessen, Zuruecksetzen, Warteliste }
-
         enum Grund { Start, Welten, Werkzeug }
 
         [ComImport]
@@ -145,6 +141,33 @@ namespace BrataDex
 
             void IDisposable.Dispose() {
             }
+        }
+
+        // Die andere Hälfte: der Zustand des Durchgangs und der Anfang.
+        private sealed partial class bi
+        {
+            private int oj, ol;
+            public Launcher om;
+            private Bereich oo, oq;
+            private KontoLage op, ot;
+            private KontoSitzung os, ou;
+            private KeyValuePair<string, List<Control>> oi;
+
+            IEnumerator<KeyValuePair<string, List<Control>>> IEnumerable<KeyValuePair<string, List<Control>>>.GetEnumerator() {
+                if (oj == -2 && ol == Environment.CurrentManagedThreadId) {
+                    oj = 0;
+                    return this;
+                }
+                return new bi(0) { om = om };
+            }
+
+            IEnumerator IEnumerable.GetEnumerator() {
+                return ((IEnumerable<KeyValuePair<string, List<Control>>>)this).GetEnumerator();
+            }
+        }
+
+        IEnumerable<KeyValuePair<string, List<Control>>> EmailAnsichten() {
+            return new bi(-2) { om = this };
         }
 
         // Die Ansichten der Registrierung mit Warteliste; danach gilt wieder der vorige Zustand.

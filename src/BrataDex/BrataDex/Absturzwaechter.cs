@@ -104,4 +104,12 @@ namespace BrataDex
             };
         }
     }
+
+    // Was der Waechter nach dem Ende des Spiels fand.
+    internal sealed class AbsturzBefund
+    {
+        public int ExitCode;
+        public bool Dump, LogZeile;
+        public bool Absturz { get { return Dump || LogZeile; } }
+    }
 }

@@ -7,7 +7,7 @@ namespace BrataDex
 {
     internal enum Lampe { Aus, An, Warten, Fehler }
 
-    internal enum KnopfArt { Kupfer, Gold, Schliessen, Ring }
+    internal enum KnopfArt { Kupfer, Gold, Schliessen, Ring, Held }
 
     internal enum UpdateArt { KeineVerbindung, Zertifikat, Server, Anmeldung, Abgelaufen,
                             Signatur, Veraltet, Format, Liste, Beschaedigt, PlatteVoll, Schreiben, Quelle }

@@ -17,8 +17,6 @@ namespace BrataDex
 {
     internal partial class Launcher : Form
     {
-        private Schriftfeld lRegistrierung;
-
         private void AusDemSpiel(int art, string text)
         {
             if (art != 1 || string.IsNullOrEmpty(text)) return;

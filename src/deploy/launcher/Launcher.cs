@@ -30,12 +30,12 @@ namespace BrataDex
                     case Keys.Down: WeltPerTaste(1); return true;
                     case Keys.Home: WeltPerTaste(int.MinValue); return true;
                     case Keys.End: WeltPerTaste(int.MaxValue); return true;
-                    case Keys.Escape: ZeigeSeite(Sei.Start); return true;
+                    case Keys.Escape: ZeigeSeite(SeiteStart); return true;
                     case Keys.Enter: if (!imMenue && bBetreten.Enabled) { bBetreten.Druecke(); return true; } break;
                 }
             }
             if (aktuelleSeite != null && aktuelleSeite.Schluessel == "neuigkeiten" && aktuelleSeite.Visible
-                && keyData == Keys.Escape) { ZeigeSeite(Sei.Start); return true; }
+                && keyData == Keys.Escape) { ZeigeSeite(SeiteStart); return true; }
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
@@ -54,7 +54,7 @@ namespace BrataDex
         public void WeltenZeigen(string notiz = "")
         {
             weltenNotiz = notiz ?? "";
-            ZeigeSeite(Sei.Welten);
+            ZeigeSeite(SeiteWelten);
             WeltenHinweisSetzen();
         }
 
@@ -80,7 +80,7 @@ namespace BrataDex
             {
                 // Die Anmeldung steht auf der Startseite.
                 Sage("Erst anmelden: Diese Welt verlangt ein Konto.");
-                ZeigeSeite(Sei.Start);
+                ZeigeSeite(SeiteStart);
                 ZurAnmeldung(Aktiv.Titel + " verlangt ein Konto. Bitte anmelden.", Theme.Warnung);
                 return;
             }
@@ -144,7 +144,7 @@ namespace BrataDex
             if (login && b.Sitzung == null)
             {
                 Sage("Erst anmelden: Diese Welt verlangt ein Konto.");
-                ZeigeSeite(Sei.Start); ZurAnmeldung("Bitte zuerst anmelden.", Theme.Warnung);
+                ZeigeSeite(SeiteStart); ZurAnmeldung("Bitte zuerst anmelden.", Theme.Warnung);
                 return;
             }
             // Mit Login-Pflicht gibt es kein weiteres Fenster.
@@ -232,7 +232,7 @@ namespace BrataDex
         {
             string pfad; Dokumente.Lage lage = Dokumente.Pruefe(out pfad);
             LetzteSperre = null;
-            if (lage == Dokumente.Lage.Da) return true;
+            if (lage == Dokumente.Lage.Gut) return true;
             // Nur bei Schreibschutz darf man trotzdem starten; sonst gibt es nur OK.
             bool nurOk = lage != Dokumente.Lage.NichtSchreibbar;
             if (Bildschirmlos || Unsichtbar)

@@ -435,6 +435,10 @@ namespace BrataDex
             {
                 empfaenger = null;
             }
+            catch (NullReferenceException) // Mono: kein Fenster nur für Nachrichten
+            {
+                empfaenger = null;
+            }
         }
 
         Verweis MeldenVerweis()

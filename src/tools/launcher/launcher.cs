@@ -134,11 +134,11 @@ namespace BrataDex
         public string ChatLog  { get { return Path.Combine(LogOrdner, "chat.log"); } }
         public string SitzungsDatei = "";
     }
-    class ProzessInfo
+    struct ProzessInfo
     {
         public int Pid;
         public bool Unser;
-        public string Zeile = "";
+        public string Zeile;
     }
     class KontoSitzung
     {
@@ -565,8 +565,8 @@ namespace BrataDex
         }
         public static string Voll(string wurzel, string p)
         {
-            string w = Path.GetFullPath(wurzel).TrimEnd('\\') + "\\";
-            string v = Path.GetFullPath(Path.Combine(w, p.Replace('/', '\\')));
+            string w = Path.GetFullPath(wurzel).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string v = Path.GetFullPath(Path.Combine(w, p.Replace('/', Path.DirectorySeparatorChar)));
             if (!v.StartsWith(w, StringComparison.OrdinalIgnoreCase))
                 throw new UpdateFehler(UpdateArt.Liste, "Pfad außerhalb des Zielordners: " + p);
             return v;

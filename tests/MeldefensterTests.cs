@@ -1,0 +1,242 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using Xunit;
+
+namespace BrataDex.Tests
+{
+    // Die Meldung eines Problems, wie das Programm sie sendet: Fenster bauen,
+    // Beschreibung eintragen, Haken setzen, Senden drücken, auf die Antwort warten.
+    // Gegenstelle ist ein eigener HttpListener auf 127.0.0.1.
+    public class MeldefensterTests
+    {
+        // Die Gegenstelle: merkt sich jede Anfrage und antwortet mit einer Nummer.
+        sealed class Stelle : IDisposable
+        {
+            public readonly HttpListener Hoerer = new HttpListener();
+            public readonly string Basis;
+            public readonly List<string> Wege = new List<string>();
+            public readonly List<string> Zeichen = new List<string>();
+            public readonly List<Dictionary<string, object>> Inhalte = new List<Dictionary<string, object>>();
+
+            public Stelle()
+            {
+                var l = new TcpListener(IPAddress.Loopback, 0);
+                l.Start();
+                int port = ((IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                Basis = "http://127.0.0.1:" + port;
+                Hoerer.Prefixes.Add(Basis + "/");
+                Hoerer.Start();
+                new Thread(Dienen) { IsBackground = true }.Start();
+            }
+
+            void Dienen()
+            {
+                while (Hoerer.IsListening)
+                {
+                    HttpListenerContext k;
+                    try { k = Hoerer.GetContext(); } catch (Exception) { return; }
+                    string rumpf;
+                    using (var r = new StreamReader(k.Request.InputStream, Encoding.UTF8)) rumpf = r.ReadToEnd();
+                    lock (this)
+                    {
+                        Wege.Add(k.Request.HttpMethod + " " + k.Request.Url.AbsolutePath);
+                        Zeichen.Add(k.Request.Headers["Authorization"]);
+                        Inhalte.Add(new JavaScriptSerializer { MaxJsonLength = 1 << 26 }.Deserialize<Dictionary<string, object>>(rumpf));
+                    }
+                    byte[] antwort = Encoding.UTF8.GetBytes("{\"ok\":true,\"nummer\":\"M-4711\"}");
+                    k.Response.ContentType = "application/json";
+                    k.Response.ContentLength64 = antwort.Length;
+                    k.Response.OutputStream.Write(antwort, 0, antwort.Length);
+                    k.Response.Close();
+                }
+            }
+
+            public int Anzahl { get { lock (this) return Inhalte.Count; } }
+
+            public void Dispose() { try { Hoerer.Stop(); Hoerer.Close(); } catch (Exception) { } }
+        }
+
+        const string Kennung = "0f8fad5b-d9cb-469f-a165-70867728950e";
+        static readonly byte[] Abbild = Encoding.ASCII.GetBytes("MDMP" + new string('x', 60));
+
+        // Ein Spielordner mit Protokoll (Fassung, eine Kennung, die gesäubert wird) und Abbild.
+        static string Spielordner()
+        {
+            string heim = Hilfe.Ordner();
+            Directory.CreateDirectory(Path.Combine(heim, "logfiles"));
+            File.WriteAllText(Path.Combine(heim, "logfiles", "DSOClient.log"),
+                "Local Date/Time: 2024-05-01 12:00\r\nApp Version: 1.2.3\r\nSpieler " + Kennung + " betritt die Welt\r\nFehler beim Laden\r\n");
+            File.WriteAllBytes(Path.Combine(heim, "dro_client_1.dmp"), Abbild);
+            return heim;
+        }
+
+        static Bereich Welt(string basis, bool angemeldet)
+        {
+            return new Bereich
+            {
+                Schluessel = "dev", Titel = "BrataDex", Entfernt = true, KontoUrl = basis,
+                ClientHeim = Spielordner(),
+                Sitzung = angemeldet ? new KontoSitzung { Name = "Tester", Konto = 7, Token = "zeichen-123", Url = basis } : null
+            };
+        }
+
+        static Bitmap Foto()
+        {
+            var bild = new Bitmap(320, 180);
+            using (Graphics g = Graphics.FromImage(bild)) g.Clear(Color.FromArgb(200, 120, 40));
+            return bild;
+        }
+
+        // Drückt Senden und wartet, bis die Antwort im Fenster steht.
+        static void SendenUndWarten(Meldefenster f)
+        {
+            f.bSenden.Druecke();
+            var uhr = Stopwatch.StartNew();
+            while (f.Sendet && uhr.ElapsedMilliseconds < 20000) { Application.DoEvents(); Thread.Sleep(10); }
+            Application.DoEvents();
+            Assert.False(f.Sendet, "keine Antwort");
+        }
+
+        static Meldefenster Fenster(Bereich b)
+        {
+            var f = new Meldefenster(b, "launcher", IntPtr.Zero, "Player 1.0.5");
+            IntPtr h = f.Handle;   // BeginInvoke braucht das Fenster
+            return f;
+        }
+
+        [Fact]
+        public void MitAllemGewaehlt_TraegtTextProtokollBildUndAbbild()
+        {
+            using (var stelle = new Stelle())
+            {
+                Bereich b = Welt(stelle.Basis, true);
+                using (Meldefenster f = Fenster(b))
+                {
+                    f.BildSetzen(Foto());
+                    f.eText.Wert = "Das Spiel friert ein,\nwenn ich die Karte öffne.";
+                    if (!f.hLog.An) f.hLog.Druecke();
+                    Assert.True(f.hBild.An);
+                    SendenUndWarten(f);
+
+                    Assert.Equal(1, stelle.Anzahl);
+                    Assert.Equal("POST /verwaltung/melden", stelle.Wege[0]);
+                    Assert.Equal("Bearer zeichen-123", stelle.Zeichen[0]);
+                    Dictionary<string, object> d = stelle.Inhalte[0];
+                    Assert.Equal("launcher", d["weg"]);
+                    Assert.Equal("Das Spiel friert ein,\r\nwenn ich die Karte öffne.", d["text"]);
+                    Assert.Equal("Player 1.0.5", d["launcher_version"]);
+                    Assert.StartsWith("1.2.3", (string)d["client_version"]);
+                    string log = (string)d["log"];
+                    Assert.Contains("Fehler beim Laden", log);
+                    Assert.Contains("[id]", log);
+                    Assert.DoesNotContain(Kennung, log);
+                    byte[] jpeg = Convert.FromBase64String((string)d["bild"]);
+                    Assert.True(jpeg.Length > 4 && jpeg[0] == 0xFF && jpeg[1] == 0xD8, "kein JPEG");
+                    Assert.Equal(Abbild, Convert.FromBase64String((string)d["dump"]));
+                    Assert.Contains("M-4711", f.Ausgang);
+                }
+            }
+        }
+
+        [Fact]
+        public void OhneHaken_NurTextUndFassungen()
+        {
+            using (var stelle = new Stelle())
+            {
+                Bereich b = Welt(stelle.Basis, true);
+                using (Meldefenster f = Fenster(b))
+                {
+                    f.BildSetzen(Foto());
+                    f.eText.Wert = "Nur ein Satz.";
+                    f.hBild.Druecke();   // abgewählt, wie ein Klick
+                    f.hLog.Druecke();
+                    Assert.False(f.hBild.An);
+                    Assert.False(f.hLog.An);
+                    SendenUndWarten(f);
+
+                    Assert.Equal(1, stelle.Anzahl);
+                    Dictionary<string, object> d = stelle.Inhalte[0];
+                    Assert.Equal("Nur ein Satz.", d["text"]);
+                    Assert.Equal("Player 1.0.5", d["launcher_version"]);
+                    Assert.True(d.ContainsKey("client_version"));
+                    Assert.False(d.ContainsKey("bild"));
+                    Assert.False(d.ContainsKey("log"));
+                    Assert.False(d.ContainsKey("dump"));
+                    Assert.Contains("M-4711", f.Ausgang);
+                }
+            }
+        }
+
+        [Fact]
+        public void OhneSpielfenster_KeinBildUndLeertext()
+        {
+            using (var stelle = new Stelle())
+            using (Meldefenster f = Fenster(Welt(stelle.Basis, true)))
+            {
+                Assert.Null(f.vorschau.Bild);
+                Assert.False(f.hBild.Enabled);
+                Assert.False(f.hBild.An);
+                Assert.NotEqual("", f.vorschau.LeerText);
+            }
+        }
+
+        [Fact]
+        public void LeererText_SendetNichts()
+        {
+            using (var stelle = new Stelle())
+            using (Meldefenster f = Fenster(Welt(stelle.Basis, true)))
+            {
+                f.eText.Wert = "   \n  ";
+                f.bSenden.Druecke();
+                Thread.Sleep(300);
+                Application.DoEvents();
+                Assert.False(f.Sendet);
+                Assert.Equal(0, stelle.Anzahl);
+                Assert.Contains("beschreibe", f.Ausgang);
+            }
+        }
+
+        [Fact]
+        public void OhneSitzung_SendetNichts()
+        {
+            using (var stelle = new Stelle())
+            using (Meldefenster f = Fenster(Welt(stelle.Basis, false)))
+            {
+                f.eText.Wert = "Etwas ist kaputt.";
+                f.bSenden.Druecke();
+                Thread.Sleep(300);
+                Application.DoEvents();
+                Assert.False(f.Sendet);
+                Assert.Equal(0, stelle.Anzahl);
+                Assert.Contains("angemeldet", f.Ausgang);
+            }
+        }
+
+        [Fact]
+        public void FehlerDesDienstes_StehtImFenster()
+        {
+            // Eine Gegenstelle, die es nicht gibt: der Fehler steht in der Zeile.
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            using (Meldefenster f = Fenster(Welt("http://127.0.0.1:" + port, true)))
+            {
+                f.eText.Wert = "Etwas ist kaputt.";
+                SendenUndWarten(f);
+                Assert.StartsWith("Nicht gesendet", f.Ausgang);
+                Assert.True(f.bSenden.Enabled);
+            }
+        }
+    }
+}
