@@ -76,6 +76,8 @@ namespace BrataDex.Dienst
                 return Dienen(args);
             }
             catch (Abbruch e) { Console.Error.WriteLine("Dienst: " + e.Message); return 2; }
+            catch (Exception e) when (e is HttpListenerException || e is SocketException)
+            { Console.Error.WriteLine("Dienst: Port nicht zu haben: " + e.Message); return 2; }
         }
 
         // ---- switches ----------------------------------------------------------------

@@ -58,7 +58,7 @@ int main(int argc, char **argv)
     strftime(zeit, sizeof zeit, "%Y-%m-%d %H:%M:%S", localtime(&jetzt));
     fprintf(log, "Local Date/Time: %s\nApp Version: %s\nCommand Line Args:", zeit, APP_VERSION);
     for (int i = 1; i < argc; i++) fprintf(log, " %s", argv[i]);
-    fprintf(log, "\nWorking Directory: %s\nClient started (pid %d)\n", getcwd(datei, sizeof datei) ? datei : "?", (int)getpid());
+    fprintf(log, "\nClient started (pid %d)\n", (int)getpid());
     fflush(log);
 
     const char *s = getenv("DRO_CLIENT_SEKUNDEN");

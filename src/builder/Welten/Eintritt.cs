@@ -86,9 +86,8 @@ namespace BrataDex
         private void KopfBild(string datei, string mitTipp, string mitDiscord)
         {
             Application.DoEvents();
-            using (Bitmap bild = new Bitmap(Width, Height))
+            using (Bitmap bild = Blende.Bild(this))
             {
-                DrawToBitmap(bild, new Rectangle(Point.Empty, Size));
                 string text = Sprache.T(kEinstellungen.Tipp);
                 Size m = TippMass(text);
                 Rectangle r = new Rectangle(Math.Min(kEinstellungen.Left, Width - m.Width - Theme.S(4)),
@@ -140,7 +139,7 @@ namespace BrataDex
                 Bildschirmlos = true;
                 using (Launcher l = new Launcher(Orte.Wurzel))
                 {
-                    if (bilder != null) l.SpielerBilder(bilder);
+                    if (bilder != null) { l.Show(); l.SpielerBilder(bilder); }
                     if (!argv.Contains("--layout")) return 0;
                     List<string> fehler = l.LayoutFehler();
                     foreach (string f in fehler) Console.WriteLine(f);

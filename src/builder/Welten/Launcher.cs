@@ -260,9 +260,8 @@ namespace BrataDex
         private void Foto(string datei, string name)
         {
             Application.DoEvents();
-            using (Bitmap bild = new Bitmap(Width, Height))
+            using (Bitmap bild = Blende.Bild(this))
             {
-                DrawToBitmap(bild, new Rectangle(Point.Empty, Size));
                 ObenNachzeichnen(bild);
                 bild.Save(BildName(datei, name), ImageFormat.Png);
             }

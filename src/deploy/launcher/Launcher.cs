@@ -269,9 +269,8 @@ namespace BrataDex
                         SystemInformation.VirtualScreen.Top);
                     f.Opacity = 0; f.ShowInTaskbar = false;
                     f.Show(); Application.DoEvents();
-                    using (var b = new Bitmap(f.Width, f.Height))
-                    { f.DrawToBitmap(b, new Rectangle(Point.Empty, f.Size));
-                        b.Save(BildName(datei, lage == Dokumente.Lage.Fehlt ? "18_documents_fehlt" : "19_documents_schreibschutz"),
+                    using (var b = Blende.Bild(f))
+                    {   b.Save(BildName(datei, lage == Dokumente.Lage.Fehlt ? "18_documents_fehlt" : "19_documents_schreibschutz"),
                             System.Drawing.Imaging.ImageFormat.Png); }
                 }
             }

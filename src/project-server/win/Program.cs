@@ -254,9 +254,7 @@ namespace BrataDex
 
         static Bitmap Aufnahme(Control c)
         {
-            Bitmap bmp = new Bitmap(Math.Max(1, c.Width), Math.Max(1, c.Height), PixelFormat.Format32bppPArgb);
-            c.DrawToBitmap(bmp, new Rectangle(Point.Empty, c.Size));
-            return bmp;
+            return Blende.Bild(c);
         }
 
         static List<Neuigkeit> BeispielNeuigkeiten()
