@@ -12,6 +12,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/stat.h>
 #include <pwd.h>
 #include <unistd.h>
@@ -139,6 +140,8 @@ BOOL MoveFileExW(const WCHAR *von, const WCHAR *nach, uint32_t flags)
         fehler = ERROR_ALREADY_EXISTS;
     else if (rename(a, b) != 0)
         fehler = windows_fehler(errno, a);
+    else if (strlen(b) > 4 && strcasecmp(b + strlen(b) - 4, ".exe") == 0 && stat(b, &st) == 0)
+        chmod(b, st.st_mode | 0111);    /* Windows runs any .exe: here it must be executable */
     free(a);
     free(b);
     errno = fehler;                 /* last thing done: Mono reads it now */
