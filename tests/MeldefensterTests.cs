@@ -191,35 +191,20 @@ namespace BrataDex.Tests
         }
 
         [Fact]
-        public void LeererText_SendetNichts()
+        public void OhneTextOderOhneSitzung_SendetNichts()
         {
-            using (var stelle = new Stelle())
-            using (Meldefenster f = Fenster(Welt(stelle.Basis, true)))
-            {
-                f.eText.Wert = "   \n  ";
-                f.bSenden.Druecke();
-                Thread.Sleep(300);
-                Application.DoEvents();
-                Assert.False(f.Sendet);
-                Assert.Equal(0, stelle.Anzahl);
-                Assert.Contains("beschreibe", f.Ausgang);
-            }
-        }
-
-        [Fact]
-        public void OhneSitzung_SendetNichts()
-        {
-            using (var stelle = new Stelle())
-            using (Meldefenster f = Fenster(Welt(stelle.Basis, false)))
-            {
-                f.eText.Wert = "Etwas ist kaputt.";
-                f.bSenden.Druecke();
-                Thread.Sleep(300);
-                Application.DoEvents();
-                Assert.False(f.Sendet);
-                Assert.Equal(0, stelle.Anzahl);
-                Assert.Contains("angemeldet", f.Ausgang);
-            }
+            foreach (bool mitSitzung in new[] { true, false })
+                using (var stelle = new Stelle())
+                using (Meldefenster f = Fenster(Welt(stelle.Basis, mitSitzung)))
+                {
+                    f.eText.Wert = mitSitzung ? "   \n  " : "Etwas ist kaputt.";
+                    f.bSenden.Druecke();
+                    Thread.Sleep(300);
+                    Application.DoEvents();
+                    Assert.False(f.Sendet);
+                    Assert.Equal(0, stelle.Anzahl);
+                    Assert.Contains(mitSitzung ? "beschreibe" : "angemeldet", f.Ausgang);
+                }
         }
 
         [Fact]
