@@ -270,7 +270,8 @@ namespace BrataDex
                     f.Opacity = 0; f.ShowInTaskbar = false;
                     f.Show(); Application.DoEvents();
                     using (var b = Blende.Bild(f))
-                    {   b.Save(BildName(datei, lage == Dokumente.Lage.Fehlt ? "18_documents_fehlt" : "19_documents_schreibschutz"),
+                    {
+                        b.Save(BildName(datei, lage == Dokumente.Lage.Fehlt ? "18_documents_fehlt" : "19_documents_schreibschutz"),
                             System.Drawing.Imaging.ImageFormat.Png); }
                 }
             }
