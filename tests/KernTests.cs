@@ -153,20 +153,11 @@ namespace BrataDex.Tests
 
         // ---------- KontoDienst ----------
 
-        static int FreierPort()
-        {
-            var t = new TcpListener(IPAddress.Loopback, 0);
-            t.Start();
-            int p = ((IPEndPoint)t.LocalEndpoint).Port;
-            t.Stop();
-            return p;
-        }
-
         // Ein eigener Dienst auf 127.0.0.1, der genau eine Anfrage so beantwortet.
         sealed class Gegenstelle : IDisposable
         {
             readonly HttpListener h = new HttpListener();
-            public readonly string Basis = "http://127.0.0.1:" + FreierPort();
+            public readonly string Basis = Hilfe.FreieAdresse();
             public string Methode, Zeichen, Weg;
             public Gegenstelle() { h.Prefixes.Add(Basis + "/"); h.Start(); }
 
@@ -246,9 +237,9 @@ namespace BrataDex.Tests
         [Fact]
         public void KontoDienstOhneVerbindungOderMitFremderAdresse()
         {
-            var a = KontoDienst.Rufe("http://127.0.0.1:" + FreierPort(), "/status", null, null, 3000);
+            var a = KontoDienst.Rufe(Hilfe.FreieAdresse(), "/status", null, null, 3000);
             Assert.Equal(new object[] { true, false, "Der Kontodienst ist nicht erreichbar." }, new object[] { a.KeineVerbindung, a.Ok, a.Fehler });
-            Assert.False(KontoDienst.Lage("http://127.0.0.1:" + FreierPort()).Da);
+            Assert.False(KontoDienst.Lage(Hilfe.FreieAdresse()).Da);
 
             // unverschlüsselt nur zu diesem Rechner; nichts wird gesendet
             a = KontoDienst.Rufe("http://example.org", "/status", null, null);

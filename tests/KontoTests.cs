@@ -9,7 +9,6 @@ using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using Xunit;
 
 namespace BrataDex.Tests
@@ -19,53 +18,6 @@ namespace BrataDex.Tests
     // Kontodienst auf 127.0.0.1 merkt sich jede Anfrage und antwortet wie eingestellt.
     public class KontoTests
     {
-        sealed class Anfrage { public string Weg, Token; public Dictionary<string, object> Daten; }
-
-        sealed class Dienst : IDisposable
-        {
-            readonly HttpListener h = new HttpListener();
-            readonly Dictionary<string, KeyValuePair<int, string>> antworten = new Dictionary<string, KeyValuePair<int, string>>();
-            public readonly List<Anfrage> Anfragen = new List<Anfrage>();
-            public readonly string Basis;
-
-            public Dienst(string status = "{\"ok\":true,\"dienst\":\"konten\",\"registrierung\":true}")
-            {
-                var t = new TcpListener(IPAddress.Loopback, 0);
-                t.Start(); Basis = "http://127.0.0.1:" + ((IPEndPoint)t.LocalEndpoint).Port; t.Stop();
-                Setze("/status", 200, status);
-                h.Prefixes.Add(Basis + "/");
-                h.Start();
-                new Thread(() =>
-                {
-                    while (true)
-                    {
-                        HttpListenerContext k;
-                        try { k = h.GetContext(); } catch (Exception) { return; }
-                        string rumpf; using (var r = new StreamReader(k.Request.InputStream, Encoding.UTF8)) rumpf = r.ReadToEnd();
-                        string weg = k.Request.Url.AbsolutePath, auth = k.Request.Headers["Authorization"];
-                        KeyValuePair<int, string> a;
-                        lock (this)
-                        {
-                            Anfragen.Add(new Anfrage { Weg = weg, Token = auth == null ? null : auth.Substring(7),
-                                Daten = rumpf.Length == 0 ? null : new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(rumpf) });
-                            if (!antworten.TryGetValue(weg, out a)) a = new KeyValuePair<int, string>(200, "{\"ok\":true}");
-                        }
-                        byte[] b = Hilfe.Utf8(a.Value);
-                        k.Response.StatusCode = a.Key; k.Response.ContentLength64 = b.Length;
-                        k.Response.OutputStream.Write(b, 0, b.Length);
-                        k.Response.Close();
-                    }
-                }) { IsBackground = true }.Start();
-            }
-
-            public void Setze(string weg, int status, string json) { lock (this) antworten[weg] = new KeyValuePair<int, string>(status, json); }
-            public Anfrage Letzte(string weg) { lock (this) return Anfragen.LastOrDefault(a => a.Weg == weg); }
-            public string[] Wege() { lock (this) return Anfragen.Where(a => a.Weg != "/status").Select(a => a.Weg).ToArray(); }
-            public void Vergiss() { lock (this) Anfragen.Clear(); }
-
-            public void Dispose() { try { h.Stop(); h.Close(); } catch (Exception) { } }
-        }
-
         // Ein privates Feld lesen (ohne Wert) oder setzen, oder eine private Methode rufen;
         // Zeichenketten für Aufzählungen werden umgewandelt.
         static object R(object o, string name, params object[] a)

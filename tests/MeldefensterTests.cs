@@ -7,7 +7,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
 
@@ -19,51 +18,11 @@ namespace BrataDex.Tests
     public class MeldefensterTests
     {
         // Die Gegenstelle: merkt sich jede Anfrage und antwortet mit einer Nummer.
-        sealed class Stelle : IDisposable
+        static Dienst Stelle()
         {
-            public readonly HttpListener Hoerer = new HttpListener();
-            public readonly string Basis;
-            public readonly List<string> Wege = new List<string>();
-            public readonly List<string> Zeichen = new List<string>();
-            public readonly List<Dictionary<string, object>> Inhalte = new List<Dictionary<string, object>>();
-
-            public Stelle()
-            {
-                var l = new TcpListener(IPAddress.Loopback, 0);
-                l.Start();
-                int port = ((IPEndPoint)l.LocalEndpoint).Port;
-                l.Stop();
-                Basis = "http://127.0.0.1:" + port;
-                Hoerer.Prefixes.Add(Basis + "/");
-                Hoerer.Start();
-                new Thread(Dienen) { IsBackground = true }.Start();
-            }
-
-            void Dienen()
-            {
-                while (Hoerer.IsListening)
-                {
-                    HttpListenerContext k;
-                    try { k = Hoerer.GetContext(); } catch (Exception) { return; }
-                    string rumpf;
-                    using (var r = new StreamReader(k.Request.InputStream, Encoding.UTF8)) rumpf = r.ReadToEnd();
-                    lock (this)
-                    {
-                        Wege.Add(k.Request.HttpMethod + " " + k.Request.Url.AbsolutePath);
-                        Zeichen.Add(k.Request.Headers["Authorization"]);
-                        Inhalte.Add(new JavaScriptSerializer { MaxJsonLength = 1 << 26 }.Deserialize<Dictionary<string, object>>(rumpf));
-                    }
-                    byte[] antwort = Encoding.UTF8.GetBytes("{\"ok\":true,\"nummer\":\"M-4711\"}");
-                    k.Response.ContentType = "application/json";
-                    k.Response.ContentLength64 = antwort.Length;
-                    k.Response.OutputStream.Write(antwort, 0, antwort.Length);
-                    k.Response.Close();
-                }
-            }
-
-            public int Anzahl { get { lock (this) return Inhalte.Count; } }
-
-            public void Dispose() { try { Hoerer.Stop(); Hoerer.Close(); } catch (Exception) { } }
+            var d = new Dienst();
+            d.Setze("/verwaltung/melden", 200, "{\"ok\":true,\"nummer\":\"M-4711\"}");
+            return d;
         }
 
         const string Kennung = "0f8fad5b-d9cb-469f-a165-70867728950e";
@@ -117,7 +76,7 @@ namespace BrataDex.Tests
         [Fact]
         public void MitAllemGewaehlt_TraegtTextProtokollBildUndAbbild()
         {
-            using (var stelle = new Stelle())
+            using (var stelle = Stelle())
             {
                 Bereich b = Welt(stelle.Basis, true);
                 using (Meldefenster f = Fenster(b))
@@ -128,10 +87,10 @@ namespace BrataDex.Tests
                     Assert.True(f.hBild.An);
                     SendenUndWarten(f);
 
-                    Assert.Equal(1, stelle.Anzahl);
-                    Assert.Equal("POST /verwaltung/melden", stelle.Wege[0]);
-                    Assert.Equal("Bearer zeichen-123", stelle.Zeichen[0]);
-                    Dictionary<string, object> d = stelle.Inhalte[0];
+                    Assert.Equal(1, stelle.Anfragen.Count);
+                    Assert.Equal("POST /verwaltung/melden", stelle.Anfragen[0].Methode + " " + stelle.Anfragen[0].Weg);
+                    Assert.Equal("zeichen-123", stelle.Anfragen[0].Token);
+                    Dictionary<string, object> d = stelle.Anfragen[0].Daten;
                     Assert.Equal("launcher", d["weg"]);
                     Assert.Equal("Das Spiel friert ein,\r\nwenn ich die Karte öffne.", d["text"]);
                     Assert.Equal("Player 1.0.5", d["launcher_version"]);
@@ -151,7 +110,7 @@ namespace BrataDex.Tests
         [Fact]
         public void OhneHaken_NurTextUndFassungen()
         {
-            using (var stelle = new Stelle())
+            using (var stelle = Stelle())
             {
                 Bereich b = Welt(stelle.Basis, true);
                 using (Meldefenster f = Fenster(b))
@@ -164,8 +123,8 @@ namespace BrataDex.Tests
                     Assert.False(f.hLog.An);
                     SendenUndWarten(f);
 
-                    Assert.Equal(1, stelle.Anzahl);
-                    Dictionary<string, object> d = stelle.Inhalte[0];
+                    Assert.Equal(1, stelle.Anfragen.Count);
+                    Dictionary<string, object> d = stelle.Anfragen[0].Daten;
                     Assert.Equal("Nur ein Satz.", d["text"]);
                     Assert.Equal("Player 1.0.5", d["launcher_version"]);
                     Assert.True(d.ContainsKey("client_version"));
@@ -180,7 +139,7 @@ namespace BrataDex.Tests
         [Fact]
         public void OhneSpielfenster_KeinBildUndLeertext()
         {
-            using (var stelle = new Stelle())
+            using (var stelle = Stelle())
             using (Meldefenster f = Fenster(Welt(stelle.Basis, true)))
             {
                 Assert.Null(f.vorschau.Bild);
@@ -194,7 +153,7 @@ namespace BrataDex.Tests
         public void OhneTextOderOhneSitzung_SendetNichts()
         {
             foreach (bool mitSitzung in new[] { true, false })
-                using (var stelle = new Stelle())
+                using (var stelle = Stelle())
                 using (Meldefenster f = Fenster(Welt(stelle.Basis, mitSitzung)))
                 {
                     f.eText.Wert = mitSitzung ? "   \n  " : "Etwas ist kaputt.";
@@ -202,7 +161,7 @@ namespace BrataDex.Tests
                     Thread.Sleep(300);
                     Application.DoEvents();
                     Assert.False(f.Sendet);
-                    Assert.Equal(0, stelle.Anzahl);
+                    Assert.Equal(0, stelle.Anfragen.Count);
                     Assert.Contains(mitSitzung ? "beschreibe" : "angemeldet", f.Ausgang);
                 }
         }
@@ -211,11 +170,7 @@ namespace BrataDex.Tests
         public void FehlerDesDienstes_StehtImFenster()
         {
             // Eine Gegenstelle, die es nicht gibt: der Fehler steht in der Zeile.
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            using (Meldefenster f = Fenster(Welt("http://127.0.0.1:" + port, true)))
+            using (Meldefenster f = Fenster(Welt(Hilfe.FreieAdresse(), true)))
             {
                 f.eText.Wert = "Etwas ist kaputt.";
                 SendenUndWarten(f);

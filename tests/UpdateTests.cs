@@ -27,11 +27,7 @@ namespace BrataDex.Tests
         {
             Orte.Wurzel = Hilfe.Ordner();
             Orte.Umgelenkt = true;
-            var frei = new TcpListener(IPAddress.Loopback, 0);
-            frei.Start();
-            int port = ((IPEndPoint)frei.LocalEndpoint).Port;
-            frei.Stop();
-            Orte.Quelle = "http://127.0.0.1:" + port;
+            Orte.Quelle = Hilfe.FreieAdresse();
             hoerer.Prefixes.Add(Orte.Quelle + "/");
             hoerer.Start();
             new Thread(() =>
