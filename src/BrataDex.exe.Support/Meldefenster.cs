@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -14,7 +13,7 @@ namespace BrataDex
     // Zeile für den Ausgang. Gesendet wird mit dem Zeichen der Sitzung an die
     // Meldestelle des Kontodienstes (`/verwaltung/melden`), im Hintergrund.
     // ==============================================================
-    internal class Meldefenster : Form
+    internal class Meldefenster : Frage
     {
         public const int LogZeilen = 200;
 
@@ -32,19 +31,16 @@ namespace BrataDex
         internal readonly Knopf bSenden = new Knopf { Text = "Senden" };
         internal readonly Knopf bAbbrechen = new Knopf { Text = "Abbrechen" };
 
+        // Grund, Rahmen, Titel und Größe (620 x 540) kommen von der Frage, ohne ihre Knöpfe.
         public Meldefenster(Bereich b, string weg, IntPtr spielfenster, string launcherFassung)
+            : base("Ein Problem melden", "", 540)
         {
             this.b = b; this.weg = weg ?? ""; this.launcherFassung = launcherFassung ?? "";
             ordner = Spiellog.Ordner(spielfenster, b);
 
-            FormBorderStyle = FormBorderStyle.None;
             StartPosition = FormStartPosition.CenterScreen;
             ShowInTaskbar = true;   // von aus dem Spiel gerufen: auffindbar bleiben
             Text = Sprache.T("Ein Problem melden");
-            AutoScaleMode = AutoScaleMode.None;
-            DoubleBuffered = true;
-            BackColor = Theme.Nacht;
-            ClientSize = Theme.R(0, 0, 620, 540).Size;
 
             var hinweis = new Schriftfeld
             {
@@ -214,31 +210,6 @@ namespace BrataDex
             base.OnFormClosed(e);
             vorschau.Bild = null;
             if (foto != null) { foto.Dispose(); foto = null; }
-        }
-
-        // Der Grund wie bei der Frage: Verlauf, Rahmen, goldene Kante, Titel, Haarlinie.
-        protected override void OnPaintBackground(PaintEventArgs e)
-        {
-            Graphics g = e.Graphics;
-            Theme.Quality(g);
-            Rectangle r = ClientRectangle;
-            using (var grund = new LinearGradientBrush(new Rectangle(r.X, r.Y - 1, r.Width, r.Height + 2),
-                Color.FromArgb(34, 27, 19), Color.FromArgb(16, 13, 10), LinearGradientMode.Vertical)) g.FillRectangle(grund, r);
-            Theme.Rahmen(g, r, Color.FromArgb(168, 126, 62));
-            using (var kante = new LinearGradientBrush(new Rectangle(r.X - 1, r.Y, r.Width + 2, Theme.S(2)),
-                Color.Transparent, Color.Transparent, LinearGradientMode.Horizontal))
-            {
-                kante.InterpolationColors = new ColorBlend
-                {
-                    Colors = new[] { Color.FromArgb(0, Theme.Gold), Color.FromArgb(220, Theme.Gold), Color.FromArgb(0, Theme.Gold) },
-                    Positions = new[] { 0f, .5f, 1f }
-                };
-                g.FillRectangle(kante, new Rectangle(r.X + 1, r.Y + 1, r.Width - 2, Math.Max(1, Theme.S(2))));
-            }
-            Theme.Schrift(g, "Ein Problem melden", Theme.Titel(18f), Theme.Gold,
-                new Rectangle(Theme.S(32), Theme.S(22), r.Width - Theme.S(64), Theme.S(32)),
-                StringAlignment.Center, StringAlignment.Center, true, false, false);
-            Theme.Haarlinie(g, new Rectangle(Theme.S(60), Theme.S(64), r.Width - Theme.S(120), Math.Max(1, Theme.S(1))));
         }
     }
 }
