@@ -17,10 +17,8 @@ namespace BrataDex.Tests
         // "signatur <base64>\n" + Inhalt, unterschrieben mit dem Schlüssel aus stubs/; verfaelscht kippt danach ein Bit.
         static byte[] Signiert(string inhalt, bool verfaelscht = false)
         {
-            byte[] daten = Hilfe.Utf8(inhalt);
-            string sig = Convert.ToBase64String(Hilfe.Unterschreibe(daten));
-            if (verfaelscht) daten[daten.Length - 1] ^= 1;
-            return Hilfe.Utf8("signatur " + sig + "\n").Concat(daten).ToArray();
+            char letztes = inhalt[inhalt.Length - 1];
+            return Hilfe.Signiert(inhalt, verfaelscht ? inhalt.Substring(0, inhalt.Length - 1) + (char)(letztes ^ 1) : null);
         }
 
         static string MitKopf(string json) { return "art neuigkeiten\nformat 1\nfolge 7\n" + json; }

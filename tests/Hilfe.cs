@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -31,6 +32,23 @@ namespace BrataDex.Tests
             {
                 rsa.FromXmlString(xml.Substring(xml.IndexOf("<RSAKeyValue", StringComparison.Ordinal)));
                 return rsa.SignData(daten, "SHA256");
+            }
+        }
+
+        // Eine signierte Datei wie Stand und Neuigkeiten: "signatur <base64>\n" + Inhalt.
+        // geschrieben: was statt des unterschriebenen Inhalts in der Datei steht (verfälscht).
+        public static byte[] Signiert(string unterschrieben, string geschrieben = null)
+        {
+            return Utf8("signatur " + Convert.ToBase64String(Unterschreibe(Utf8(unterschrieben))) + "\n"
+                        + (geschrieben ?? unterschrieben));
+        }
+
+        public static byte[] Gz(byte[] roh)
+        {
+            using (var m = new MemoryStream())
+            {
+                using (var g = new GZipStream(m, CompressionMode.Compress, true)) g.Write(roh, 0, roh.Length);
+                return m.ToArray();
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -20,9 +19,7 @@ namespace BrataDex.Tests
 
         static byte[] Stand(string daten, bool verfaelschen = false)
         {
-            string sig = Convert.ToBase64String(Hilfe.Unterschreibe(Hilfe.Utf8(daten)));
-            if (verfaelschen) daten = daten.Replace("folge 7", "folge 8");
-            return Hilfe.Utf8("signatur " + sig + "\n" + daten);
+            return Hilfe.Signiert(daten, verfaelschen ? daten.Replace("folge 7", "folge 8") : null);
         }
 
         static string Felder(string ohne = null, string format = "1")
@@ -59,17 +56,10 @@ namespace BrataDex.Tests
 
         // ---------- Dateiliste.Lies ----------
 
-        static byte[] Gz(string text)
-        {
-            var m = new MemoryStream();
-            using (var g = new GZipStream(m, CompressionMode.Compress)) { byte[] b = Hilfe.Utf8(text); g.Write(b, 0, b.Length); }
-            return m.ToArray();
-        }
-
         // Jede Datei 10 Bytes groß; der Stand zählt die Pfade, außer er wird verstellt.
         static List<Eintrag> Liste(string[] pfade, int dateienPlus = 0, int bytesPlus = 0)
         {
-            byte[] gz = Gz(string.Join("\n", pfade.Select(p => ShaA + " 10 4 " + p)) + "\n");
+            byte[] gz = Hilfe.Gz(Hilfe.Utf8(string.Join("\n", pfade.Select(p => ShaA + " 10 4 " + p)) + "\n"));
             var k = new Kopf { ListeGroesse = gz.Length, ListeSha = Kopf.Sha(gz),
                 Dateien = pfade.Length + dateienPlus, Bytes = 10 * pfade.Length + bytesPlus };
             return Dateiliste.Lies(gz, k);
@@ -97,7 +87,7 @@ namespace BrataDex.Tests
             ListeFalsch("Anzahl", new[] { "dro_client.exe" }, dateienPlus: 1);
             ListeFalsch("Anzahl", new[] { "dro_client.exe" }, bytesPlus: 1);
 
-            byte[] gz = Gz(ShaA + " 10 4 dro_client.exe\n");
+            byte[] gz = Hilfe.Gz(Hilfe.Utf8(ShaA + " 10 4 dro_client.exe\n"));
             var k = new Kopf { ListeGroesse = gz.Length, ListeSha = ShaB, Dateien = 1, Bytes = 10 };
             Assert.Equal(UpdateArt.Beschaedigt, Assert.Throws<UpdateFehler>(() => Dateiliste.Lies(gz, k)).Art);
         }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -318,13 +317,11 @@ namespace BrataDex.Tests
             Directory.CreateDirectory(l.Dev.ClientHeim); Directory.CreateDirectory(Orte.Stand);
             byte[] exe = Hilfe.Utf8("x");
             File.WriteAllBytes(Path.Combine(l.Dev.ClientHeim, "dro_client.exe"), exe);
-            var gz = new MemoryStream();
-            using (var g = new GZipStream(gz, CompressionMode.Compress)) { byte[] b = Hilfe.Utf8(Kopf.Sha(exe) + " 1 1 dro_client.exe\n"); g.Write(b, 0, b.Length); }
-            byte[] liste = gz.ToArray();
+            byte[] liste = Hilfe.Gz(Hilfe.Utf8(Kopf.Sha(exe) + " 1 1 dro_client.exe\n"));
             string felder = "format 1\nfolge 1\nversion 1.0\nlauncher_sha256 " + new string('a', 64) + "\nlauncher_groesse 1\nliste_sha256 " + Kopf.Sha(liste)
                 + "\nliste_groesse " + liste.Length + "\ndateien 1\nbytes 1\nladen_bytes 0\n";
             File.WriteAllBytes(Path.Combine(Orte.Stand, "liste.gz"), liste);
-            File.WriteAllText(Path.Combine(Orte.Stand, "stand.txt"), "signatur " + Convert.ToBase64String(Hilfe.Unterschreibe(Hilfe.Utf8(felder))) + "\n" + felder);
+            File.WriteAllBytes(Path.Combine(Orte.Stand, "stand.txt"), Hilfe.Signiert(felder));
             var u = new Aktualisierer();
             R(u, "lage", Aktualisierer.Lage.Bereit);
             l.update = u;

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -79,20 +78,18 @@ namespace BrataDex.Tests
                 Directory.CreateDirectory(Path.GetDirectoryName(p));
                 File.WriteAllBytes(p, daten);
             };
-            Func<string, byte[]> signiert = text =>
-                Hilfe.Utf8("signatur " + Convert.ToBase64String(Hilfe.Unterschreibe(Hilfe.Utf8(text))) + "\n"
-                           + text + (falschSigniert ? "\n" : ""));
+            Func<string, byte[]> signiert = text => Hilfe.Signiert(text, falschSigniert ? text + "\n" : null);
             var liste = new StringBuilder();
             long bytes = 0, laden = 0;
             foreach (var d in dateien.OrderBy(d => d.Key, StringComparer.Ordinal))
             {
                 string sha = Kopf.Sha(d.Value);
-                byte[] gz = Gz(d.Value), ab = gz.Length < d.Value.Length ? gz : d.Value;
+                byte[] gz = Hilfe.Gz(d.Value), ab = gz.Length < d.Value.Length ? gz : d.Value;
                 lege("dateien/" + sha.Substring(0, 2) + "/" + sha, ab);
                 liste.Append(sha + " " + d.Value.Length + " " + ab.Length + " " + d.Key + "\n");
                 bytes += d.Value.Length; laden += ab.Length;
             }
-            byte[] listeGz = Gz(Hilfe.Utf8(liste.ToString()));
+            byte[] listeGz = Hilfe.Gz(Hilfe.Utf8(liste.ToString()));
             lege("liste/" + Kopf.Sha(listeGz) + ".gz", listeGz);
             string json = "{\"neuigkeiten\":[" + string.Join(",", (titel ?? new[] { "Willkommen" })
                 .Select((t, i) => "{\"titel\":\"" + t + "\",\"datum\":\"2026-01-" + (20 - i) + "\",\"text\":\"Text\"}")) + "]}";
@@ -101,15 +98,6 @@ namespace BrataDex.Tests
                 + "\nlauncher_sha256 " + new string('0', 64) + "\nlauncher_groesse 1\nliste_sha256 " + Kopf.Sha(listeGz)
                 + "\nliste_groesse " + listeGz.Length + "\ndateien " + dateien.Count + "\nbytes " + bytes
                 + "\nladen_bytes " + laden + "\n"));
-        }
-
-        static byte[] Gz(byte[] roh)
-        {
-            using (var m = new MemoryStream())
-            {
-                using (var g = new GZipStream(m, CompressionMode.Compress, true)) g.Write(roh, 0, roh.Length);
-                return m.ToArray();
-            }
         }
 
         static Dictionary<string, byte[]> Spiel(string liesmich = "Lies mich.")
