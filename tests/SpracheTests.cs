@@ -43,8 +43,8 @@ namespace BrataDex.Tests
         [Fact]
         public void JederTextDerListenHatSeineUebersetzung()
         {
-            // Deutsch und Englisch: jeder Eintrag hat die andere Sprache, mit denselben Platzhaltern.
-            Assert.Empty(Sprache.Fehlende().Where(f => f.StartsWith("en ") || f.StartsWith("de ")));
+            // Jeder Eintrag hat alle Sprachen des Rasters, mit denselben Platzhaltern.
+            Assert.Empty(Sprache.Fehlende());
 
             string[] texte = Launcher.UpdateTexte().Concat(Launcher.DesignTexte()).Concat(Launcher.DokumenteTexte()).Distinct().ToArray();
             try

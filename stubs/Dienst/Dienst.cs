@@ -1,4 +1,4 @@
-// Stand-in for BrataDex's account service and update source (GUIDE.md, "Stand-ins in stubs/").
+// Stand-in for BrataDex's account service and update source (README.md, section "Stand-ins").
 // Not a real server: accounts, sessions and codes live in memory, e-mail codes go to the
 // console, the update source is a folder of plain files. Two commands:
 //   mono Dienst.exe [--port=N] [--baum=DIR] [switches]      serves both on 127.0.0.1

@@ -1,4 +1,4 @@
-/* Stand-in for the game client dro_client.exe (GUIDE.md, "Stand-ins in stubs/").
+/* Stand-in for the game client dro_client.exe (README.md, section "Stand-ins").
  * Native on purpose: built by gcc into an ELF named dro_client.exe, Process.Start runs it and
  * GetProcessesByName("dro_client") finds it, as with the real client.
  * It writes logfiles/DSOClient.log in its own folder (where Spiellog.Datei looks): a
