@@ -135,7 +135,7 @@ namespace BrataDex
                 case "ar": case "fa": stamm = "Segoe UI"; break;  // Arabisch/Persisch
             }
             if (stamm == null) return f;
-            string schluessel = stamm + "|" + f.Size + "|" + f.Style;
+            string schluessel = stamm + "|" + f.Size + "|" + f.Style + "|" + f.Unit;
             Font gefunden;
             if (schriften.TryGetValue(schluessel, out gefunden)) return gefunden;   // jede Ersatzschrift wird nur einmal angelegt
             gefunden = new Font(stamm, f.Size, f.Style, f.Unit);

@@ -141,6 +141,24 @@ namespace BrataDex.Tests
             Assert.False(File.Exists(datei));
         }
 
+        // ---------- RegelDatei: die dsor.toml eines Bereichs ----------
+
+        [Fact]
+        public void BereichLiestTabelleMitKommentarUndTextMitMaskiertemAnfuehrungszeichen()
+        {
+            string w = Hilfe.Ordner(), pfad = Path.Combine(w, "dsor.toml");
+            File.WriteAllText(pfad, "[service] # Ports\nlogin_port = 2400\ncharacters = \"a\\\"b.sqlite\" # Spielstand\n");
+            var b = new Bereich { KonfigDatei = pfad, Wurzel = w };
+            b.LadePorts();
+            Assert.Equal(2400, b.Login);
+            Assert.Equal(Path.Combine(w, "a\\\"b.sqlite"), b.SpielstandDatei);
+
+            var k = new RegelDatei(pfad);
+            k.Setze("service", "characters", "\"c.sqlite\"");
+            k.Setze("service", "map_port", "30001");
+            Assert.Equal("[service] # Ports\nmap_port = 30001\nlogin_port = 2400\ncharacters = \"c.sqlite\" # Spielstand\n", k.Inhalt());
+        }
+
         // ---------- KontoDienst ----------
 
         // Ein eigener Dienst auf 127.0.0.1, der genau eine Anfrage so beantwortet.

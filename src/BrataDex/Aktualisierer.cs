@@ -1255,7 +1255,7 @@ namespace BrataDex
                 if (File.Exists(alt)) File.Delete(alt);
                 File.Move(Orte.Exe, alt);
                 try { File.Move(neu, Orte.Exe); }
-                catch (IOException) { File.Move(alt, Orte.Exe); throw; }
+                catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { File.Move(alt, Orte.Exe); throw; }
                 var schalter = Startschalter.Where(s => !s.StartsWith("--nach-update")).ToList();
                 schalter.Add("--nach-update=" + k.LauncherSha);
                 var start = new ProcessStartInfo(Orte.Exe)

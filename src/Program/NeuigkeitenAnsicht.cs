@@ -215,7 +215,7 @@ namespace BrataDex {
         protected override void OnKeyDown(KeyEventArgs e) {
             if (eintraege.Count > 0 && (e.KeyCode == Keys.Up || e.KeyCode == Keys.Down)) {
                 if (hoehe < 0 || gemessenBei != Width) Messen(Theme.Messer);
-                marke = Math.Max(0, Math.Min(eintraege.Count - 1, (marke < 0 ? 0 : marke) + (e.KeyCode == Keys.Down ? 1 : -1)));
+                marke = Math.Max(0, Math.Min(eintraege.Count - 1, marke + (e.KeyCode == Keys.Down ? 1 : -1)));
                 MarkeZeigen(); Invalidate();
                 e.Handled = true;
                 return;

@@ -9,6 +9,7 @@ namespace BrataDex {
     internal class RegelDatei {
         public readonly string Pfad;
         static readonly Regex Paar = new Regex(@"^(\s*)([A-Za-z0-9_-]+)(\s*=\s*)(.*)$");
+        const string Zeichenkette = @"""(\\.|[^""\\])*""";   // in Anfuehrungszeichen, auch mit \" darin
         readonly string umbruch;
         readonly List<string> zeilen = new List<string>();
         public readonly List<Regel> Regeln = new List<Regel>();
@@ -24,7 +25,7 @@ namespace BrataDex {
                 string roh = zeilen[z], k = roh.Trim();
                 if (k.Length == 0) { hilfe.Clear(); continue; }
                 if (k.StartsWith("#")) { hilfe.Add(k.TrimStart('#').Trim()); continue; }
-                if (k.StartsWith("[")) { tabelle = k.Trim('[', ']', ' '); hilfe.Clear(); continue; }
+                if (k.StartsWith("[")) { tabelle = k.Split('#')[0].Trim().Trim('[', ']', ' '); hilfe.Clear(); continue; }
                 Match m = Paar.Match(roh);
                 if (!m.Success) { hilfe.Clear(); continue; }
                 string wert, rest;
@@ -41,8 +42,14 @@ namespace BrataDex {
             int pos = text.Length;
             string i = text.TrimStart();
             int rand = text.Length - i.Length;
-            if (i.StartsWith("\"") || i.StartsWith("'")) { int ende = i.IndexOf(i[0], 1); pos = ende > 0 ? rand + ende + 1 : text.Length; }
-            else if (i.StartsWith("[")) { int ende = i.LastIndexOf(']'); pos = ende > 0 ? rand + ende + 1 : text.Length; }
+            if (i.StartsWith("\"") || i.StartsWith("'")) { Match s = Regex.Match(i, i[0] == '"' ? "^" + Zeichenkette : "^'[^']*'"); pos = s.Success ? rand + s.Length : text.Length; }
+            else if (i.StartsWith("[")) {
+                // Die Klammer, die die erste schliesst; Klammern in Zeichenketten zaehlen nicht.
+                string ohne = Regex.Replace(i, Zeichenkette + "|'[^']*'", s => new string('x', s.Length));
+                int ende = -1, tiefe = 0;
+                for (int j = 0; j < ohne.Length && ende < 0; j++) if (ohne[j] == '[') tiefe++; else if (ohne[j] == ']' && --tiefe == 0) ende = j;
+                pos = ende > 0 ? rand + ende + 1 : text.Length;
+            }
             else { int raute = text.IndexOf('#'); if (raute >= 0) pos = raute; while (pos > 0 && char.IsWhiteSpace(text[pos - 1])) pos--; }
             wert = text.Substring(0, pos);
             rest = text.Substring(pos);
@@ -58,7 +65,7 @@ namespace BrataDex {
         public void Setze(string tabelle, string name, string roh) {
             Regel r = Regeln.FirstOrDefault(x => x.Tabelle == tabelle && x.Name == name);
             if (r != null) { r.Roh = roh; return; }
-            int kopf = zeilen.FindIndex(z => z.Trim() == "[" + tabelle + "]");
+            int kopf = zeilen.FindIndex(z => z.Split('#')[0].Trim() == "[" + tabelle + "]");
             if (kopf < 0) { zeilen.Add(""); zeilen.Add("[" + tabelle + "]"); kopf = zeilen.Count - 1; }
             zeilen.Insert(kopf + 1, name + " = " + roh);
             foreach (Regel other in Regeln) if (other.Zeile > kopf) other.Zeile++;
@@ -85,6 +92,7 @@ namespace BrataDex {
                 case "Ganzzahl": return Regex.IsMatch(t, @"^[+-]?[0-9_]+$") ? null : "Bitte eine ganze Zahl.";
                 case "Zahl": return Regex.IsMatch(t, @"^[+-]?[0-9_]+(\.[0-9_]+)?([eE][+-]?[0-9]+)?$") ? null : "Bitte eine Zahl (Punkt als Komma).";
                 case "Liste": return t.StartsWith("[") && t.EndsWith("]") ? null : "Bitte eine Liste in eckigen Klammern.";
+                case "Wert": return null;
             }
             return t.IndexOf('"') >= 0 ? "Text ohne Anführungszeichen." : null;
         }
@@ -101,7 +109,8 @@ namespace BrataDex {
                 if (t == "true" || t == "false") return "Ja/Nein";
                 if (t.StartsWith("\"") || t.StartsWith("'")) return "Text";
                 if (t.StartsWith("[")) return "Liste";
-                return Regex.IsMatch(t, @"^[+-]?[0-9_]+$") ? "Ganzzahl" : "Zahl";
+                if (Regex.IsMatch(t, @"^[+-]?[0-9_]+$")) return "Ganzzahl";
+                return Regex.IsMatch(t, @"^[+-]?[0-9_]+(\.[0-9_]+)?([eE][+-]?[0-9]+)?$") ? "Zahl" : "Wert";   // Datum, Tabelle, inf, nan
             }
         }
         // Nur die Anzeige; die Datei behaelt ihre Schreibweise.

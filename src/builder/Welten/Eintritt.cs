@@ -23,7 +23,7 @@ namespace BrataDex
             discordEinladung = Ini("discord", "");
             kDiscord = KopfKnopfNeu(KopfZeichen.Chat, "Discord", delegate
             {
-                try { Process.Start(discordEinladung).Dispose(); }
+                try { using (Process.Start(discordEinladung)) { } }   // null, wenn ein laufender Browser die Adresse übernimmt
                 catch (Win32Exception) { }
                 catch (InvalidOperationException) { }
             });

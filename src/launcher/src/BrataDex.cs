@@ -167,7 +167,7 @@ internal class Hinweisband : Flaeche {
 			g.FillPath(fl, p); g.FillPath(zun, p);
 			Region alte = g.Clip; g.SetClip(p, CombineMode.Intersect);
 			using (Brush akz = new SolidBrush(Farbe)) g.FillRectangle(akz, 0, 0, Theme.S(4), Height);
-			g.Clip = alte;
+			g.Clip = alte; alte.Dispose();
 			using (Pen pen = new Pen(Color.FromArgb(150, Farbe), 1f)) g.DrawPath(pen, p);
 		}
 		g.SmoothingMode = alt;

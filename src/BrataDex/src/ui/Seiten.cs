@@ -12,12 +12,13 @@ internal class Seite : Flaeche {
 
     public void Feld(int x, int y, int w, int h, string titel) {
         felder.Add(new KeyValuePair<Rectangle, string>(Theme.R(x, y, w, h), titel));
-        cache = null;
+        if (cache != null) cache.Dispose(); cache = null;
     }
 
-    public void NeuZeichnen() { cache = null; Invalidate(); }
+    public void NeuZeichnen() { if (cache != null) cache.Dispose(); cache = null; Invalidate(); }
 
     void Baue() {
+        if (cache != null) cache.Dispose();
         cache = new Bitmap(Math.Max(1, Width), Math.Max(1, Height), System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
         using (Graphics g = Graphics.FromImage(cache)) {
             Theme.Quality(g);
@@ -82,7 +83,7 @@ internal class WeltZeile : Flaeche {
                 Region alt = g.Clip;
                 g.SetClip(gp, CombineMode.Intersect);
                 using (Brush b = new SolidBrush(Theme.Gold)) g.FillRectangle(b, 0, 0, Theme.S(5), r.Height);
-                g.Clip = alt;
+                g.Clip = alt; alt.Dispose();
             }
             using (Pen pen = new Pen(Gewaehlt ? Theme.Gold : (Hover ? Theme.Bronze : Color.FromArgb(160, Theme.Haar)), 1f))
                 g.DrawPath(pen, gp);
