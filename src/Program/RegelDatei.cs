@@ -9,6 +9,7 @@ namespace BrataDex {
     internal class RegelDatei {
         public readonly string Pfad;
         static readonly Regex Paar = new Regex(@"^(\s*)([A-Za-z0-9_-]+)(\s*=\s*)(.*)$");
+        internal const string ZahlForm = @"^[+-]?[0-9_]+(\.[0-9_]+)?([eE][+-]?[0-9]+)?$";
         const string Zeichenkette = @"""(\\.|[^""\\])*""";   // in Anfuehrungszeichen, auch mit \" darin
         readonly string umbruch;
         readonly List<string> zeilen = new List<string>();
@@ -90,7 +91,7 @@ namespace BrataDex {
             switch (r.Art) {
                 case "Ja/Nein": return t == "true" || t == "false" ? null : "Bitte true oder false.";
                 case "Ganzzahl": return Regex.IsMatch(t, @"^[+-]?[0-9_]+$") ? null : "Bitte eine ganze Zahl.";
-                case "Zahl": return Regex.IsMatch(t, @"^[+-]?[0-9_]+(\.[0-9_]+)?([eE][+-]?[0-9]+)?$") ? null : "Bitte eine Zahl (Punkt als Komma).";
+                case "Zahl": return Regex.IsMatch(t, ZahlForm) ? null : "Bitte eine Zahl (Punkt als Komma).";
                 case "Liste": return t.StartsWith("[") && t.EndsWith("]") ? null : "Bitte eine Liste in eckigen Klammern.";
                 case "Wert": return null;
             }
@@ -110,7 +111,7 @@ namespace BrataDex {
                 if (t.StartsWith("\"") || t.StartsWith("'")) return "Text";
                 if (t.StartsWith("[")) return "Liste";
                 if (Regex.IsMatch(t, @"^[+-]?[0-9_]+$")) return "Ganzzahl";
-                return Regex.IsMatch(t, @"^[+-]?[0-9_]+(\.[0-9_]+)?([eE][+-]?[0-9]+)?$") ? "Zahl" : "Wert";   // Datum, Tabelle, inf, nan
+                return Regex.IsMatch(t, RegelDatei.ZahlForm) ? "Zahl" : "Wert";   // Datum, Tabelle, inf, nan
             }
         }
         // Nur die Anzeige; die Datei behaelt ihre Schreibweise.
