@@ -12,7 +12,6 @@ using System.Linq;
 using System.Globalization;
 
 namespace BrataDex {
-// === launcher/src/ui/Sprachraster.cs ===
 /// <summary>Sprachen als kleines Raster.</summary>
 internal class Sprachraster : Flaeche {
 	public const int Spalten = 4;
@@ -100,7 +99,6 @@ internal class Sprachraster : Flaeche {
 	}
 }
 
-// === launcher/src/ui/Optionskarte.cs ===
 /// <summary>Karte mit Titel, optionaler Notiz und Trennlinien.</summary>
 internal class Optionskarte : Flaeche {
 	/// <summary>Schrift der Überschrift.</summary>
@@ -120,7 +118,6 @@ internal class Optionskarte : Flaeche {
 	public override int WunschBreite(Graphics g) { return (int)Math.Ceiling(Theme.Mass(g, Text ?? "", TitelSchrift).Width) + Theme.S(44); }
 }
 
-// === launcher/src/ui/Hinweisband.cs ===
 /// <summary>Hinweis mit Titel, Satz und optionalem Stichwort; die Inhalte werden
 /// über Spiegel.R platziert.</summary>
 internal class Hinweisband : Flaeche {
@@ -182,7 +179,6 @@ internal class Hinweisband : Flaeche {
 	}
 }
 
-// === launcher/src/newsfeed.cs ===
 internal class Abschnitt {
 	public string Name = "";
 	public Color Farbe = Theme.Gold;
@@ -249,14 +245,12 @@ internal static class Neuigkeiten {
 	}
 }
 
-// === launcher/src/state.cs ===
 /// <summary>Neuigkeiten mit Folgenummer.</summary>
 internal sealed class NeuigkeitenStand {
 	public long Folge;
 	public List<Neuigkeit> Liste = new List<Neuigkeit>();
 }
 
-// === shopfeeds/loader.cs ===
 /// <summary>Signierte Neuigkeiten aus /spiel/launcher/neuigkeiten.txt.
 /// Die Datei wird als Bytes geprüft und erst danach gelesen.</summary>
 internal static class SignierteNeuigkeiten {
