@@ -84,7 +84,7 @@ namespace BrataDex
                 new Rectangle(x, 0, Width - x, Height), StringAlignment.Near, StringAlignment.Center,
                 true, false, false);
         }
-        public override int WunschBreite(System.Drawing.Graphics g)
+        public override int WunschBreite(Graphics g)
         {
             if (Rechts)
             {
@@ -231,7 +231,7 @@ namespace BrataDex
             }
             Theme.Schrift(g, Text, f, Farbe, ClientRectangle, Waagerecht, Senkrecht, true, Umbruch, false);
         }
-        public override int WunschBreite(System.Drawing.Graphics g)
+        public override int WunschBreite(Graphics g)
         {
             if (Umbruch || string.IsNullOrEmpty(Text)) return 0;
             int voll = (int)Theme.Mass(g, Text, Schrift, 100000).Width + 1;
@@ -281,7 +281,7 @@ namespace BrataDex
                 new Rectangle(links ? 0 : Theme.S(28), 0, Width - Theme.S(28), Height),
                 StringAlignment.Near, StringAlignment.Center, false, false, false);
         }
-        public override int WunschBreite(System.Drawing.Graphics g)
+        public override int WunschBreite(Graphics g)
         {
             return (int)Theme.Mass(g, Text ?? "", Theme.Text(13f), 100000).Width + Theme.S(30);
         }
@@ -351,7 +351,7 @@ namespace BrataDex
         {
             ContextMenuStrip liste = ListeBauen();
             liste.Closed += delegate { BeginInvoke(new Action(liste.Dispose)); };
-            liste.Show(this, new System.Drawing.Point(0, 0), ToolStripDropDownDirection.AboveRight);
+            liste.Show(this, new Point(0, 0), ToolStripDropDownDirection.AboveRight);
         }
         // Aufklapper: der Listenbau, der gewählte Eintrag in Gold
         public ContextMenuStrip ListeBauen()
@@ -425,7 +425,7 @@ namespace BrataDex
             MaleFokus(g, Rectangle.Inflate(rand, -Theme.S(2), -Theme.S(2)));
         }
         // Breite der Pille: der längste Wert bestimmt sie.
-        public override int WunschBreite(System.Drawing.Graphics g)
+        public override int WunschBreite(Graphics g)
         {
             if (!Modern) return 0;
             int ins = 0;

@@ -333,7 +333,7 @@ namespace BrataDex
                             : "Der Kontodienst ist nicht erreichbar.";
                 }
             }
-            catch (System.IO.IOException)
+            catch (IOException)
             {
                 a.KeineVerbindung = true;
                 a.Fehler = "Der Kontodienst ist nicht erreichbar.";
@@ -479,19 +479,19 @@ namespace BrataDex
                 if (String.Equals(s.Url, url, StringComparison.OrdinalIgnoreCase))
                     return s;
             }
-            catch (System.Security.Cryptography.CryptographicException) { }
+            catch (CryptographicException) { }
             catch (ArgumentException) { }           // Json.Deserialize zu tief
             catch (InvalidOperationException) { }
             catch (KeyNotFoundException) { }
             catch (FormatException) { }
-            catch (System.IO.IOException) { return null; }
+            catch (IOException) { return null; }
             Loesche(datei);
             return null;
         }
         public static void Loesche(string datei)
         {
             try { if (File.Exists(datei)) File.Delete(datei); }
-            catch (System.IO.IOException) { }
+            catch (IOException) { }
             catch (UnauthorizedAccessException) { }
         }
     }

@@ -38,7 +38,7 @@ namespace BrataDex
                 Arbeit("Sende Code ...",
                     delegate
                     {
-                        var k = new System.Collections.Generic.Dictionary<string, object> { { "email", adresse } };
+                        var k = new Dictionary<string, object> { { "email", adresse } };
                         if (mitPasswort) k["passwort"] = feld2;
                         antwort = KontoDienst.Rufe(basis, "/email", k, token, 8000);
                     },
@@ -80,7 +80,7 @@ namespace BrataDex
                     delegate
                     {
                         antwort = KontoDienst.Rufe(basis, "/email_bestaetigen",
-                            new System.Collections.Generic.Dictionary<string, object> { { "code", code } }, token, 8000);
+                            new Dictionary<string, object> { { "code", code } }, token, 8000);
                     },
                     delegate
                     {
@@ -114,7 +114,7 @@ namespace BrataDex
                     delegate
                     {
                         antwort = KontoDienst.Rufe(basis, "/passwort_vergessen",
-                            new System.Collections.Generic.Dictionary<string, object> { { "kennung", kennung } }, null, 8000);
+                            new Dictionary<string, object> { { "kennung", kennung } }, null, 8000);
                     },
                     delegate
                     {
@@ -144,7 +144,7 @@ namespace BrataDex
                     delegate
                     {
                         antwort = KontoDienst.Rufe(basis, "/passwort_zuruecksetzen",
-                            new System.Collections.Generic.Dictionary<string, object>
+                            new Dictionary<string, object>
                             { { "kennung", kennung }, { "code", code }, { "neues", feld2 } }, null, 8000);
                     },
                     delegate
@@ -165,8 +165,8 @@ namespace BrataDex
             }
         }
 
-        private void EmailTextFehler(Graphics g, string wo, System.Collections.Generic.List<Control> teile,
-            System.Collections.Generic.List<string> problems)
+        private void EmailTextFehler(Graphics g, string wo, List<Control> teile,
+            List<string> problems)
         {
             if (spalteKnapp != null)
                 problems.Add(wo + ": zu wenig Platz in der Spalte: " + spalteKnapp);
@@ -349,7 +349,7 @@ namespace BrataDex
                 delegate
                 {
                     antwort = KontoDienst.Rufe(basis, "/schluessel_einloesen",
-                        new System.Collections.Generic.Dictionary<string, object> { { "schluessel", schluessel } },
+                        new Dictionary<string, object> { { "schluessel", schluessel } },
                         token, 8000);
                 },
                 delegate
@@ -479,9 +479,9 @@ namespace BrataDex
         }
 
         /// Die Liste, wie sie angezeigt wird, mit gekürzten Pfaden.
-        private static System.Collections.Generic.List<string> BerichtListe(Reparaturbericht r)
+        private static List<string> BerichtListe(Reparaturbericht r)
         {
-            var zeilen = new System.Collections.Generic.List<string>();
+            var zeilen = new List<string>();
             foreach (Befund b in r.Befunde.Take(1500))
             {
                 zeilen.Add(b.Pfad.Length > 84 ? "..." + b.Pfad.Substring(b.Pfad.Length - (84 - 3)) : b.Pfad);

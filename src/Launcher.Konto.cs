@@ -339,7 +339,7 @@ namespace BrataDex
             };
             if (!Bildschirmlos)
             {
-                sendeTakt = new System.Windows.Forms.Timer();
+                sendeTakt = new Timer();
                 sendeTakt.Interval = 500;
                 sendeTakt.Tick += delegate { NochmalSetzen(); };
             }

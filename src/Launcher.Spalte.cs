@@ -162,7 +162,7 @@ namespace BrataDex
             lRegistrierung.Schrift = Theme.Text(12.5f, FontStyle.Regular);
             lRegistrierung.Farbe = Theme.LabelRuhig;
             if (Bildschirmlos) return;
-            System.Windows.Forms.Application.AddMessageFilter(new MenueWaechter(this));
+            Application.AddMessageFilter(new MenueWaechter(this));
             Deactivate += (s, e) => { if (kontoMenue.Offen) kontoMenue.Schliessen(); };
         }
 

@@ -183,7 +183,7 @@ namespace BrataDex {
         private Verweis vPasswort;
         private Anzeige anzeige;
 
-        private readonly List<System.Windows.Forms.Control> anzeigeElemente = new List<System.Windows.Forms.Control>();
+        private readonly List<Control> anzeigeElemente = new List<Control>();
         private KontoLage kontoLageFelder;
         private Bereich kontoLageWelt;
         private Schriftfeld lEmail;
@@ -233,7 +233,7 @@ namespace BrataDex {
         private KopfKnopf kKlein;
         private KopfKnopf kSchliessen;
 
-        private System.Windows.Forms.ToolTip tipp;
+        private ToolTip tipp;
 
         private static string discordEinladung;
         private Schriftfeld fVersion;
@@ -324,38 +324,38 @@ namespace BrataDex {
 
         public Launcher(string basis) {
             string a, b, c, d;
-            System.IO.Stream e;
+            Stream e;
             System.Windows.Forms.Timer f;
-            System.EventHandler l = null;
-            System.EventHandler m = null;
+            EventHandler l = null;
+            EventHandler m = null;
             this.Basis = Orte.Wurzel;
             this.Laufzeit = Orte.Wurzel;
             a = Orte.Spiel;
             Directory.CreateDirectory(this.Laufzeit);
-            this.IniPfad = System.IO.Path.Combine(this.Laufzeit, "launcher.ini");
+            this.IniPfad = Path.Combine(this.Laufzeit, "launcher.ini");
             this.LadeIni();
-            this.Test = new Bereich() { Schluessel = "test", Titel = "Test-Alpha", Wurzel = this.Basis, KonfigDatei = System.IO.Path.Combine(this.Basis, "dsor.toml"), ClientHeim = a, SpielstandArgument = this.Ini("test_spielstand", "local-runtime/characters.sqlite"), ChatPort = this.IniZahl("test_chat", 2191), LogOrdner = System.IO.Path.Combine(this.Laufzeit, "test") };
-            b = System.IO.Path.Combine(this.Basis, "live");
-            this.Live = new Bereich() { Schluessel = "live", Titel = "Live", Wurzel = b, KonfigDatei = System.IO.Path.Combine(b, "dsor.toml"), ClientHeim = System.IO.Path.Combine(b, "DSOClient2018"), SpielstandArgument = "", ChatPort = this.IniZahl("live_chat", 2291), LogOrdner = System.IO.Path.Combine(this.Laufzeit, "live"), Standard = LivePorts };
+            this.Test = new Bereich() { Schluessel = "test", Titel = "Test-Alpha", Wurzel = this.Basis, KonfigDatei = Path.Combine(this.Basis, "dsor.toml"), ClientHeim = a, SpielstandArgument = this.Ini("test_spielstand", "local-runtime/characters.sqlite"), ChatPort = this.IniZahl("test_chat", 2191), LogOrdner = Path.Combine(this.Laufzeit, "test") };
+            b = Path.Combine(this.Basis, "live");
+            this.Live = new Bereich() { Schluessel = "live", Titel = "Live", Wurzel = b, KonfigDatei = Path.Combine(b, "dsor.toml"), ClientHeim = Path.Combine(b, "DSOClient2018"), SpielstandArgument = "", ChatPort = this.IniZahl("live_chat", 2291), LogOrdner = Path.Combine(this.Laufzeit, "live"), Standard = LivePorts };
             c = this.Ini("master_adresse", "");
             if (!SpielerFassung && c.Length > 0) {
                 this.Live.Schluessel = "master";
                 this.Live.Titel = "Master";
-                this.Live.Wurzel = System.IO.Path.Combine(this.Basis, "master");
-                this.Live.KonfigDatei = System.IO.Path.Combine(this.Live.Wurzel, "dsor.toml");
+                this.Live.Wurzel = Path.Combine(this.Basis, "master");
+                this.Live.KonfigDatei = Path.Combine(this.Live.Wurzel, "dsor.toml");
                 this.Live.ClientHeim = a;
                 this.Live.Entfernt = true;
                 this.Live.Adresse = c;
                 this.Live.KontoUrl = this.Ini("master_konto", "");
                 this.Live.Login = this.IniZahl("master_login", 2390);
                 this.Live.ChatPort = this.IniZahl("master_chat", 2391);
-                this.Live.LogOrdner = System.IO.Path.Combine(this.Laufzeit, "master");
+                this.Live.LogOrdner = Path.Combine(this.Laufzeit, "master");
             }
 
             this.DevAdresseUmstellen();
-            this.Dev = new Bereich() { Schluessel = "dev", Titel = SpielerFassung ? "BrataDex" : "Dev", Wurzel = this.Basis, KonfigDatei = System.IO.Path.Combine(this.Basis, "dev", "dsor.toml"), ClientHeim = a, SpielstandArgument = "", LogOrdner = System.IO.Path.Combine(this.Laufzeit, "dev"), Entfernt = true, Adresse = this.Ini("dev_adresse", DevVorgabe), KontoUrl = this.Ini("dev_konto", ""), Login = this.IniZahl("dev_login", 2390), ChatPort = this.IniZahl("dev_chat", 2391), SitzungsDatei = System.IO.Path.Combine(this.Laufzeit, "sitzung-dev.dat") };
-            this.Test.SitzungsDatei = System.IO.Path.Combine(this.Laufzeit, "sitzung-test.dat");
-            this.Live.SitzungsDatei = System.IO.Path.Combine(this.Laufzeit, this.Live.Entfernt ? "sitzung-master.dat" : "sitzung-live.dat");
+            this.Dev = new Bereich() { Schluessel = "dev", Titel = SpielerFassung ? "BrataDex" : "Dev", Wurzel = this.Basis, KonfigDatei = Path.Combine(this.Basis, "dev", "dsor.toml"), ClientHeim = a, SpielstandArgument = "", LogOrdner = Path.Combine(this.Laufzeit, "dev"), Entfernt = true, Adresse = this.Ini("dev_adresse", DevVorgabe), KontoUrl = this.Ini("dev_konto", ""), Login = this.IniZahl("dev_login", 2390), ChatPort = this.IniZahl("dev_chat", 2391), SitzungsDatei = Path.Combine(this.Laufzeit, "sitzung-dev.dat") };
+            this.Test.SitzungsDatei = Path.Combine(this.Laufzeit, "sitzung-test.dat");
+            this.Live.SitzungsDatei = Path.Combine(this.Laufzeit, this.Live.Entfernt ? "sitzung-master.dat" : "sitzung-live.dat");
             this.Test.LadePorts();
             this.Live.LadePorts();
             this.Dev.LadePorts();
@@ -378,14 +378,14 @@ namespace BrataDex {
             }
             catch (ArgumentException) {
             }
-            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.None;
-            this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.None;
-            this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
+            this.AutoScaleMode = AutoScaleMode.None;
+            this.FormBorderStyle = FormBorderStyle.None;
+            this.StartPosition = FormStartPosition.CenterScreen;
             this.ClientSize = Theme.R(0, 0, BreiteLogisch, HoeheLogisch).Size;
             this.DoubleBuffered = true;
             this.BackColor = Theme.Nacht;
             this.ForeColor = Theme.Pergament;
-            this.Font = Theme.Text(13f, System.Drawing.FontStyle.Regular);
+            this.Font = Theme.Text(13f, FontStyle.Regular);
             this.BaueRahmen();
             this.BaueStartseite();
             this.BaueWelten();
@@ -481,9 +481,9 @@ namespace BrataDex {
             this.zurueck = new Verweis() { Text = "Zurück", Symbol = "sym_links", Bounds = Theme.R(14, SeiteX, 90, 26), Visible = false };
             this.zurueck.Click += delegate(object param0, EventArgs param1) { this.ZeigeSeite(this.seiten.IndexOf(this.letzteSpielseite)); };
             this.Controls.Add(this.zurueck);
-            this.kopfTitel = new Schriftfeld() { Bounds = Theme.R(110, 8, 380, 30), Schrift = Theme.Titel(17f, true), Farbe = Theme.Gold, Umbruch = false, Waagerecht = System.Drawing.StringAlignment.Center, Senkrecht = System.Drawing.StringAlignment.Center, Visible = false };
+            this.kopfTitel = new Schriftfeld() { Bounds = Theme.R(110, 8, 380, 30), Schrift = Theme.Titel(17f, true), Farbe = Theme.Gold, Umbruch = false, Waagerecht = StringAlignment.Center, Senkrecht = StringAlignment.Center, Visible = false };
             this.Controls.Add(this.kopfTitel);
-            this.weltEtikett = new Schriftfeld() { Bounds = Theme.R(492, 8, 56, 30), Schrift = Theme.Text(13f, System.Drawing.FontStyle.Bold), Farbe = Theme.LabelMatt, Umbruch = false, Waagerecht = System.Drawing.StringAlignment.Far, Senkrecht = System.Drawing.StringAlignment.Center, Text = "Welt", Visible = false };
+            this.weltEtikett = new Schriftfeld() { Bounds = Theme.R(492, 8, 56, 30), Schrift = Theme.Text(13f, FontStyle.Bold), Farbe = Theme.LabelMatt, Umbruch = false, Waagerecht = StringAlignment.Far, Senkrecht = StringAlignment.Center, Text = "Welt", Visible = false };
             this.Controls.Add(this.weltEtikett);
             this.wWerkzeugWelt = new Wahl() { Bounds = Theme.R(556, 6, 266, 34), Visible = false };
             this.wWerkzeugWelt.Werte.AddRange(new string[] { this.Test.Titel, this.Live.Titel, this.Dev.Titel });
@@ -504,18 +504,18 @@ namespace BrataDex {
                 this.verweise.Add(g);
                 c += Theme.S(b[f0]);
             }
-            this.pFuss = new Flaeche() { Bounds = new System.Drawing.Rectangle(0, Theme.S(FussStartY), this.ClientSize.Width, this.ClientSize.Height - Theme.S(FussStartY)) };
+            this.pFuss = new Flaeche() { Bounds = new Rectangle(0, Theme.S(FussStartY), this.ClientSize.Width, this.ClientSize.Height - Theme.S(FussStartY)) };
             this.Controls.Add(this.pFuss);
             this.BaueFuss();
-            this.pLeiste = new Flaeche() { Bounds = new System.Drawing.Rectangle(0, Theme.S(LeisteY), this.ClientSize.Width, this.ClientSize.Height - Theme.S(LeisteY)), Visible = false };
+            this.pLeiste = new Flaeche() { Bounds = new Rectangle(0, Theme.S(LeisteY), this.ClientSize.Width, this.ClientSize.Height - Theme.S(LeisteY)), Visible = false };
             this.Controls.Add(this.pLeiste);
-            this.zustandText = new Schriftfeld() { Bounds = Theme.R(22, 7, 400, 18), Schrift = Theme.Text(13f, System.Drawing.FontStyle.Bold), Farbe = Theme.LabelHell, Umbruch = false, Senkrecht = System.Drawing.StringAlignment.Center };
+            this.zustandText = new Schriftfeld() { Bounds = Theme.R(22, 7, 400, 18), Schrift = Theme.Text(13f, FontStyle.Bold), Farbe = Theme.LabelHell, Umbruch = false, Senkrecht = StringAlignment.Center };
             this.pLeiste.Controls.Add(this.zustandText);
-            this.dienstText = new Schriftfeld() { Bounds = Theme.R(424, 7, 130, 18), Schrift = Theme.Text(11f, System.Drawing.FontStyle.Regular), Farbe = Theme.LabelMatt, Umbruch = false, Waagerecht = System.Drawing.StringAlignment.Far, Senkrecht = System.Drawing.StringAlignment.Center };
+            this.dienstText = new Schriftfeld() { Bounds = Theme.R(424, 7, 130, 18), Schrift = Theme.Text(11f, FontStyle.Regular), Farbe = Theme.LabelMatt, Umbruch = false, Waagerecht = StringAlignment.Far, Senkrecht = StringAlignment.Center };
             this.pLeiste.Controls.Add(this.dienstText);
             this.fussBalken = new Balken() { Bounds = Theme.R(14, 28, 546, KopfD) };
             this.pLeiste.Controls.Add(this.fussBalken);
-            this.fussText = new Schriftfeld() { Bounds = Theme.R(22, 63, 532, 18), Umbruch = false, Senkrecht = System.Drawing.StringAlignment.Center, Schrift = Theme.Text(11f, System.Drawing.FontStyle.Regular), Farbe = Theme.LabelMatt };
+            this.fussText = new Schriftfeld() { Bounds = Theme.R(22, 63, 532, 18), Umbruch = false, Senkrecht = StringAlignment.Center, Schrift = Theme.Text(11f, FontStyle.Regular), Farbe = Theme.LabelMatt };
             this.pLeiste.Controls.Add(this.fussText);
             this.hAutostart = new Haken() { Text = "Server und Chat mitstarten", Bounds = Theme.R(584, 8, 290, 24), An = this.Ini("autostart", "1") == "1" };
             this.hAutostart.Geaendert += delegate(object param0, EventArgs param1) {
@@ -570,7 +570,7 @@ namespace BrataDex {
 
         protected override void OnMouseDown(MouseEventArgs e) {
             base.OnMouseDown(e);
-            if (e.Button == System.Windows.Forms.MouseButtons.Left && e.Y < Theme.S(46d)) {
+            if (e.Button == MouseButtons.Left && e.Y < Theme.S(46d)) {
                 this.FensterZiehen();
             }
         }
@@ -583,7 +583,7 @@ namespace BrataDex {
         }
 
         public void ZeigeSeite(int nr) {
-            System.Action a = null;
+            Action a = null;
             if (this.aktuelleSeite != null && this.seiten.IndexOf(this.aktuelleSeite) != nr) {
                 if (a == null) {
                     a = delegate { this.SeiteSetzen(nr); };

@@ -17,7 +17,7 @@ namespace BrataDex {
 
         public RegelDatei(string pfad) {
             Pfad = pfad;
-            string text = System.IO.File.Exists(pfad) ? System.IO.File.ReadAllText(pfad, new System.Text.UTF8Encoding(false)) : "";
+            string text = System.IO.File.Exists(pfad) ? System.IO.File.ReadAllText(pfad, new UTF8Encoding(false)) : "";
             umbruch = text.Contains("\r\n") ? "\r\n" : "\n";
             zeilen.AddRange(text.Replace("\r\n", "\n").Split('\n'));
             string tabelle = "";

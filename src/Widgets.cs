@@ -13,8 +13,8 @@ namespace BrataDex
     internal class LogAnsicht : Rollflaeche
     {
         const int Grenze = 8000;
-        readonly System.Collections.Generic.List<string> alle = new System.Collections.Generic.List<string>();
-        System.Collections.Generic.List<string> sicht = new System.Collections.Generic.List<string>();
+        readonly List<string> alle = new List<string>();
+        List<string> sicht = new List<string>();
         string filter = "";
         public bool Folgen = true;
 
