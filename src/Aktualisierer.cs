@@ -1296,7 +1296,7 @@ namespace BrataDex
 
         static Aktualisierer()
         {
-            try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(3072 | 12288); }
+            try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13; }
             catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
             ServicePointManager.Expect100Continue = false;
             ServicePointManager.UseNagleAlgorithm = false;

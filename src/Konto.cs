@@ -215,7 +215,6 @@ namespace BrataDex
     }
     static class KontoDienst
     {
-        private const SecurityProtocolType Tls13 = (SecurityProtocolType)12288;
         private static readonly System.Web.Script.Serialization.JavaScriptSerializer Json
             = new System.Web.Script.Serialization.JavaScriptSerializer
                 { MaxJsonLength = 8 * 1024 * 1024 };
@@ -228,7 +227,7 @@ namespace BrataDex
             try
             {
                 ServicePointManager.SecurityProtocol =
-                    SecurityProtocolType.Tls12 | Tls13;
+                    SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
             }
             catch (NotSupportedException)
             {

@@ -13,8 +13,8 @@ namespace BrataDex {
     // in einen Speicher (PrintWindow) — kein Bildschirmschnappschuss.
     // ==============================================================
     static class Spielfenster {
-        const uint GAW_WURZEL = 2;
-        const uint PW_BILDSCHIRM = 3;
+        const uint GA_ROOT = 2;
+        const uint PW_CLIENTONLY = 1, PW_RENDERFULLCONTENT = 2;
         const long MAX = 1945600;
 
         [DllImport("user32.dll")] static extern bool EnumWindows(Je je, IntPtr wert);
@@ -45,7 +45,7 @@ namespace BrataDex {
         public static IntPtr Finde(IntPtr vorne, ICollection<int> pids) {
             if (pids.Count == 0) return IntPtr.Zero;
             if (vorne != IntPtr.Zero) {
-                IntPtr wurzel = GetAncestor(vorne, GAW_WURZEL);
+                IntPtr wurzel = GetAncestor(vorne, GA_ROOT);
                 if (wurzel != IntPtr.Zero && pids.Contains(ProzessVon(wurzel))) return wurzel;
             }
             IntPtr best = IntPtr.Zero; long groesse = 0;
@@ -83,7 +83,7 @@ namespace BrataDex {
             bool geklappt;
             using (Graphics g = Graphics.FromImage(bild)) {
                 IntPtr dc = g.GetHdc();
-                try { geklappt = PrintWindow(fenster, dc, PW_BILDSCHIRM); }
+                try { geklappt = PrintWindow(fenster, dc, PW_CLIENTONLY | PW_RENDERFULLCONTENT); }
                 finally { g.ReleaseHdc(dc); }
             }
             if (!geklappt || Schwarz(bild)) { bild.Dispose(); return null; }

@@ -22,7 +22,7 @@ namespace BrataDex {
         public const int DumpStunden = 48;
 
         // Kennungen (GUIDs, mit oder ohne Bindestriche).
-        static readonly Regex Guid_ = new Regex(@"\b[0-9a-fA-F]{8}-?[0-9a-fA-F]{4}-?[0-9a-fA-F]{4}-?[0-9a-fA-F]{4}-?[0-9a-fA-F]{12}\b");
+        static readonly Regex Kennung = new Regex(@"\b[0-9a-fA-F]{8}-?[0-9a-fA-F]{4}-?[0-9a-fA-F]{4}-?[0-9a-fA-F]{4}-?[0-9a-fA-F]{12}\b");
         // Lange Hex‑Ketten (Schlüssel, Prüfsummen, Sitzungen).
         static readonly Regex Hex = new Regex(@"\b[0-9a-fA-F]{32,}\b");
         // Zugangsnummern als Startschalter.
@@ -88,7 +88,7 @@ namespace BrataDex {
             if (stumm >= 0) zeile = zeile.Substring(0, stumm) + "Command Line Args: [removed]";
             zeile = Schalter.Replace(zeile, "$1[removed]");
             zeile = Traeger.Replace(zeile, "$1[removed]");
-            zeile = Guid_.Replace(zeile, "[id]");
+            zeile = Kennung.Replace(zeile, "[id]");
             zeile = Hex.Replace(zeile, "[hex]");
             return Benutzer.Replace(zeile, "$1[user]");
         }
