@@ -72,7 +72,7 @@ namespace BrataDex
             else if (was == Anzeige.EmailCode)
             {
                 if (token == null) { SpalteSetzen(); return; }
-                if (code.Length != 6) { KontoSage(CodeFehlt, Theme.Rot); return; }
+                if (code.Length != CodeStellen) { KontoSage(CodeFehlt, Theme.Rot); return; }
                 // Der Code gilt für genau einen Versuch beim Server, also auch hier nur für einen.
                 eCode.Wert = "";
                 KontoSage("", Theme.Matt);
@@ -134,7 +134,7 @@ namespace BrataDex
                 string kennungMerken = vergessenKennung;
                 kennung = kennungMerken;
                 if (kennung.Length == 0) { ZeigeAnzeige(Anzeige.Vergessen); return; }
-                if (code.Length != 6) { KontoSage(CodeFehlt, Theme.Rot); return; }
+                if (code.Length != CodeStellen) { KontoSage(CodeFehlt, Theme.Rot); return; }
                 if (feld2.Length == 0) { KontoSage("Bitte ein Passwort eingeben.", Theme.Rot); return; }
                 if (feld2 != feld3) { KontoSage("Die beiden Passwörter sind verschieden.", Theme.Rot); return; }
                 // Ebenfalls für genau einen Versuch beim Server.
@@ -196,7 +196,7 @@ namespace BrataDex
             KontoSitzung merkerSitzung = welt.Sitzung;
             long spaeter = JetztUnix() + 30L * 24 * 3600;
 
-            ZeigeSeite(0);
+            ZeigeSeite(SeiteStart);
             if (SpielerFassung) bSpielen.Enabled = true;
 
             kontoLageFelder = new KontoLage { Da = true, Registrierung = true, Einladung = true, Email = true };
@@ -323,7 +323,7 @@ namespace BrataDex
             KontoSitzung s = b.Sitzung;
             if (s == null) return;
             s.Warteliste = true;
-            ZeigeSeite(0);
+            ZeigeSeite(SeiteStart);
             if (!ReferenceEquals(AnmeldeWelt(), b)) return;
             ZeigeAnzeige(Anzeige.Warteliste);
             KontoSage("", Theme.Matt);
@@ -382,7 +382,7 @@ namespace BrataDex
             Bereich merkerWelt = kontoLageWelt;
             KontoSitzung merkerSitzung = welt.Sitzung;
 
-            ZeigeSeite(0);
+            ZeigeSeite(SeiteStart);
             if (SpielerFassung) bSpielen.Enabled = true;
 
             kontoLageFelder = new KontoLage { Da = true, Registrierung = true, Einladung = true, Zugang = "schluessel",
@@ -428,13 +428,13 @@ namespace BrataDex
             band = new Hinweisband { Bounds = ort(24, 232, KarteB, 60), Visible = false };
             s.Controls.Add(band);
 
-            pUpdate = new Flaeche { Bounds = ort(44, 314, UpdateB, 300), Visible = false };
+            pUpdate = new Flaeche { Bounds = ort(44, 314, UpdateB, UpdateH), Visible = false };
             s.Controls.Add(pUpdate);
 
             uLicht = new Licht { Bounds = Theme.R(0, 5, 18, 18) };
             Verweis vNews = new Verweis { Text = "All news", Rechts = true, Ruhig = Theme.Gold,
                 Schrift = Theme.Text(13f, FontStyle.Bold), Bounds = Theme.R(440, 2, 220, 24) };
-            vNews.Click += delegate { ZeigeSeite(2); };
+            vNews.Click += delegate { ZeigeSeite(SeiteNeuigkeiten); };
             pUpdate.Controls.Add(vNews);
             uTitel = new Schriftfeld { Bounds = Theme.R(26, 0, 398, 28), Schrift = Theme.Titel(18f, true),
                 Farbe = Theme.Gold, Umbruch = false, Senkrecht = StringAlignment.Center, Einpassen = true };
@@ -443,11 +443,11 @@ namespace BrataDex
             uSumme = new Schriftfeld { Bounds = Theme.R(0, 38, UpdateB, 44),
                 Schrift = Theme.Text(13.5f, FontStyle.Regular), Farbe = Theme.LabelHell };
             uListe = new LogAnsicht { Bounds = Theme.R(0, 88, UpdateB, 164), Folgen = false };
-            bBerichtKopieren = new Knopf { Text = "Copy list", Bounds = Theme.R(0, 264, 180, MeldungMin),
+            bBerichtKopieren = new Knopf { Text = "Copy list", Bounds = Theme.R(0, 264, 180, 36),
                 Schriftgroesse = 12.5f, Einpassen = true };
-            bBerichtDatei = new Knopf { Text = "Open file", Bounds = Theme.R(192, 264, 180, MeldungMin),
+            bBerichtDatei = new Knopf { Text = "Open file", Bounds = Theme.R(192, 264, 180, 36),
                 Schriftgroesse = 12.5f, Einpassen = true };
-            bBerichtZu = new Knopf { Text = "Close", Bounds = Theme.R(500, 264, 160, MeldungMin),
+            bBerichtZu = new Knopf { Text = "Close", Bounds = Theme.R(500, 264, 160, 36),
                 Schriftgroesse = 12.5f, Einpassen = true };
             bBerichtKopieren.Click += delegate
             {
@@ -474,7 +474,7 @@ namespace BrataDex
             if (update == null) return;
             Reparaturbericht alt = update.Schnappschuss().Bericht;
             if (alt != null) berichtZu = alt.Nummer;
-            if (aktuelleSeite != null && aktuelleSeite.Schluessel != "spielen") ZeigeSeite(0);
+            if (aktuelleSeite != null && aktuelleSeite.Schluessel != "spielen") ZeigeSeite(SeiteStart);
             update.Reparieren();
         }
 

@@ -189,7 +189,7 @@ namespace BrataDex
             b.Sitzung = null;
             SitzungSpeicher.Loesche(b.SitzungsDatei);
             SpalteSetzen();
-            ZeigeSeite(0);
+            ZeigeSeite(SeiteStart);
             ZurAnmeldung(text, Theme.Rot);
         }
 
@@ -281,7 +281,7 @@ namespace BrataDex
             eEmail.Gross = true;
             eCode = new Eingabe();
             eCode.Gross = true;
-            eCode.NurZiffern(6);
+            eCode.NurZiffern(CodeStellen);
             lEmailText = new Schriftfeld();
             lEmailText.Schrift = Theme.Text(13f, FontStyle.Regular);
             lEmailText.Farbe = Theme.LabelHell;
@@ -376,12 +376,12 @@ namespace BrataDex
                 lEmailText.Text = s != null && s.Email.Length > 0
                     ? "Gib den 6-stelligen Code ein, den wir an " + s.Email + " gesendet haben."
                     : "Gib den 6-stelligen Code aus unserer E-Mail ein.";
-                Lege(lEmailText, 0, KopfD, B, 54);
+                Lege(lEmailText, 0, 32, B, 54);
                 lCode.Text = "Code aus der E-Mail";
                 Lege(lCode, 0, 90, B, 20);
                 Lege(eCode, 0, 112, B, 40);
                 bKontoAktion.Text = "BESTÄTIGEN";
-                Lege(bKontoAktion, 0, 158, B, SeiteY);
+                Lege(bKontoAktion, 0, 158, B, 46);
                 Lege(vNochmal, 0, 210, B, 22);
                 vAdresse.Text = "Adresse ändern";
                 Lege(vAdresse, 0, 234, B, 22);
@@ -401,7 +401,7 @@ namespace BrataDex
                 bool altPassw = emailPasswortVerlangt || (hat && s.EmailBestaetigt);
                 kAnmeldung.Text = "E-Mail-Adresse";
                 EmailZeilenSetzen(s);
-                k = KopfD;
+                k = 32;
                 if (lEmailAdresse.Text.Length > 0) { Lege(lEmailAdresse, 0, k, B, 17); k += 18; }
                 if (lEmailStand.Text.Length > 0) { Lege(lEmailStand, 0, k, B, 18); k += 22; }
                 lEmail.Text = hat ? "Neue E-Mail-Adresse" : "E-Mail-Adresse";
@@ -414,7 +414,7 @@ namespace BrataDex
                     k += 66;
                 }
                 bKontoAktion.Text = "CODE SENDEN";
-                Lege(bKontoAktion, 0, k + 2, B, SeiteY);
+                Lege(bKontoAktion, 0, k + 2, B, 46);
                 k += 54;
                 if (hat && !s.EmailBestaetigt)
                 {
@@ -436,11 +436,11 @@ namespace BrataDex
             {
                 kAnmeldung.Text = "Passwort vergessen";
                 lEmailText.Text = "Gib deinen Kontonamen oder deine E-Mail-Adresse ein. Wir senden einen Code an die bestätigte Adresse des Kontos.";
-                Lege(lEmailText, 0, KopfD, B, 88);
+                Lege(lEmailText, 0, 32, B, 88);
                 lFeld1.Text = "Kontoname oder E-Mail-Adresse";
                 Lege(lFeld1, 0, 124, B, 20); Lege(eFeld1, 0, 146, B, 40);
                 bKontoAktion.Text = "CODE ANFORDERN";
-                Lege(bKontoAktion, 0, 194, B, SeiteY);
+                Lege(bKontoAktion, 0, 194, B, 46);
                 vWechsel.Text = "Zurück";
                 Lege(vWechsel, 0, 248, B, 22);
                 Lege(kontoMeldung, 0, 276, B, 164);
@@ -448,7 +448,7 @@ namespace BrataDex
             }
             kAnmeldung.Text = "Neues Passwort";
             lEmailText.Text = VergessenNeutral;
-            Lege(lEmailText, 0, KopfD, B, 72);
+            Lege(lEmailText, 0, 32, B, 72);
             lCode.Text = "Code aus der E-Mail";
             lFeld2.Text = "Passwort, mindestens 8 Zeichen";
             lFeld3.Text = "Noch einmal";
@@ -457,10 +457,10 @@ namespace BrataDex
                 { new KeyValuePair<Schriftfeld, Eingabe>(lCode, eCode),
                   new KeyValuePair<Schriftfeld, Eingabe>(lFeld2, eFeld2),
                   new KeyValuePair<Schriftfeld, Eingabe>(lFeld3, eFeld3) })
-            { Lege(block.Key, 0, k, B, 18); Lege(block.Value, 0, k + 19, B, MeldungMin); k += 58; }
+            { Lege(block.Key, 0, k, B, 18); Lege(block.Value, 0, k + 19, B, 36); k += 58; }
             bKontoAktion.Text = "PASSWORT SETZEN";
             Lege(bKontoAktion, 0, k + 2, B, 42);
-            Lege(vNochmal, 0, k + SpielY, B, 22);
+            Lege(vNochmal, 0, k + 48, B, 22);
             vWechsel.Text = "Zurück";
             Lege(vWechsel, 0, k + 72, B, 22);
             Lege(kontoMeldung, 0, k + 98, B, 440 - k - 98);
@@ -558,7 +558,7 @@ namespace BrataDex
             if (s == null) return;
             s.NimmEmail(antwort);
             s.EmailNoetig = true;
-            ZeigeSeite(0);
+            ZeigeSeite(SeiteStart);
             if (!ReferenceEquals(AnmeldeWelt(), b)) return;
             bool code = s.EmailBekannt && s.Email.Length > 0 && !s.EmailBestaetigt;
             ZeigeAnzeige(code ? Anzeige.EmailCode : Anzeige.Email);

@@ -198,7 +198,7 @@ namespace BrataDex
                 for (int i = 0; i < seiten.Count; i++)
                 {
                     geschwister(seiten[i].Schluessel, seiten[i], Kinder(seiten[i]));
-                    bool ohneRolle = i == 0 || i == 1 || i == 2 || i == 3;
+                    bool ohneRolle = i == SeiteStart || i == SeiteWelten || i == SeiteNeuigkeiten || i == SeiteOptionen;
                     if (seiten[i].Bottom > Theme.S(ohneRolle ? FussStartY : FussY))
                         problems.Add(seiten[i].Schluessel + " reicht in die Fußzeile");
                 }
@@ -209,7 +209,7 @@ namespace BrataDex
                     z.Status = "Nicht erreichbar";
                     z.Spieler = "9999 Spieler";
                 }
-                geschwister("welten", seiten[1], Kinder(seiten[1]));
+                geschwister("welten", seiten[SeiteWelten], Kinder(seiten[SeiteWelten]));
                 string[] S = { "NICHT ERREICHBAR", "SPIEL LÄUFT", "ANMELDEN", "BETRETEN", "BITTE WARTEN" };
                 for (int i = 0; i < S.Length; i++)
                 {
@@ -288,7 +288,7 @@ namespace BrataDex
             {
                 using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) skWert = g.DpiX / 96f;
                 Rectangle wa = Screen.PrimaryScreen.WorkingArea;
-                Theme.Scale = Math.Min(skWert, Math.Min(wa.Width / 1100f, wa.Height / 680f));
+                Theme.Scale = Math.Min(skWert, Math.Min(wa.Width / (float)BreiteLogisch, wa.Height / (float)HoeheLogisch));
             }
             try { StreamWriter w = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)); w.AutoFlush = true; Console.SetOut(w); }
             catch (IOException) { }

@@ -44,13 +44,13 @@ namespace BrataDex
 
             // SPIEL
             kOptSpiel = new Optionskarte { Text = "Game", Bounds = fl.Invoke(558, 112, 502, 292) };
-            bReparieren = new Knopf { Text = "Repair game", Bounds = Theme.R(20, 56, 260, MeldungMin), Schriftgroesse = 13f, Einpassen = true };
+            bReparieren = new Knopf { Text = "Repair game", Bounds = Theme.R(20, 56, 260, 36), Schriftgroesse = 13f, Einpassen = true };
             bReparieren.Click += delegate { ReparierenGedrueckt(); };
             lOptReparieren = new Schriftfeld { Bounds = Theme.R(20, 102, 462, 54), Schrift = Theme.Text(13f, FontStyle.Regular), Farbe = Theme.LabelRuhig, Text = ReparierenSatz };
             kOptSpiel.Linien.Add(166);
             hAbsturzOption = AbsturzHaken();
             hAbsturzOption.Bounds = Theme.R(20, 182, 462, 24);
-            lOptAbsturz = new Schriftfeld { Bounds = Theme.R(SpielY, 210, 434, 70), Schrift = Theme.Text(13f, FontStyle.Regular), Farbe = Theme.LabelRuhig, Text = AbsturzSatz };
+            lOptAbsturz = new Schriftfeld { Bounds = Theme.R(48, 210, 434, 70), Schrift = Theme.Text(13f, FontStyle.Regular), Farbe = Theme.LabelRuhig, Text = AbsturzSatz };
             foreach (Control c in new Control[] { bReparieren, lOptReparieren, hAbsturzOption, lOptAbsturz })
                 kOptSpiel.Controls.Add(c);
             o.Controls.Add(kOptSpiel);
@@ -75,7 +75,7 @@ namespace BrataDex
         {
             Knopf k = new Knopf { Text = text, Schriftgroesse = 12.5f, Einpassen = true };
             k.Click += delegate (object sender, EventArgs e) {
-                ZeigeSeite(0);
+                ZeigeSeite(SeiteStart);
                 tun(sender, e);
             };
             kOptKonto.Controls.Add(k);
@@ -139,7 +139,7 @@ namespace BrataDex
             const int abstand = 12;
             int je = (breite - abstand * (knoepfe.Count - 1)) / knoepfe.Count;
             for (int i = 0; i < knoepfe.Count; i++)
-                knoepfe[i].Bounds = Theme.R(20 + i * (je + abstand), 56, je, MeldungMin);
+                knoepfe[i].Bounds = Theme.R(20 + i * (je + abstand), 56, je, 36);
         }
 
         void OptionenUmschalten()
@@ -151,14 +151,14 @@ namespace BrataDex
             }
             if (beschaeftigt != 0) return;
             optionenVon = Math.Max(0, seiten.IndexOf(aktuelleSeite));
-            ZeigeSeite(3);
+            ZeigeSeite(SeiteOptionen);
             if (!Bildschirmlos && !Unsichtbar && sprachraster.CanFocus)
                 sprachraster.Focus();
         }
 
         void OptionenVerlassen()
         {
-            ZeigeSeite(optionenVon == 3 ? 0 : optionenVon);
+            ZeigeSeite(optionenVon == SeiteOptionen ? SeiteStart : optionenVon);
         }
 
         void SeiteGewechselt(int nr)
@@ -167,10 +167,10 @@ namespace BrataDex
                 kontoMenue.Schliessen();
             if (kEinstellungen != null)
             {
-                kEinstellungen.Gewaehlt = nr == 3;
+                kEinstellungen.Gewaehlt = nr == SeiteOptionen;
                 kEinstellungen.Invalidate();
             }
-            if (nr == 3)
+            if (nr == SeiteOptionen)
                 OptionenSetzen();
         }
 

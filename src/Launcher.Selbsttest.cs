@@ -271,7 +271,7 @@ namespace BrataDex
                     Takt.Erlaubt = true;
                     fenster.UpdateZeigen(bereit);
                     ist(!Takt.Tickt, "Ruhe: die Uhr steht, solange sich nichts bewegt");
-                    fenster.ZeigeSeite(3);
+                    fenster.ZeigeSeite(SeiteOptionen);
                     ist(fenster.aktuelleSeite.Schluessel == "optionen", "Der Wechsel der Ansicht ist sofort getan, nur das Bild blendet");
                     ist(fenster.blende != null && fenster.blende.Parent == fenster, "Überblenden: das alte Bild liegt über der neuen Ansicht");
                     uhr.Interval = 70;
@@ -283,7 +283,7 @@ namespace BrataDex
                     return;
                 case 2:
                     ist(fenster.blende.Parent == null && !Takt.Tickt, "Überblenden vorbei: das Bild ist weg, die Uhr steht");
-                    fenster.ZeigeSeite(0);
+                    fenster.ZeigeSeite(SeiteStart);
                     return;
                 case 3:
                     fenster.Dev.Sitzung = new KontoSitzung { Name = "Beispielname", Konto = 1000000001L, Token = "x" };
@@ -321,7 +321,7 @@ namespace BrataDex
                 case 10:
                     ist(!Takt.Tickt && fenster.lagefeld.Phase < 0f, "Fertig geladen: das Licht steht, die Uhr steht");
                     Takt.Erlaubt = false;
-                    fenster.ZeigeSeite(3);
+                    fenster.ZeigeSeite(SeiteOptionen);
                     fenster.bSpielen.Waerme(true);
                     ist(fenster.aktuelleSeite.Schluessel == "optionen" && (fenster.blende == null || fenster.blende.Parent == null) && !Takt.Tickt,
                         "Animationen aus: die Ansicht wechselt ohne Bild darüber, keine Uhr");

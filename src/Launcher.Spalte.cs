@@ -53,16 +53,16 @@ namespace BrataDex
                         t.AddEllipse(ring);
                         using (PathGradientBrush b = new PathGradientBrush(t)
                         {
-                            CenterColor = Color.FromArgb(SeiteY, 214, 150, SendePause),
-                            SurroundColors = new[] { Color.FromArgb(0, 214, 150, SendePause) }
+                            CenterColor = Color.FromArgb(46, 214, 150, 60),
+                            SurroundColors = new[] { Color.FromArgb(0, 214, 150, 60) }
                         })
                             g.FillPath(b, t);
                     }
                     Theme.Eingepasst(g, "logo", zeichen, 1.0f, false);
 
-                    Theme.Karte(g, Theme.R(24, 300, KarteB, KarteH));
+                    Theme.Karte(g, Theme.R(KarteX, KarteY, KarteB, KarteH));
 
-                    Rectangle linie = new Rectangle(Theme.S(748), Theme.S(120), Math.Max(1, Theme.S(1)), Theme.S(636) - Theme.S(120));
+                    Rectangle linie = new Rectangle(Theme.S(SpalteX), Theme.S(120), Math.Max(1, Theme.S(1)), Theme.S(636) - Theme.S(120));
                     using (LinearGradientBrush b = new LinearGradientBrush(new Rectangle(linie.X, linie.Y - 1, linie.Width, linie.Height + 2),
                                                                           Color.Transparent, Color.Transparent, LinearGradientMode.Vertical))
                     {
@@ -84,7 +84,7 @@ namespace BrataDex
                     using (Brush f = new SolidBrush(grund)) g.FillRectangle(f, 0, ganz.Bottom - 1, w, h - ganz.Bottom + 1);
                 }
 
-                Rectangle band = new Rectangle(0, Theme.S(644), w, h - Theme.S(644));
+                Rectangle band = new Rectangle(0, Theme.S(FussStartY), w, h - Theme.S(FussStartY));
                 using (LinearGradientBrush b = new LinearGradientBrush(new Rectangle(band.X, band.Y - 1, band.Width, band.Height + 2),
                                                                       Color.FromArgb(22, 18, 13), Color.FromArgb(9, 7, 5), LinearGradientMode.Vertical))
                     g.FillRectangle(b, band);
@@ -101,7 +101,7 @@ namespace BrataDex
                 }
 
                 g.SmoothingMode = SmoothingMode.None;
-                using (Pen rand = new Pen(Color.FromArgb(74, 58, MeldungMin))) g.DrawRectangle(rand, 0, 0, w - 1, h - 1);
+                using (Pen rand = new Pen(Color.FromArgb(74, 58, 36))) g.DrawRectangle(rand, 0, 0, w - 1, h - 1);
             }
             return doppel;
         }
@@ -218,7 +218,7 @@ namespace BrataDex
             {
                 int hoch = TextHoch(kontoMeldung, SpB);
                 kontoMeldung.Bounds = Theme.R(8, 286, SpB, hoch);
-                y = Math.Max(y, 286 + hoch + SeiteX);
+                y = Math.Max(y, 286 + hoch + 10);
             }
             else kontoMeldung.Bounds = Theme.R(8, 286, SpB, 20);
             lagefeld.Visible = !mit;
@@ -238,7 +238,7 @@ namespace BrataDex
         private void LegeBis(Control c, int y, int unten, int mindest)
         {
             int oben = Theme.S(y), bis = Math.Min(pAnmeldung.Height, Theme.S(unten));
-            c.Bounds = new Rectangle(Theme.S(8), oben, Theme.S(304), Math.Max(0, bis - oben));
+            c.Bounds = new Rectangle(Theme.S(SpHof), oben, Theme.S(SpB), Math.Max(0, bis - oben));
             c.Visible = true;
             anzeigeElemente.Add(c);
             if (bis - oben < Theme.S(mindest))
@@ -283,7 +283,7 @@ namespace BrataDex
                 lagefeld.Knapp = false;
                 lege(lagefeld, 0, y + 76 + 8, SpB, 72);
                 LegeBis(kontoMeldung, y + 156 + 8, 464, MeldungMin);
-                LegeBis(serverzeile, SeiteH, SpH, 24);
+                LegeBis(serverzeile, 472, SpH, 24);
                 return;
             }
             lege(kAnmeldung, 0, 0, SpB, 28);
@@ -292,19 +292,19 @@ namespace BrataDex
                 kAnmeldung.Text = "Anmeldung";
                 lFeld1.Text = "Kontoname";
                 lFeld2.Text = "Passwort";
-                lege(lFeld1, 0, MeldungMin, SpB, 18);
+                lege(lFeld1, 0, 36, SpB, 18);
                 lege(eFeld1, 0, 56, SpB, 40);
                 lege(lFeld2, 0, 104, SpB, 18);
                 lege(eFeld2, 0, 124, SpB, 40);
                 lege(hBleiben, 0, 174, SpB, 24);
                 Lege(bSpielen, 0, 194 + 8, 320, 80);
                 lagefeld.Knapp = true;
-                lege(lagefeld, 0, 272 + 16, SpB, MeldungMin);
+                lege(lagefeld, 0, 272 + 16, SpB, 36);
                 vWechsel.Text = "Neues Konto anlegen";
                 lege(vWechsel, 0, 336, SpB, 22);
                 lege(lRegistrierung, 0, 336, SpB, 22);
                 lege(kontoMeldung, 0, 286, SpB, 20);
-                LegeBis(serverzeile, SeiteH, SpH, 24);
+                LegeBis(serverzeile, 472, SpH, 24);
                 RegistrierungZeigen();
             }
             else if (neu == Anzeige.EmailCode)
@@ -313,12 +313,12 @@ namespace BrataDex
                 lEmailText.Text = w != null && w.Email.Length > 0
                     ? "Gib den 6-stelligen Code ein, den wir an " + w.Email + " gesendet haben."
                     : "Gib den 6-stelligen Code aus unserer E-Mail ein.";
-                int y = MeldungMin + Absatz(lEmailText, MeldungMin, SpB) + 8;
+                int y = 36 + Absatz(lEmailText, 36, SpB) + 8;
                 lCode.Text = "Code aus der E-Mail";
                 lege(lCode, 0, y, SpB, 18);
                 lege(eCode, 0, y + 20, SpB, 40);
                 bKontoAktion.Text = "BESTÄTIGEN";
-                lege(bKontoAktion, 0, y + 72, SpB, SeiteY);
+                lege(bKontoAktion, 0, y + 72, SpB, 46);
                 lege(vNochmal, 0, y + 130, SpB, 22);
                 vAdresse.Text = "Adresse ändern";
                 lege(vAdresse, 0, y + 154, SpB, 22);
@@ -334,12 +334,12 @@ namespace BrataDex
             {
                 kAnmeldung.Text = "Warteliste";
                 lEmailText.Text = WartelisteText;
-                int y = MeldungMin + Absatz(lEmailText, MeldungMin, SpB) + 8;
+                int y = 36 + Absatz(lEmailText, 36, SpB) + 8;
                 lEinladung.Text = "Zugangsschlüssel";
                 lege(lEinladung, 0, y, SpB, 18);
                 lege(eEinladung, 0, y + 20, SpB, 40);
                 bKontoAktion.Text = "EINLÖSEN";
-                lege(bKontoAktion, 0, y + 72, SpB, SeiteY);
+                lege(bKontoAktion, 0, y + 72, SpB, 46);
                 vWechsel.Text = "Zurück";
                 lege(vWechsel, 0, y + 130, SpB, 22);
                 LegeBis(kontoMeldung, y + 162, SpH, MeldungMin);
@@ -350,7 +350,7 @@ namespace BrataDex
                      pw = emailPasswortVerlangt || (mitAdresse && w.EmailBestaetigt);
                 kAnmeldung.Text = "E-Mail-Adresse";
                 EmailZeilenSetzen(w);
-                int y = MeldungMin;
+                int y = 36;
                 if (lEmailAdresse.Text.Length > 0) { lege(lEmailAdresse, 0, y, SpB, 18); y += 20; }
                 if (lEmailStand.Text.Length > 0) { lege(lEmailStand, 0, y, SpB, 18); y += 26; }
                 lEmail.Text = mitAdresse ? "Neue E-Mail-Adresse" : "E-Mail-Adresse";
@@ -365,7 +365,7 @@ namespace BrataDex
                     y += 68;
                 }
                 bKontoAktion.Text = "CODE SENDEN";
-                lege(bKontoAktion, 0, y + 4, SpB, SeiteY);
+                lege(bKontoAktion, 0, y + 4, SpB, 46);
                 y += 62;
                 if (mitAdresse && !w.EmailBestaetigt)
                 {
@@ -385,12 +385,12 @@ namespace BrataDex
             {
                 kAnmeldung.Text = "Passwort vergessen";
                 lEmailText.Text = "Gib deinen Kontonamen oder deine E-Mail-Adresse ein. Wir senden einen Code an die bestätigte Adresse des Kontos.";
-                int y = MeldungMin + Absatz(lEmailText, MeldungMin, SpB) + 8;
+                int y = 36 + Absatz(lEmailText, 36, SpB) + 8;
                 lFeld1.Text = "Kontoname oder E-Mail-Adresse";
                 lege(lFeld1, 0, y, SpB, 18);
                 lege(eFeld1, 0, y + 20, SpB, 40);
                 bKontoAktion.Text = "CODE ANFORDERN";
-                lege(bKontoAktion, 0, y + 72, SpB, SeiteY);
+                lege(bKontoAktion, 0, y + 72, SpB, 46);
                 vWechsel.Text = "Zurück";
                 lege(vWechsel, 0, y + 130, SpB, 22);
                 LegeBis(kontoMeldung, y + 162, SpH, MeldungMin);
@@ -399,7 +399,7 @@ namespace BrataDex
             {
                 kAnmeldung.Text = "Neues Passwort";
                 lEmailText.Text = VergessenNeutral;
-                int y = MeldungMin + Absatz(lEmailText, MeldungMin, SpB) + 8;
+                int y = 36 + Absatz(lEmailText, 36, SpB) + 8;
                 lCode.Text = "Code aus der E-Mail";
                 lFeld2.Text = "Passwort, mindestens 8 Zeichen";
                 lFeld3.Text = "Noch einmal";
@@ -410,7 +410,7 @@ namespace BrataDex
                     y += 68;
                 }
                 bKontoAktion.Text = "PASSWORT SETZEN";
-                lege(bKontoAktion, 0, y + 4, SpB, SeiteY);
+                lege(bKontoAktion, 0, y + 4, SpB, 46);
                 lege(vNochmal, 0, y + 62, SpB, 22);
                 vWechsel.Text = "Zurück";
                 lege(vWechsel, 0, y + 86, SpB, 22);
@@ -425,7 +425,7 @@ namespace BrataDex
                 lFeld1.Text = reg ? "Kontoname" : "Bisheriges Passwort";
                 lFeld2.Text = reg ? "Passwort, mindestens 8 Zeichen" : "Neues Passwort";
                 lFeld3.Text = "Noch einmal";
-                int y = MeldungMin;
+                int y = 36;
                 bool eng = mitEmail && ein;
                 Action<Schriftfeld, Eingabe> feld = (l, e) =>
                 {
@@ -441,7 +441,7 @@ namespace BrataDex
                 feld(lFeld2, eFeld2);
                 feld(lFeld3, eFeld3);
                 bKontoAktion.Text = reg ? "KONTO ANLEGEN" : "ÄNDERN";
-                lege(bKontoAktion, 0, y + (eng ? 2 : 4), SpB, eng ? 44 : SeiteY);
+                lege(bKontoAktion, 0, y + (eng ? 2 : 4), SpB, eng ? 44 : 46);
                 vWechsel.Text = "Zurück";
                 lege(vWechsel, 0, y + (eng ? 54 : 62), SpB, 22);
                 int fuss = y + (eng ? 82 : 92);

@@ -145,7 +145,7 @@ namespace BrataDex
             if (b.MbProSekunde >= 0.05)
             {
                 string mb = b.MbProSekunde.ToString("0.0", CultureInfo.InvariantCulture);
-                tempo = b.SekundenRest > 0 ? mb + " MB/s, noch " + Math.Max(1, (b.SekundenRest+59)/SendePause) + " Min." : mb + " MB/s";
+                tempo = b.SekundenRest > 0 ? mb + " MB/s, noch " + Math.Max(1, (b.SekundenRest+59)/60) + " Min." : mb + " MB/s";
             }
             prozent = (int)(b.Anteil * 100) + " %";
         }
@@ -195,7 +195,7 @@ namespace BrataDex
         }
         if (b.Lage == Aktualisierer.Lage.Laedt && aktuelleSeite != null && aktuelleSeite.Schluessel == "welten")
         {
-            ZeigeSeite(0);
+            ZeigeSeite(SeiteStart);
         }
         if (b.Lage == Aktualisierer.Lage.Bereit) { NeuigkeitenLaden(); }
         KnoepfeSetzen();
@@ -235,7 +235,7 @@ namespace BrataDex
     {
         Anzeige vor = anzeige;
         KontoSitzung vorher = Dev.Sitzung;
-        int bandMax = Theme.S(40) + Theme.Zeile(g, Hinweisband.SatzSchrift) * 3 + Theme.S(2);
+        int bandMax = Theme.S(40) + Theme.Zeile(g, Hinweisband.SatzSchrift) * BandZeilenMax + Theme.S(2);
         Action<Aktualisierer.Bild, string> pruefe = delegate(Aktualisierer.Bild b, string ort)
         {
             UpdateZeigen(b);
@@ -342,7 +342,7 @@ namespace BrataDex
             bSpielen.Text = SpielenWort(angemeldet, b); SpielenSchrift();
             bSpielen.Enabled = !angemeldet || b.Lage == Aktualisierer.Lage.Bereit;
         };
-        ZeigeSeite(0); ZustandHolen(); RegistrierungZeigen();
+        ZeigeSeite(SeiteStart); ZustandHolen(); RegistrierungZeigen();
         setze(beginn);
         Foto(datei, "01_anmeldung");
         eFeld1.Wert = "Testspieler"; eFeld2.Wert = "geheim123"; eFeld2.FokusErzwungen = true; hBleiben.An = true;
@@ -372,7 +372,7 @@ namespace BrataDex
         Foto(datei, "11_keine_verbindung");
         setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = UpdateArt.Signatur, NochmalIn = 40 });
         Foto(datei, "12_signatur_falsch");
-        setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = UpdateArt.PlatteVoll, NotigMb = 3920, FreiMb = 812, NochmalIn = SendePause });
+        setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = UpdateArt.PlatteVoll, NotigMb = 3920, FreiMb = 812, NochmalIn = 60 });
         Foto(datei, "13_platte_voll");
         setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.LauncherNeu });
         Foto(datei, "14_launcher_neu");
@@ -392,14 +392,14 @@ namespace BrataDex
         KontoMenueZeigen(true); kontoMenue.Gewaehlt = 1; Foto(datei, "23_konto_menue"); KontoMenueZeigen(false);
         KontoSage(AbsturzGesendet, Theme.Gold); Foto(datei, "24_absturzbericht_gesendet"); KontoSage("", Theme.Matt);
         KopfBild(datei, "25_kopf_einstellungen_tipp", "26_kopf_mit_discord");
-        ZeigeSeite(3); Foto(datei, "27_einstellungen");
+        ZeigeSeite(SeiteOptionen); Foto(datei, "27_einstellungen");
         sprachraster.Marke = 5; sprachraster.ZeigeFokus(true); Foto(datei, "28_einstellungen_tastatur");
         sprachraster.ZeigeFokus(false); sprachraster.Marke = -1;
         KontoSitzung einst = Dev.Sitzung; Dev.Sitzung = null; SpalteSetzen(); OptionenSetzen();
         Foto(datei, "29_einstellungen_abgemeldet");
         Dev.Sitzung = einst; SpalteSetzen(); OptionenSetzen();
-        ZeigeSeite(2); Foto(datei, "30_alle_neuigkeiten");
-        ZeigeSeite(0);
+        ZeigeSeite(SeiteNeuigkeiten); Foto(datei, "30_alle_neuigkeiten");
+        ZeigeSeite(SeiteStart);
         setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Bericht = BeispielBericht(911, 0) });
         Foto(datei, "31_bericht_alles_gut");
         setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Laedt, Geladen = 2L << 20, Gesamt = 8L << 20, MbProSekunde = 3.1, SekundenRest = 2, Bericht = BeispielBericht(912, 1) });
@@ -413,7 +413,7 @@ namespace BrataDex
         DokumenteBild(datei);
         WeltenZeigen(""); ZeileSetzen(zeileDev, Dev, zustand); bBetreten.Enabled = true; bBetreten.Text = "BETRETEN"; weltenHinweis.Text = "";
         Foto(datei, "35_weltenliste");
-        ZeigeSeite(0); setze(bereit);
+        ZeigeSeite(SeiteStart); setze(bereit);
         EmailBilder(datei);
         setze(bereit);
         WartelisteBilder(datei);

@@ -33,9 +33,9 @@ namespace BrataDex
 			}
 
 			this.aktuelleSeite = this.seiten[nr];
-			bool istStart = nr == 0;
-			bool istWelten = nr == 1;
-			bool istWerkzeug = !istStart && !istWelten && nr != 2 && nr != 3;
+			bool istStart = nr == SeiteStart;
+			bool istWelten = nr == SeiteWelten;
+			bool istWerkzeug = !istStart && !istWelten && nr != SeiteNeuigkeiten && nr != SeiteOptionen;
 			if (!istWerkzeug)
 			{
 				this.letzteSpielseite = this.aktuelleSeite;
@@ -57,12 +57,12 @@ namespace BrataDex
 			this.startSichtbar = istStart;
 			this.SeiteGewechselt(nr);
 			base.Invalidate(true);
-			if (istStart || nr == 2)
+			if (istStart || nr == SeiteNeuigkeiten)
 			{
 				this.NeuigkeitenLaden();
 			}
 
-			if (nr == 2 && this.neuigkeitenAlle != null && !Launcher.Bildschirmlos && !Launcher.Unsichtbar)
+			if (nr == SeiteNeuigkeiten && this.neuigkeitenAlle != null && !Launcher.Bildschirmlos && !Launcher.Unsichtbar)
 			{
 				this.neuigkeitenAlle.Focus();
 			}
@@ -731,7 +731,7 @@ namespace BrataDex
 		private Seite Spielseite(string schluessel, string titel)
 		{
 			Seite seite = this.NeueSeite(schluessel, titel);
-			seite.Bounds = new Rectangle(0, Theme.S(48.0), base.ClientSize.Width, Theme.S(644.0) - Theme.S(48.0));
+			seite.Bounds = new Rectangle(0, Theme.S(SpielY), base.ClientSize.Width, Theme.S(FussStartY) - Theme.S(SpielY));
 			seite.MouseDown += delegate (object o, MouseEventArgs e)
 			{
 				if (e.Button == MouseButtons.Left)
@@ -745,7 +745,7 @@ namespace BrataDex
 		private void BaueStartseite()
 		{
 			Seite seite = this.Spielseite("spielen", "BRATADEX");
-			Func<int, int, int, int, Rectangle> f = (int x, int y, int w, int h) => Theme.R(x, y - 48, w, h);
+			Func<int, int, int, int, Rectangle> f = (int x, int y, int w, int h) => Theme.R(x, y - SpielY, w, h);
 			this.lNeuigkeitenTitel = new Schriftfeld
 			{
 				Bounds = f(44, 314, 340, 28),
@@ -766,7 +766,7 @@ namespace BrataDex
 			};
 			this.vAlleNeuigkeiten.Click += delegate (object sender, EventArgs e)
 			{
-				this.ZeigeSeite(2);
+				this.ZeigeSeite(SeiteNeuigkeiten);
 			};
 			seite.Controls.Add(this.vAlleNeuigkeiten);
 			seite.Controls.Add(this.lNeuigkeitenTitel);
@@ -833,7 +833,7 @@ namespace BrataDex
 				liste = this.bildNeuigkeiten;
 			}
 
-			this.neuigkeiten.Setze(liste.Take(Launcher.SpielerFassung ? 5 : 3).ToList<Neuigkeit>());
+			this.neuigkeiten.Setze(liste.Take(Launcher.SpielerFassung ? NeuigkeitenAnzahlSpieler : NeuigkeitenAnzahl).ToList<Neuigkeit>());
 			if (this.neuigkeitenAlle != null)
 			{
 				this.neuigkeitenAlle.Setze(liste);
@@ -843,10 +843,10 @@ namespace BrataDex
 		private void BaueNeuigkeitenSeite()
 		{
 			Seite seite = this.Spielseite("neuigkeiten", "NEUIGKEITEN");
-			Func<int, int, int, int, Rectangle> f = (int x, int y, int w, int h) => Theme.R(x, y - 48, w, h);
+			Func<int, int, int, int, Rectangle> f = (int x, int y, int w, int h) => Theme.R(x, y - SpielY, w, h);
 			this.vNeuigkeitenZurueck = this.ZurueckVerweis(seite, delegate (object sender, EventArgs e)
 			{
-				this.ZeigeSeite(0);
+				this.ZeigeSeite(SeiteStart);
 			});
 			seite.Controls.Add(new Schriftfeld
 			{
@@ -873,10 +873,10 @@ namespace BrataDex
 		private void BaueWelten()
 		{
 			Seite seite = this.Spielseite("welten", "WELT WÄHLEN");
-			Func<int, int, int, int, Rectangle> ort = (int x, int y, int w, int h) => Theme.R(x, y - 48, w, h);
+			Func<int, int, int, int, Rectangle> ort = (int x, int y, int w, int h) => Theme.R(x, y - SpielY, w, h);
 			this.vWeltenZurueck = this.ZurueckVerweis(seite, delegate (object sender, EventArgs e)
 			{
-				this.ZeigeSeite(0);
+				this.ZeigeSeite(SeiteStart);
 			});
 			seite.Controls.Add(new Schriftfeld
 			{

@@ -478,7 +478,7 @@ namespace BrataDex {
         // ---- Aufbau ----
         private void BaueRahmen() {
             this.BaueKopf();
-            this.zurueck = new Verweis() { Text = "Zurück", Symbol = "sym_links", Bounds = Theme.R(14, SeiteX, 90, 26), Visible = false };
+            this.zurueck = new Verweis() { Text = "Zurück", Symbol = "sym_links", Bounds = Theme.R(14, 10, 90, 26), Visible = false };
             this.zurueck.Click += delegate(object param0, EventArgs param1) { this.ZeigeSeite(this.seiten.IndexOf(this.letzteSpielseite)); };
             this.Controls.Add(this.zurueck);
             this.kopfTitel = new Schriftfeld() { Bounds = Theme.R(110, 8, 380, 30), Schrift = Theme.Titel(17f, true), Farbe = Theme.Gold, Umbruch = false, Waagerecht = StringAlignment.Center, Senkrecht = StringAlignment.Center, Visible = false };
@@ -513,7 +513,7 @@ namespace BrataDex {
             this.pLeiste.Controls.Add(this.zustandText);
             this.dienstText = new Schriftfeld() { Bounds = Theme.R(424, 7, 130, 18), Schrift = Theme.Text(11f, FontStyle.Regular), Farbe = Theme.LabelMatt, Umbruch = false, Waagerecht = StringAlignment.Far, Senkrecht = StringAlignment.Center };
             this.pLeiste.Controls.Add(this.dienstText);
-            this.fussBalken = new Balken() { Bounds = Theme.R(14, 28, 546, KopfD) };
+            this.fussBalken = new Balken() { Bounds = Theme.R(14, 28, 546, 32) };
             this.pLeiste.Controls.Add(this.fussBalken);
             this.fussText = new Schriftfeld() { Bounds = Theme.R(22, 63, 532, 18), Umbruch = false, Senkrecht = StringAlignment.Center, Schrift = Theme.Text(11f, FontStyle.Regular), Farbe = Theme.LabelMatt };
             this.pLeiste.Controls.Add(this.fussText);
