@@ -44,95 +44,93 @@ namespace BrataDex
 
         // Geht die Ansichten der Anmeldung mit E-Mail der Reihe nach durch und stellt danach
         // den vorigen Zustand wieder her.
-        private sealed partial class bi : IEnumerable<KeyValuePair<string, List<Control>>>,
+        private sealed partial class EmailDurchgang : IEnumerable<KeyValuePair<string, List<Control>>>,
             IEnumerator<KeyValuePair<string, List<Control>>>
         {
-            public bi(int zustand) {
-                oj = zustand;
-                ol = Environment.CurrentManagedThreadId;
+            public EmailDurchgang(int anfang) {
+                schritt = anfang;
+                faden = Environment.CurrentManagedThreadId;
             }
 
             bool IEnumerator.MoveNext() {
                 string name;
-                switch (oj) {
+                switch (schritt) {
                 case 0:
-                    oo = om.AnmeldeWelt();
-                    op = om.kontoLageFelder;
-                    oq = om.kontoLageWelt;
-                    os = oo.Sitzung;
-                    ot = new KontoLage {
+                    welt = fenster.AnmeldeWelt();
+                    felder = fenster.kontoLageFelder;
+                    vorigeWelt = fenster.kontoLageWelt;
+                    sitzung = welt.Sitzung;
+                    fenster.kontoLageFelder = new KontoLage {
                         Da = true,
                         Registrierung = true,
                         Einladung = true,
                         Email = true,
                         EmailPflichtAb = JetztUnix() + 2592000L,
                     };
-                    om.kontoLageFelder = ot;
-                    om.kontoLageWelt = oo;
-                    om.ZeigeAnzeige(Anzeige.Anmelden);
+                    fenster.kontoLageWelt = welt;
+                    fenster.ZeigeAnzeige(Anzeige.Anmelden);
                     name = "anmeldung-AnmeldenMitEmail";
                     break;
                 case 1:
-                    om.ZeigeAnzeige(Anzeige.Registrieren);
+                    fenster.ZeigeAnzeige(Anzeige.Registrieren);
                     name = "anmeldung-RegistrierenMitEmail";
                     break;
                 case 2:
-                    om.ZeigeAnzeige(Anzeige.Vergessen);
+                    fenster.ZeigeAnzeige(Anzeige.Vergessen);
                     name = "anmeldung-Vergessen";
                     break;
                 case 3:
-                    om.vergessenKennung = "Beispielname";
-                    om.ZeigeAnzeige(Anzeige.Zuruecksetzen);
-                    om.SendeRuhe(Anzeige.Zuruecksetzen, SendePause);
+                    fenster.vergessenKennung = "Beispielname";
+                    fenster.ZeigeAnzeige(Anzeige.Zuruecksetzen);
+                    fenster.SendeRuhe(Anzeige.Zuruecksetzen, SendePause);
                     name = "anmeldung-Zuruecksetzen";
                     break;
                 case 4:
-                    ou = new KontoSitzung {
+                    welt.Sitzung = new KontoSitzung {
                         Name = "Beispielname",
                         Konto = 1000000001L,
                         Token = "x",
                         Email = "b***@beispiel-adresse.example",
                         EmailBekannt = true,
                     };
-                    oo.Sitzung = ou;
-                    om.ZeigeAnzeige(Anzeige.Angemeldet);
+                    fenster.ZeigeAnzeige(Anzeige.Angemeldet);
                     name = "anmeldung-AngemeldetMitEmail";
                     break;
                 case 5:
-                    om.ZeigeAnzeige(Anzeige.EmailCode);
-                    om.SendeRuhe(Anzeige.EmailCode, SendePause);
+                    fenster.ZeigeAnzeige(Anzeige.EmailCode);
+                    fenster.SendeRuhe(Anzeige.EmailCode, SendePause);
                     name = "anmeldung-EmailCode";
                     break;
                 case 6:
-                    om.ZeigeAnzeige(Anzeige.Email);
+                    fenster.ZeigeAnzeige(Anzeige.Email);
                     name = "anmeldung-EmailUnbestaetigt";
                     break;
                 case 7:
-                    oo.Sitzung.EmailBestaetigt = true;
-                    om.ZeigeAnzeige(Anzeige.Email);
+                    welt.Sitzung.EmailBestaetigt = true;
+                    fenster.ZeigeAnzeige(Anzeige.Email);
                     name = "anmeldung-EmailAendern";
                     break;
                 case 8:
-                    oj = -1;
-                    oo.Sitzung = os;
-                    om.sendeRuheBis = DateTime.MinValue;
-                    om.kontoLageFelder = op;
-                    om.kontoLageWelt = oq;
+                    schritt = -1;
+                    welt.Sitzung = sitzung;
+                    fenster.sendeRuheBis = DateTime.MinValue;
+                    fenster.kontoLageFelder = felder;
+                    fenster.kontoLageWelt = vorigeWelt;
                     return false;
                 default:
                     return false;
                 }
-                oi = new KeyValuePair<string, List<Control>>(name, om.anzeigeElemente.ToList());
-                oj++;
+                aktuell = new KeyValuePair<string, List<Control>>(name, fenster.anzeigeElemente.ToList());
+                schritt++;
                 return true;
             }
 
             KeyValuePair<string, List<Control>> IEnumerator<KeyValuePair<string, List<Control>>>.Current {
-                get { return oi; }
+                get { return aktuell; }
             }
 
             object IEnumerator.Current {
-                get { return oi; }
+                get { return aktuell; }
             }
 
             void IEnumerator.Reset() {
@@ -144,21 +142,21 @@ namespace BrataDex
         }
 
         // Die andere Hälfte: der Zustand des Durchgangs und der Anfang.
-        private sealed partial class bi
+        private sealed partial class EmailDurchgang
         {
-            private int oj, ol;
-            public Launcher om;
-            private Bereich oo, oq;
-            private KontoLage op, ot;
-            private KontoSitzung os, ou;
-            private KeyValuePair<string, List<Control>> oi;
+            private int schritt, faden;
+            public Launcher fenster;
+            private Bereich welt, vorigeWelt;
+            private KontoLage felder;
+            private KontoSitzung sitzung;
+            private KeyValuePair<string, List<Control>> aktuell;
 
             IEnumerator<KeyValuePair<string, List<Control>>> IEnumerable<KeyValuePair<string, List<Control>>>.GetEnumerator() {
-                if (oj == -2 && ol == Environment.CurrentManagedThreadId) {
-                    oj = 0;
+                if (schritt == -2 && faden == Environment.CurrentManagedThreadId) {
+                    schritt = 0;
                     return this;
                 }
-                return new bi(0) { om = om };
+                return new EmailDurchgang(0) { fenster = fenster };
             }
 
             IEnumerator IEnumerable.GetEnumerator() {
@@ -167,7 +165,7 @@ namespace BrataDex
         }
 
         IEnumerable<KeyValuePair<string, List<Control>>> EmailAnsichten() {
-            return new bi(-2) { om = this };
+            return new EmailDurchgang(-2) { fenster = this };
         }
 
         // Die Ansichten der Registrierung mit Warteliste; danach gilt wieder der vorige Zustand.
