@@ -60,7 +60,7 @@ namespace BrataDex
             if (offen != null) { offen.Vorholen(); return offen; }
             var f = new Meldefenster(b, weg, Spielfenster.Finde(vorne, SpielPids(b)), LauncherFassung());
             offeneMeldung = f;
-            f.FormClosed += (object lsS, FormClosedEventArgs lsE) =>
+            f.FormClosed += (s, e) =>
             { if (offeneMeldung == f) offeneMeldung = null; };
             f.Zeigen(this);
             return f;
@@ -84,7 +84,7 @@ namespace BrataDex
         private Haken AbsturzHaken()
         {
             var h = new Haken { Text = "Send crash reports", An = AbsturzberichteAn };
-            h.Geaendert += (object hsS, EventArgs hsE) =>
+            h.Geaendert += (s, e) =>
             {
                 IniSetze("absturzberichte", h.An ? "1" : "0");
                 foreach (Haken a in absturzHaken)
@@ -210,10 +210,10 @@ namespace BrataDex
                     z.Spieler = "9999 Spieler";
                 }
                 geschwister("welten", seiten[SeiteWelten], Kinder(seiten[SeiteWelten]));
-                string[] S = { "NICHT ERREICHBAR", "SPIEL LÄUFT", "ANMELDEN", "BETRETEN", "BITTE WARTEN" };
-                for (int i = 0; i < S.Length; i++)
+                string[] knopfWorte = { "NICHT ERREICHBAR", "SPIEL LÄUFT", "ANMELDEN", "BETRETEN", "BITTE WARTEN" };
+                for (int i = 0; i < knopfWorte.Length; i++)
                 {
-                    string w = S[i];
+                    string w = knopfWorte[i];
                     bBetreten.Text = w;
                     if (bBetreten.WunschBreite(g) > bBetreten.Width)
                         problems.Add("welten: " + Bezeichner(bBetreten) + " zu schmal, braucht " + bBetreten.WunschBreite(g));
@@ -371,8 +371,8 @@ namespace BrataDex
         public static readonly string[] SpielenWorte = { "SPIELEN", "ANMELDEN", "INSTALLING",
                                                          "UPDATING", "CHECKING", "BITTE WARTEN" };
 
-        private void ZeitgeberTick(object S, EventArgs E) { ZustandHolen(); }
-        private void FensterAktiviert(object S, EventArgs E) { ZustandHolen(); if (!Unsichtbar && eFeld1.Visible) eFeld1.Feld.Focus(); }
+        private void ZeitgeberTick(object sender, EventArgs e) { ZustandHolen(); }
+        private void FensterAktiviert(object sender, EventArgs e) { ZustandHolen(); if (!Unsichtbar && eFeld1.Visible) eFeld1.Feld.Focus(); }
         public static readonly string[] SpielerSchalter = {
             "--skalierung", "--screenshot", "--layout", "--sprache",
             "--ziel", "--quelle", "--ablauf", "--ablauf-warten",

@@ -122,7 +122,6 @@ namespace BrataDex
 			this.KnoepfeSetzen();
 			ThreadPool.QueueUserWorkItem(delegate (object _)
 			{
-				Action fertig = null;
 				string error = null;
 				try
 				{
@@ -135,26 +134,23 @@ namespace BrataDex
 
 				try
 				{
-					if (fertig == null)
+					Action fertig = delegate ()
 					{
-						fertig = delegate ()
+						Interlocked.Decrement(ref this.beschaeftigt);
+						this.ArbeitZeigen();
+						if (error != null)
 						{
-							Interlocked.Decrement(ref this.beschaeftigt);
-							this.ArbeitZeigen();
-							if (error != null)
-							{
-								this.Sage("Fehler: " + error);
-							}
+							this.Sage("Fehler: " + error);
+						}
 
-							if (danach != null)
-							{
-								danach();
-							}
+						if (danach != null)
+						{
+							danach();
+						}
 
-							this.KnoepfeSetzen();
-							this.ZustandHolen();
-						};
-					}
+						this.KnoepfeSetzen();
+						this.ZustandHolen();
+					};
 
 					this.BeginInvoke(fertig);
 				}
@@ -194,7 +190,6 @@ namespace BrataDex
 
 		public void Sage(string text)
 		{
-			Action zeigen = null;
 			if (this.fussText == null || !base.IsHandleCreated)
 			{
 				if (this.fussText != null)
@@ -209,13 +204,10 @@ namespace BrataDex
 			{
 				try
 				{
-					if (zeigen == null)
+					Action zeigen = delegate ()
 					{
-						zeigen = delegate ()
-						{
-							this.ZeileSetzen(text);
-						};
-					}
+						this.ZeileSetzen(text);
+					};
 
 					this.BeginInvoke(zeigen);
 				}
@@ -231,19 +223,15 @@ namespace BrataDex
 
 		private void Fortschritt(double wert, string text)
 		{
-			Action zeigen = null;
 			if (base.IsHandleCreated && base.InvokeRequired)
 			{
 				try
 				{
-					if (zeigen == null)
+					Action zeigen = delegate ()
 					{
-						zeigen = delegate ()
-						{
-							this.BalkenSetzen(wert);
-							this.ZeileSetzen(text);
-						};
-					}
+						this.BalkenSetzen(wert);
+						this.ZeileSetzen(text);
+					};
 
 					this.BeginInvoke(zeigen);
 				}
@@ -342,7 +330,7 @@ namespace BrataDex
 			}
 
 			KontoLage kontoLage;
-			if (!this.kontoLetzte.TryGetValue(w, out kontoLage) || uhr.ElapsedMilliseconds > (long)(Launcher.SpielerFassung ? 30000 : 5000))
+			if (!this.kontoLetzte.TryGetValue(w, out kontoLage) || uhr.ElapsedMilliseconds > (Launcher.SpielerFassung ? 30000 : 5000))
 			{
 				kontoLage = KontoDienst.Lage(w.KontoBasis);
 				this.kontoLetzte[w] = kontoLage;
@@ -386,7 +374,6 @@ namespace BrataDex
 				Spieler = "–"
 			};
 			bool loginPflicht = b.LoginPflicht;
-			Launcher.WeltLage ziel = weltLage;
 			string beschreibung;
 			if (!Launcher.SpielerFassung)
 			{
@@ -412,7 +399,7 @@ namespace BrataDex
 				beschreibung = "Die Welt von BrataDex.";
 			}
 
-			ziel.Beschreibung = beschreibung;
+			weltLage.Beschreibung = beschreibung;
 			if (loginPflicht)
 			{
 				weltLage.Beschreibung += " Nur mit Konto.";
@@ -577,7 +564,6 @@ namespace BrataDex
 
 			ThreadPool.QueueUserWorkItem(delegate (object _)
 			{
-				Action anzeigen = null;
 				Launcher.Zustand zustand;
 				try
 				{
@@ -590,14 +576,11 @@ namespace BrataDex
 
 				try
 				{
-					if (anzeigen == null)
+					Action anzeigen = delegate ()
 					{
-						anzeigen = delegate ()
-						{
-							this.zustand = zustand;
-							this.ZustandAnzeigen(zustand);
-						};
-					}
+						this.zustand = zustand;
+						this.ZustandAnzeigen(zustand);
+					};
 
 					this.BeginInvoke(anzeigen);
 				}
@@ -682,7 +665,7 @@ namespace BrataDex
 			int dienste = ohneChat + ((chat.Pid > 0 && chat.Unser) ? 1 : 0);
 			if (this.Aktiv.Entfernt)
 			{
-				this.BalkenSetzen((this.beschaeftigt == 0) ? (z.KontoErreichbar ? 1.0 : 0.0) : Math.Max(this.fussBalken.Wert, (double)(z.KontoErreichbar ? 1 : 0)));
+				this.BalkenSetzen((this.beschaeftigt == 0) ? (z.KontoErreichbar ? 1.0 : 0.0) : Math.Max(this.fussBalken.Wert, z.KontoErreichbar ? 1 : 0));
 				this.dienstText.Text = (z.KontoErreichbar ? "Kontodienst da" : "Kontodienst fehlt");
 				this.zustandText.Text = ((this.Aktiv.Eingerichtet == false) ? "Dev hat noch keine Adresse." : (z.ClientLaeuft ? "Das Spiel läuft." : ((this.Aktiv.Sitzung == null) ? "Erst anmelden, dann starten." : "Du kannst das Spiel jederzeit starten.")));
 				if (!this.sageUhr.IsRunning || this.sageUhr.ElapsedMilliseconds > 8000L)
@@ -694,7 +677,7 @@ namespace BrataDex
 				return;
 			}
 
-			this.BalkenSetzen((this.beschaeftigt == 0) ? ((double)dienste / 4.0) : Math.Max(this.fussBalken.Wert, (double)dienste / 4.0));
+			this.BalkenSetzen((this.beschaeftigt == 0) ? (dienste / 4.0) : Math.Max(this.fussBalken.Wert, dienste / 4.0));
 			this.dienstText.Text = dienste + " von 4 Diensten";
 			this.zustandText.Text = ((this.Aktiv.Eingerichtet == false) ? (this.Aktiv.Titel + " ist noch nicht eingerichtet.") : (z.ClientLaeuft ? "Das Spiel läuft." : ((dienste == 4 || this.hAutostart.An) ? "Du kannst das Spiel jederzeit starten." : "Erst den Server starten, oder ihn mitstarten lassen.")));
 			if (!this.sageUhr.IsRunning || this.sageUhr.ElapsedMilliseconds > 8000L)

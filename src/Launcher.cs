@@ -307,12 +307,12 @@ namespace BrataDex {
 
         protected override CreateParams CreateParams {
             get {
-                CreateParams param0 = base.CreateParams;
-                param0.ClassStyle = param0.ClassStyle | 131072;
+                CreateParams parameter = base.CreateParams;
+                parameter.ClassStyle = parameter.ClassStyle | 131072;
                 if (Bildschirmlos || Unsichtbar) {
-                    param0.ExStyle = param0.ExStyle | 134217856;
+                    parameter.ExStyle = parameter.ExStyle | 134217856;
                 }
-                return param0;
+                return parameter;
             }
         }
 
@@ -323,29 +323,27 @@ namespace BrataDex {
         }
 
         public Launcher(string basis) {
-            string a, b, c, d;
-            Stream e;
-            System.Windows.Forms.Timer f;
-            EventHandler l = null;
-            EventHandler m = null;
+            string spiel, liveWurzel, masterAdresse, welt;
+            Stream symbol;
+            System.Windows.Forms.Timer zeitgeber;
             this.Basis = Orte.Wurzel;
             this.Laufzeit = Orte.Wurzel;
-            a = Orte.Spiel;
+            spiel = Orte.Spiel;
             Directory.CreateDirectory(this.Laufzeit);
             this.IniPfad = Path.Combine(this.Laufzeit, "launcher.ini");
             this.LadeIni();
-            this.Test = new Bereich() { Schluessel = "test", Titel = "Test-Alpha", Wurzel = this.Basis, KonfigDatei = Path.Combine(this.Basis, "dsor.toml"), ClientHeim = a, SpielstandArgument = this.Ini("test_spielstand", "local-runtime/characters.sqlite"), ChatPort = this.IniZahl("test_chat", 2191), LogOrdner = Path.Combine(this.Laufzeit, "test") };
-            b = Path.Combine(this.Basis, "live");
-            this.Live = new Bereich() { Schluessel = "live", Titel = "Live", Wurzel = b, KonfigDatei = Path.Combine(b, "dsor.toml"), ClientHeim = Path.Combine(b, "DSOClient2018"), SpielstandArgument = "", ChatPort = this.IniZahl("live_chat", 2291), LogOrdner = Path.Combine(this.Laufzeit, "live"), Standard = LivePorts };
-            c = this.Ini("master_adresse", "");
-            if (!SpielerFassung && c.Length > 0) {
+            this.Test = new Bereich() { Schluessel = "test", Titel = "Test-Alpha", Wurzel = this.Basis, KonfigDatei = Path.Combine(this.Basis, "dsor.toml"), ClientHeim = spiel, SpielstandArgument = this.Ini("test_spielstand", "local-runtime/characters.sqlite"), ChatPort = this.IniZahl("test_chat", 2191), LogOrdner = Path.Combine(this.Laufzeit, "test") };
+            liveWurzel = Path.Combine(this.Basis, "live");
+            this.Live = new Bereich() { Schluessel = "live", Titel = "Live", Wurzel = liveWurzel, KonfigDatei = Path.Combine(liveWurzel, "dsor.toml"), ClientHeim = Path.Combine(liveWurzel, "DSOClient2018"), SpielstandArgument = "", ChatPort = this.IniZahl("live_chat", 2291), LogOrdner = Path.Combine(this.Laufzeit, "live"), Standard = LivePorts };
+            masterAdresse = this.Ini("master_adresse", "");
+            if (!SpielerFassung && masterAdresse.Length > 0) {
                 this.Live.Schluessel = "master";
                 this.Live.Titel = "Master";
                 this.Live.Wurzel = Path.Combine(this.Basis, "master");
                 this.Live.KonfigDatei = Path.Combine(this.Live.Wurzel, "dsor.toml");
-                this.Live.ClientHeim = a;
+                this.Live.ClientHeim = spiel;
                 this.Live.Entfernt = true;
-                this.Live.Adresse = c;
+                this.Live.Adresse = masterAdresse;
                 this.Live.KontoUrl = this.Ini("master_konto", "");
                 this.Live.Login = this.IniZahl("master_login", 2390);
                 this.Live.ChatPort = this.IniZahl("master_chat", 2391);
@@ -353,26 +351,26 @@ namespace BrataDex {
             }
 
             this.DevAdresseUmstellen();
-            this.Dev = new Bereich() { Schluessel = "dev", Titel = SpielerFassung ? "BrataDex" : "Dev", Wurzel = this.Basis, KonfigDatei = Path.Combine(this.Basis, "dev", "dsor.toml"), ClientHeim = a, SpielstandArgument = "", LogOrdner = Path.Combine(this.Laufzeit, "dev"), Entfernt = true, Adresse = this.Ini("dev_adresse", DevVorgabe), KontoUrl = this.Ini("dev_konto", ""), Login = this.IniZahl("dev_login", 2390), ChatPort = this.IniZahl("dev_chat", 2391), SitzungsDatei = Path.Combine(this.Laufzeit, "sitzung-dev.dat") };
+            this.Dev = new Bereich() { Schluessel = "dev", Titel = SpielerFassung ? "BrataDex" : "Dev", Wurzel = this.Basis, KonfigDatei = Path.Combine(this.Basis, "dev", "dsor.toml"), ClientHeim = spiel, SpielstandArgument = "", LogOrdner = Path.Combine(this.Laufzeit, "dev"), Entfernt = true, Adresse = this.Ini("dev_adresse", DevVorgabe), KontoUrl = this.Ini("dev_konto", ""), Login = this.IniZahl("dev_login", 2390), ChatPort = this.IniZahl("dev_chat", 2391), SitzungsDatei = Path.Combine(this.Laufzeit, "sitzung-dev.dat") };
             this.Test.SitzungsDatei = Path.Combine(this.Laufzeit, "sitzung-test.dat");
             this.Live.SitzungsDatei = Path.Combine(this.Laufzeit, this.Live.Entfernt ? "sitzung-master.dat" : "sitzung-live.dat");
             this.Test.LadePorts();
             this.Live.LadePorts();
             this.Dev.LadePorts();
-            d = this.Ini("welt", Test.Schluessel);
-            this.Aktiv = SpielerFassung ? Dev : d == Live.Schluessel && Live.Eingerichtet ? Live : (d == Dev.Schluessel || Live.Entfernt ? Dev : Test);
+            welt = this.Ini("welt", Test.Schluessel);
+            this.Aktiv = SpielerFassung ? Dev : welt == Live.Schluessel && Live.Eingerichtet ? Live : (welt == Dev.Schluessel || Live.Entfernt ? Dev : Test);
             Sprache.Setze(SpracheVorgabe ?? this.Ini("sprache", "de"));
             this.Text = "BrataDex";
             try {
-                e = typeof(Launcher).Assembly.GetManifestResourceStream("RtD.Icon");
+                symbol = typeof(Launcher).Assembly.GetManifestResourceStream("RtD.Icon");
                 try {
-                    if (e != null) {
-                        this.Icon = new Icon(e);
+                    if (symbol != null) {
+                        this.Icon = new Icon(symbol);
                     }
                 }
                 finally {
-                    if (e != null) {
-                        e.Dispose();
+                    if (symbol != null) {
+                        symbol.Dispose();
                     }
                 }
             }
@@ -400,22 +398,10 @@ namespace BrataDex {
             this.ZeigeSeite(SeiteStart);
             this.WeltGewaehlt();
             if (!Bildschirmlos) {
-                f = new System.Windows.Forms.Timer() { Interval = 1500 };
-                System.Windows.Forms.Timer bA = f;
-                if (l == null) {
-                    l = delegate(object param0, EventArgs param1) { ZustandHolen(); };
-                }
-                bA.Tick += l;
-                f.Start();
-                if (m == null) {
-                    m = delegate(object param0, EventArgs param1) {
-                        ZustandHolen();
-                        if (!Unsichtbar && this.eFeld1.Visible) {
-                            this.eFeld1.Feld.Focus();
-                        }
-                    };
-                }
-                this.Shown += m;
+                zeitgeber = new System.Windows.Forms.Timer() { Interval = 1500 };
+                zeitgeber.Tick += ZeitgeberTick;
+                zeitgeber.Start();
+                this.Shown += FensterAktiviert;
             }
         }
 
@@ -437,29 +423,29 @@ namespace BrataDex {
             if (!File.Exists(this.IniPfad)) {
                 return;
             }
-            int b;
-            foreach (string a in File.ReadAllLines(this.IniPfad, new UTF8Encoding(false))) {
-                b = a.IndexOf('=');
-                if (b > 0) {
-                    this.ini[a.Substring(0, b).Trim()] = a.Substring(b + 1).Trim();
+            int gleich;
+            foreach (string zeile in File.ReadAllLines(this.IniPfad, new UTF8Encoding(false))) {
+                gleich = zeile.IndexOf('=');
+                if (gleich > 0) {
+                    this.ini[zeile.Substring(0, gleich).Trim()] = zeile.Substring(gleich + 1).Trim();
                 }
             }
         }
 
         public string Ini(string key, string fallback) {
-            string a;
-            if (!this.ini.TryGetValue(key, out a) || a.Length <= 0) {
+            string wert;
+            if (!this.ini.TryGetValue(key, out wert) || wert.Length <= 0) {
                 return fallback;
             }
-            return a;
+            return wert;
         }
 
         public int IniZahl(string key, int fallback) {
-            int a;
-            if (!Int32.TryParse(this.Ini(key, ""), out a)) {
+            int zahl;
+            if (!Int32.TryParse(this.Ini(key, ""), out zahl)) {
                 return fallback;
             }
-            return a;
+            return zahl;
         }
 
         public void IniSetze(string key, string value) {
@@ -479,7 +465,7 @@ namespace BrataDex {
         private void BaueRahmen() {
             this.BaueKopf();
             this.zurueck = new Verweis() { Text = "Zurück", Symbol = "sym_links", Bounds = Theme.R(14, 10, 90, 26), Visible = false };
-            this.zurueck.Click += delegate(object param0, EventArgs param1) { this.ZeigeSeite(this.seiten.IndexOf(this.letzteSpielseite)); };
+            this.zurueck.Click += delegate { this.ZeigeSeite(this.seiten.IndexOf(this.letzteSpielseite)); };
             this.Controls.Add(this.zurueck);
             this.kopfTitel = new Schriftfeld() { Bounds = Theme.R(110, 8, 380, 30), Schrift = Theme.Titel(17f, true), Farbe = Theme.Gold, Umbruch = false, Waagerecht = StringAlignment.Center, Senkrecht = StringAlignment.Center, Visible = false };
             this.Controls.Add(this.kopfTitel);
@@ -487,22 +473,22 @@ namespace BrataDex {
             this.Controls.Add(this.weltEtikett);
             this.wWerkzeugWelt = new Wahl() { Bounds = Theme.R(556, 6, 266, 34), Visible = false };
             this.wWerkzeugWelt.Werte.AddRange(new string[] { this.Test.Titel, this.Live.Titel, this.Dev.Titel });
-            this.wWerkzeugWelt.Geaendert += delegate(object param0, EventArgs param1) { this.WaehleWelt(this.wWerkzeugWelt.Index == 0 ? this.Test : (this.wWerkzeugWelt.Index == 1 ? this.Live : this.Dev)); };
+            this.wWerkzeugWelt.Geaendert += delegate { this.WaehleWelt(this.wWerkzeugWelt.Index == 0 ? this.Test : (this.wWerkzeugWelt.Index == 1 ? this.Live : this.Dev)); };
             this.Controls.Add(this.wWerkzeugWelt);
-            string[] a = new string[] { "Server", "Protokolle", "Figuren", "Konsole", "Regeln", "Einstellungen" };
-            int[] b = new int[] { 62, 84, 68, 70, 62, 108 };
-            int c = Theme.S(16d);
-            int d0 = Theme.S(524d);
-            int e0 = Theme.S(22d);
-            int f0;
-            Verweis g;
-            for (f0 = 0; f0 < a.Length; f0 = f0 + 1) {
-                int nr = f0 + 1;
-                g = new Verweis() { Text = a[f0], Bounds = new Rectangle(c, d0, Theme.S(b[f0]), e0), Visible = false };
-                g.Click += delegate(object param0, EventArgs param1) { this.ZeigeSeite(nr); };
-                this.Controls.Add(g);
-                this.verweise.Add(g);
-                c += Theme.S(b[f0]);
+            string[] namen = new string[] { "Server", "Protokolle", "Figuren", "Konsole", "Regeln", "Einstellungen" };
+            int[] breiten = new int[] { 62, 84, 68, 70, 62, 108 };
+            int x = Theme.S(16d);
+            int y = Theme.S(524d);
+            int hoehe = Theme.S(22d);
+            int i;
+            Verweis verweis;
+            for (i = 0; i < namen.Length; i++) {
+                int nr = i + 1;
+                verweis = new Verweis() { Text = namen[i], Bounds = new Rectangle(x, y, Theme.S(breiten[i]), hoehe), Visible = false };
+                verweis.Click += delegate { this.ZeigeSeite(nr); };
+                this.Controls.Add(verweis);
+                this.verweise.Add(verweis);
+                x += Theme.S(breiten[i]);
             }
             this.pFuss = new Flaeche() { Bounds = new Rectangle(0, Theme.S(FussStartY), this.ClientSize.Width, this.ClientSize.Height - Theme.S(FussStartY)) };
             this.Controls.Add(this.pFuss);
@@ -518,13 +504,13 @@ namespace BrataDex {
             this.fussText = new Schriftfeld() { Bounds = Theme.R(22, 63, 532, 18), Umbruch = false, Senkrecht = StringAlignment.Center, Schrift = Theme.Text(11f, FontStyle.Regular), Farbe = Theme.LabelMatt };
             this.pLeiste.Controls.Add(this.fussText);
             this.hAutostart = new Haken() { Text = "Server und Chat mitstarten", Bounds = Theme.R(584, 8, 290, 24), An = this.Ini("autostart", "1") == "1" };
-            this.hAutostart.Geaendert += delegate(object param0, EventArgs param1) {
+            this.hAutostart.Geaendert += delegate {
                 this.IniSetze("autostart", this.hAutostart.An ? "1" : "0");
                 this.ZustandAnzeigen(this.zustand);
             };
             this.pLeiste.Controls.Add(this.hAutostart);
             this.bZweites = new Knopf() { Text = "Weiteres Fenster", Bounds = Theme.R(584, 38, 290, 42), Schriftgroesse = 13f, Visible = false };
-            this.bZweites.Click += delegate(object param0, EventArgs param1) { this.SpielStarten(true); };
+            this.bZweites.Click += delegate { this.SpielStarten(true); };
             this.pLeiste.Controls.Add(this.bZweites);
         }
 
@@ -583,12 +569,8 @@ namespace BrataDex {
         }
 
         public void ZeigeSeite(int nr) {
-            Action a = null;
             if (this.aktuelleSeite != null && this.seiten.IndexOf(this.aktuelleSeite) != nr) {
-                if (a == null) {
-                    a = delegate { this.SeiteSetzen(nr); };
-                }
-                this.Ueberblenden(null, a);
+                this.Ueberblenden(null, delegate { this.SeiteSetzen(nr); });
                 return;
             }
             this.SeiteSetzen(nr);
