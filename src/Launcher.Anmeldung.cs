@@ -68,7 +68,7 @@ namespace BrataDex
 
         void WeltenKopfSetzen(Zustand z)
         {
-            var slot = AnmeldeWelt(); var s = slot == null ? null : slot.Sitzung;
+            var welt = AnmeldeWelt(); var s = welt == null ? null : welt.Sitzung;
             weltenWer.Text = s != null ? "Angemeldet als " + s.Name : "Ohne Anmeldung";
             if (aktuelleSeite != null && aktuelleSeite.Schluessel == "welten") WeltenHinweisSetzen();
         }
@@ -138,7 +138,8 @@ namespace BrataDex
 
         // Startet den Client der markierten Welt; ein weiteres Fenster bekommt ein eigenes Konto.
         void SpielStarten(bool weiteres)
-        {                        var b = Aktiv;
+        {
+            var b = Aktiv;
             // Test braucht kein Konto; Alpha: Login-Pflicht nach Sitzung (Bereich.LoginPflicht)
             bool login = b.LoginPflicht;
             if (login && b.Sitzung == null)
@@ -167,15 +168,15 @@ namespace BrataDex
                 string konto = null, sid = null;
                 if (login)
                 {
-                    var z = SpielSitzungHolen(b);
-                    if (!z.Ok && z.Code == "email_noetig")
-                    { emailNoetig = true; abgelehnt = z; Sage(EmailNoetigText); return; }
-                    if (!z.Ok && z.Code == "warteliste")
+                    var antwort = SpielSitzungHolen(b);
+                    if (!antwort.Ok && antwort.Code == "email_noetig")
+                    { emailNoetig = true; abgelehnt = antwort; Sage(EmailNoetigText); return; }
+                    if (!antwort.Ok && antwort.Code == "warteliste")
                     { warteliste = true; Sage(WartelisteKurz); return; }
-                    if (!z.Ok) { verloren = !z.KeineVerbindung; verlorenText = z.Fehler;
-                        throw new InvalidOperationException(z.Fehler); }
-                    konto = z.Text("konto"); sid = z.Text("sid");
-                    gewaehrt = z;
+                    if (!antwort.Ok) { verloren = !antwort.KeineVerbindung; verlorenText = antwort.Fehler;
+                        throw new InvalidOperationException(antwort.Fehler); }
+                    konto = antwort.Text("konto"); sid = antwort.Text("sid");
+                    gewaehrt = antwort;
                 }
                 string exe = Path.Combine(b.ClientHeim, "dro_client.exe");
                 if (!File.Exists(exe)) throw new FileNotFoundException("Client fehlt: " + exe);
@@ -429,8 +430,8 @@ namespace BrataDex
 
         bool EinladungNoetig()
         {
-            var slot = AnmeldeWelt();
-            return kontoLageFelder != null && kontoLageWelt == slot && kontoLageFelder.Einladung;
+            var welt = AnmeldeWelt();
+            return kontoLageFelder != null && kontoLageWelt == welt && kontoLageFelder.Einladung;
         }
 
         // Schlüssel nur, wenn die Lage der Anmeldewelt eine Einladung verlangt.
@@ -486,8 +487,7 @@ namespace BrataDex
                 !l.Da ? b.Titel + " antwortet gerade nicht."
                       : KeineNeuenKonten(b);
             lRegistrierung.Visible = !offen;
-            bool email = EmailAn();
-            LinksLegen(offen, email);
+            LinksLegen(offen, EmailAn());
         }
 
         void ZurAnmeldung(string text, Color farbe)

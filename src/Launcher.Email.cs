@@ -38,9 +38,9 @@ namespace BrataDex
                 Arbeit("Sende Code ...",
                     delegate
                     {
-                        var k = new Dictionary<string, object> { { "email", adresse } };
-                        if (mitPasswort) k["passwort"] = feld2;
-                        antwort = KontoDienst.Rufe(basis, "/email", k, token, 8000);
+                        var daten = new Dictionary<string, object> { { "email", adresse } };
+                        if (mitPasswort) daten["passwort"] = feld2;
+                        antwort = KontoDienst.Rufe(basis, "/email", daten, token, 8000);
                     },
                     delegate
                     {
@@ -58,8 +58,8 @@ namespace BrataDex
                             KontoSage(KontoFehler(antwort), Theme.Rot);
                             return;
                         }
-                        string der = antwort.Text("email");
-                        welt.Sitzung.Email = der.Length > 0 ? der : Maske(adresse);
+                        string gemeldet = antwort.Text("email");
+                        welt.Sitzung.Email = gemeldet.Length > 0 ? gemeldet : Maske(adresse);
                         welt.Sitzung.EmailBestaetigt = false;
                         welt.Sitzung.EmailBekannt = true;
                         SitzungMerken(welt);
@@ -131,8 +131,7 @@ namespace BrataDex
             }
             else
             {
-                string kennungMerken = vergessenKennung;
-                kennung = kennungMerken;
+                kennung = vergessenKennung;
                 if (kennung.Length == 0) { ZeigeAnzeige(Anzeige.Vergessen); return; }
                 if (code.Length != CodeStellen) { KontoSage(CodeFehlt, Theme.Rot); return; }
                 if (feld2.Length == 0) { KontoSage("Bitte ein Passwort eingeben.", Theme.Rot); return; }

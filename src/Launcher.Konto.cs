@@ -153,7 +153,7 @@ namespace BrataDex
                     if (update != null) update.Anstossen();
                     if (emailAn && neue.EmailBekannt && !neue.EmailBestaetigt)
                     {
-                        EmailFragen(b, wo == Anzeige.Registrieren && mitEmail != false);
+                        EmailFragen(b, wo == Anzeige.Registrieren && mitEmail);
                         return;
                     }
                     if (neue.Warteliste) { WartelisteZeigen(b); return; }
@@ -366,7 +366,7 @@ namespace BrataDex
             lEmailStand.Farbe = bekannt && s.EmailBestaetigt ? Theme.Gruen : Theme.Warnung;
         }
 
-        private void ZeigeEmailAnsicht(Anzeige neu, int B)
+        private void ZeigeEmailAnsicht(Anzeige neu, int breite)
         {
             KontoSitzung s = AnmeldeWelt().Sitzung;
             int k;
@@ -376,22 +376,22 @@ namespace BrataDex
                 lEmailText.Text = s != null && s.Email.Length > 0
                     ? "Gib den 6-stelligen Code ein, den wir an " + s.Email + " gesendet haben."
                     : "Gib den 6-stelligen Code aus unserer E-Mail ein.";
-                Lege(lEmailText, 0, 32, B, 54);
+                Lege(lEmailText, 0, 32, breite, 54);
                 lCode.Text = "Code aus der E-Mail";
-                Lege(lCode, 0, 90, B, 20);
-                Lege(eCode, 0, 112, B, 40);
+                Lege(lCode, 0, 90, breite, 20);
+                Lege(eCode, 0, 112, breite, 40);
                 bKontoAktion.Text = "BESTÄTIGEN";
-                Lege(bKontoAktion, 0, 158, B, 46);
-                Lege(vNochmal, 0, 210, B, 22);
+                Lege(bKontoAktion, 0, 158, breite, 46);
+                Lege(vNochmal, 0, 210, breite, 22);
                 vAdresse.Text = "Adresse ändern";
-                Lege(vAdresse, 0, 234, B, 22);
+                Lege(vAdresse, 0, 234, breite, 22);
                 vWechsel.Text = EmailJetztNoetig(s) ? "Zurück" : "Später";
-                Lege(vWechsel, 0, 258, B, 22);
+                Lege(vWechsel, 0, 258, breite, 22);
                 k = 284;
                 lPflicht.Text = PflichtSatz(s);
-                if (lPflicht.Text.Length > 0) { Lege(lPflicht, 0, k, B, 34); k += 38; }
-                Lege(kontoMeldung, 0, k, B, 384 - k);
-                Lege(lDatenschutz, 0, 388, B, 52);
+                if (lPflicht.Text.Length > 0) { Lege(lPflicht, 0, k, breite, 34); k += 38; }
+                Lege(kontoMeldung, 0, k, breite, 384 - k);
+                Lege(lDatenschutz, 0, 388, breite, 52);
                 NochmalSetzen();
                 return;
             }
@@ -402,53 +402,53 @@ namespace BrataDex
                 kAnmeldung.Text = "E-Mail-Adresse";
                 EmailZeilenSetzen(s);
                 k = 32;
-                if (lEmailAdresse.Text.Length > 0) { Lege(lEmailAdresse, 0, k, B, 17); k += 18; }
-                if (lEmailStand.Text.Length > 0) { Lege(lEmailStand, 0, k, B, 18); k += 22; }
+                if (lEmailAdresse.Text.Length > 0) { Lege(lEmailAdresse, 0, k, breite, 17); k += 18; }
+                if (lEmailStand.Text.Length > 0) { Lege(lEmailStand, 0, k, breite, 18); k += 22; }
                 lEmail.Text = hat ? "Neue E-Mail-Adresse" : "E-Mail-Adresse";
-                Lege(lEmail, 0, k, B, 20); Lege(eEmail, 0, k + 22, B, 40);
+                Lege(lEmail, 0, k, breite, 20); Lege(eEmail, 0, k + 22, breite, 40);
                 k += 66;
                 if (altPassw)
                 {
                     lFeld2.Text = "Aktuelles Passwort";
-                    Lege(lFeld2, 0, k, B, 20); Lege(eFeld2, 0, k + 22, B, 40);
+                    Lege(lFeld2, 0, k, breite, 20); Lege(eFeld2, 0, k + 22, breite, 40);
                     k += 66;
                 }
                 bKontoAktion.Text = "CODE SENDEN";
-                Lege(bKontoAktion, 0, k + 2, B, 46);
+                Lege(bKontoAktion, 0, k + 2, breite, 46);
                 k += 54;
                 if (hat && !s.EmailBestaetigt)
                 {
                     vAdresse.Text = "Code eingeben";
-                    Lege(vAdresse, 0, k, B, 22);
+                    Lege(vAdresse, 0, k, breite, 22);
                     k += 24;
                 }
                 vWechsel.Text = s != null && s.EmailBekannt && s.EmailBestaetigt ? "Zurück"
                     : EmailJetztNoetig(s) ? "Zurück" : "Später";
-                Lege(vWechsel, 0, k, B, 22);
+                Lege(vWechsel, 0, k, breite, 22);
                 k += 26;
                 lPflicht.Text = PflichtSatz(s);
-                if (lPflicht.Text.Length > 0) { Lege(lPflicht, 0, k, B, 34); k += 38; }
-                Lege(kontoMeldung, 0, k, B, 384 - k);
-                Lege(lDatenschutz, 0, 388, B, 52);
+                if (lPflicht.Text.Length > 0) { Lege(lPflicht, 0, k, breite, 34); k += 38; }
+                Lege(kontoMeldung, 0, k, breite, 384 - k);
+                Lege(lDatenschutz, 0, 388, breite, 52);
                 return;
             }
             if (neu == Anzeige.Vergessen)
             {
                 kAnmeldung.Text = "Passwort vergessen";
                 lEmailText.Text = "Gib deinen Kontonamen oder deine E-Mail-Adresse ein. Wir senden einen Code an die bestätigte Adresse des Kontos.";
-                Lege(lEmailText, 0, 32, B, 88);
+                Lege(lEmailText, 0, 32, breite, 88);
                 lFeld1.Text = "Kontoname oder E-Mail-Adresse";
-                Lege(lFeld1, 0, 124, B, 20); Lege(eFeld1, 0, 146, B, 40);
+                Lege(lFeld1, 0, 124, breite, 20); Lege(eFeld1, 0, 146, breite, 40);
                 bKontoAktion.Text = "CODE ANFORDERN";
-                Lege(bKontoAktion, 0, 194, B, 46);
+                Lege(bKontoAktion, 0, 194, breite, 46);
                 vWechsel.Text = "Zurück";
-                Lege(vWechsel, 0, 248, B, 22);
-                Lege(kontoMeldung, 0, 276, B, 164);
+                Lege(vWechsel, 0, 248, breite, 22);
+                Lege(kontoMeldung, 0, 276, breite, 164);
                 return;
             }
             kAnmeldung.Text = "Neues Passwort";
             lEmailText.Text = VergessenNeutral;
-            Lege(lEmailText, 0, 32, B, 72);
+            Lege(lEmailText, 0, 32, breite, 72);
             lCode.Text = "Code aus der E-Mail";
             lFeld2.Text = "Passwort, mindestens 8 Zeichen";
             lFeld3.Text = "Noch einmal";
@@ -457,13 +457,13 @@ namespace BrataDex
                 { new KeyValuePair<Schriftfeld, Eingabe>(lCode, eCode),
                   new KeyValuePair<Schriftfeld, Eingabe>(lFeld2, eFeld2),
                   new KeyValuePair<Schriftfeld, Eingabe>(lFeld3, eFeld3) })
-            { Lege(block.Key, 0, k, B, 18); Lege(block.Value, 0, k + 19, B, 36); k += 58; }
+            { Lege(block.Key, 0, k, breite, 18); Lege(block.Value, 0, k + 19, breite, 36); k += 58; }
             bKontoAktion.Text = "PASSWORT SETZEN";
-            Lege(bKontoAktion, 0, k + 2, B, 42);
-            Lege(vNochmal, 0, k + 48, B, 22);
+            Lege(bKontoAktion, 0, k + 2, breite, 42);
+            Lege(vNochmal, 0, k + 48, breite, 22);
             vWechsel.Text = "Zurück";
-            Lege(vWechsel, 0, k + 72, B, 22);
-            Lege(kontoMeldung, 0, k + 98, B, 440 - k - 98);
+            Lege(vWechsel, 0, k + 72, breite, 22);
+            Lege(kontoMeldung, 0, k + 98, breite, 440 - k - 98);
             NochmalSetzen();
         }
 

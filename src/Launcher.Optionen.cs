@@ -24,26 +24,26 @@ namespace BrataDex
 
         void BaueOptionen()
         {
-            Seite o = Spielseite("optionen", "EINSTELLUNGEN");
-            Func<int, int, int, int, Rectangle> fl = delegate (int x, int y, int w, int h) {
+            Seite seite = Spielseite("optionen", "EINSTELLUNGEN");
+            Func<int, int, int, int, Rectangle> ort = delegate (int x, int y, int w, int h) {
                 return Theme.R(x, y - SpielY, w, h);
             };
-            vOptionenZurueck = ZurueckVerweis(o, delegate { OptionenVerlassen(); });
+            vOptionenZurueck = ZurueckVerweis(seite, delegate { OptionenVerlassen(); });
 
-            o.Controls.Add(new Schriftfeld { Bounds = fl.Invoke(240, 56, 620, 40), Schrift = Theme.Titel(28f, true), Farbe = Theme.Gold, Umbruch = false, Waagerecht = StringAlignment.Center, Senkrecht = StringAlignment.Center, Text = "Settings", Einpassen = true });
+            seite.Controls.Add(new Schriftfeld { Bounds = ort(240, 56, 620, 40), Schrift = Theme.Titel(28f, true), Farbe = Theme.Gold, Umbruch = false, Waagerecht = StringAlignment.Center, Senkrecht = StringAlignment.Center, Text = "Settings", Einpassen = true });
 
             // SPRACHE
-            kOptSprache = new Optionskarte { Text = "Sprache", Bounds = fl.Invoke(40, 112, 502, 292) };
+            kOptSprache = new Optionskarte { Text = "Sprache", Bounds = ort(40, 112, 502, 292) };
             sprachraster = new Sprachraster { Bounds = Theme.R(20, 56, 462, Sprachraster.HoeheFuer(Sprache.Namen.Length)) };
             foreach (string[] name in Sprache.Namen)
                 sprachraster.Werte.Add(name[0]);
             sprachraster.Setze(Sprache.Code);
             sprachraster.Geaendert += delegate { SpracheWaehlen(sprachraster.Wert); };
             kOptSprache.Controls.Add(sprachraster);
-            o.Controls.Add(kOptSprache);
+            seite.Controls.Add(kOptSprache);
 
             // SPIEL
-            kOptSpiel = new Optionskarte { Text = "Game", Bounds = fl.Invoke(558, 112, 502, 292) };
+            kOptSpiel = new Optionskarte { Text = "Game", Bounds = ort(558, 112, 502, 292) };
             bReparieren = new Knopf { Text = "Repair game", Bounds = Theme.R(20, 56, 260, 36), Schriftgroesse = 13f, Einpassen = true };
             bReparieren.Click += delegate { ReparierenGedrueckt(); };
             lOptReparieren = new Schriftfeld { Bounds = Theme.R(20, 102, 462, 54), Schrift = Theme.Text(13f, FontStyle.Regular), Farbe = Theme.LabelRuhig, Text = ReparierenSatz };
@@ -53,21 +53,21 @@ namespace BrataDex
             lOptAbsturz = new Schriftfeld { Bounds = Theme.R(48, 210, 434, 70), Schrift = Theme.Text(13f, FontStyle.Regular), Farbe = Theme.LabelRuhig, Text = AbsturzSatz };
             foreach (Control c in new Control[] { bReparieren, lOptReparieren, hAbsturzOption, lOptAbsturz })
                 kOptSpiel.Controls.Add(c);
-            o.Controls.Add(kOptSpiel);
+            seite.Controls.Add(kOptSpiel);
 
             // KONTO
-            kOptKonto = new Optionskarte { Text = "Account", Bounds = fl.Invoke(40, 420, 1020, 112) };
+            kOptKonto = new Optionskarte { Text = "Account", Bounds = ort(40, 420, 1020, 112) };
             bOptPasswort = OptionsKnopf("Passwort ändern", delegate { vPasswort.Druecke(); });
             bOptEmail = OptionsKnopf("E-Mail-Adresse", delegate { vEmail.Druecke(); });
             bOptMelden = OptionsKnopf("Report a problem", delegate { vMelden.Druecke(); });
             bOptAbmelden = OptionsKnopf("Abmelden", delegate { vAbmelden.Druecke(); });
-            o.Controls.Add(kOptKonto);
+            seite.Controls.Add(kOptKonto);
 
             // LAUNCHER: Version und Kennung.
-            lOptVersion = new Schriftfeld { Bounds = fl.Invoke(40, 544, 500, 20), Schrift = Theme.Text(12f, FontStyle.Regular), Farbe = Theme.LabelMatt, Umbruch = false, Senkrecht = StringAlignment.Center, Einpassen = true, Fest = true };
-            lOptLauncher = new Schriftfeld { Bounds = fl.Invoke(560, 544, 500, 20), Schrift = Theme.Text(12f, FontStyle.Regular), Farbe = Theme.LabelMatt, Umbruch = false, Waagerecht = StringAlignment.Far, Senkrecht = StringAlignment.Center, Einpassen = true, Fest = true };
-            o.Controls.Add(lOptVersion);
-            o.Controls.Add(lOptLauncher);
+            lOptVersion = new Schriftfeld { Bounds = ort(40, 544, 500, 20), Schrift = Theme.Text(12f, FontStyle.Regular), Farbe = Theme.LabelMatt, Umbruch = false, Senkrecht = StringAlignment.Center, Einpassen = true, Fest = true };
+            lOptLauncher = new Schriftfeld { Bounds = ort(560, 544, 500, 20), Schrift = Theme.Text(12f, FontStyle.Regular), Farbe = Theme.LabelMatt, Umbruch = false, Waagerecht = StringAlignment.Far, Senkrecht = StringAlignment.Center, Einpassen = true, Fest = true };
+            seite.Controls.Add(lOptVersion);
+            seite.Controls.Add(lOptLauncher);
             LauncherKennung();
         }
 
@@ -304,7 +304,7 @@ namespace BrataDex
             };
             Action<string, Schriftfeld> pruefeHoehe = delegate (string wo, Schriftfeld f) {
                 if (string.IsNullOrEmpty(f.Text)) return;
-                int braucht = (int)Math.Ceiling((double)Theme.Mass(g, f.Text, f.Schrift, f.Width, false).Height);
+                int braucht = (int)Math.Ceiling(Theme.Mass(g, f.Text, f.Schrift, f.Width, false).Height);
                 if (braucht > f.Height + Theme.S(1))
                     problems.Add(wo + ": \"" + f.Text + "\" zu hoch, braucht " + braucht + ", hat " + f.Height);
             };

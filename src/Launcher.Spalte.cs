@@ -266,7 +266,7 @@ namespace BrataDex
 
         private void SpielerSpalte(Anzeige neu)
         {
-            KontoSitzung w = AnmeldeWelt().Sitzung;
+            KontoSitzung sitzung = AnmeldeWelt().Sitzung;
             if (kontoMenue.Offen) kontoMenue.Schliessen();
             spalteKnapp = null;
             Action<Control, int, int, int, int> lege = (c, x, y0, w0, h0) => Lege(c, 8 + x, y0, w0, h0);
@@ -274,11 +274,11 @@ namespace BrataDex
             {
                 KontokarteSetzen();
                 bool mitEmail = kontokarte.Email.Length > 0, mitStand = kontokarte.Stand.Length > 0;
-                int kk = Kontokarte.HoeheFuer(mitEmail, mitStand);
-                lege(kontokarte, 0, 0, SpB, kk);
+                int karteHoch = Kontokarte.HoeheFuer(mitEmail, mitStand);
+                lege(kontokarte, 0, 0, SpB, karteHoch);
                 Rectangle kn = Kontokarte.KnopfOrt(SpB, mitEmail, mitStand);
                 bKonto.Bounds = Theme.R(kn.X, kn.Y, kn.Width, kn.Height);
-                int y = kk + 16;
+                int y = karteHoch + 16;
                 Lege(bSpielen, 0, y - 8, 320, 88);
                 lagefeld.Knapp = false;
                 lege(lagefeld, 0, y + 76 + 8, SpB, 72);
@@ -310,8 +310,8 @@ namespace BrataDex
             else if (neu == Anzeige.EmailCode)
             {
                 kAnmeldung.Text = "E-Mail bestätigen";
-                lEmailText.Text = w != null && w.Email.Length > 0
-                    ? "Gib den 6-stelligen Code ein, den wir an " + w.Email + " gesendet haben."
+                lEmailText.Text = sitzung != null && sitzung.Email.Length > 0
+                    ? "Gib den 6-stelligen Code ein, den wir an " + sitzung.Email + " gesendet haben."
                     : "Gib den 6-stelligen Code aus unserer E-Mail ein.";
                 int y = 36 + Absatz(lEmailText, 36, SpB) + 8;
                 lCode.Text = "Code aus der E-Mail";
@@ -322,10 +322,10 @@ namespace BrataDex
                 lege(vNochmal, 0, y + 130, SpB, 22);
                 vAdresse.Text = "Adresse ändern";
                 lege(vAdresse, 0, y + 154, SpB, 22);
-                vWechsel.Text = EmailJetztNoetig(w) ? "Zurück" : "Später";
+                vWechsel.Text = EmailJetztNoetig(sitzung) ? "Zurück" : "Später";
                 lege(vWechsel, 0, y + 178, SpB, 22);
                 y += 210;
-                lPflicht.Text = PflichtSatz(w);
+                lPflicht.Text = PflichtSatz(sitzung);
                 if (lPflicht.Text.Length > 0) y += Absatz(lPflicht, y, SpB) + 6;
                 Fuss(y, SpB);
                 NochmalSetzen();
@@ -346,10 +346,10 @@ namespace BrataDex
             }
             else if (neu == Anzeige.Email)
             {
-                bool mitAdresse = w != null && w.EmailBekannt && w.Email.Length > 0,
-                     pw = emailPasswortVerlangt || (mitAdresse && w.EmailBestaetigt);
+                bool mitAdresse = sitzung != null && sitzung.EmailBekannt && sitzung.Email.Length > 0,
+                     pw = emailPasswortVerlangt || (mitAdresse && sitzung.EmailBestaetigt);
                 kAnmeldung.Text = "E-Mail-Adresse";
-                EmailZeilenSetzen(w);
+                EmailZeilenSetzen(sitzung);
                 int y = 36;
                 if (lEmailAdresse.Text.Length > 0) { lege(lEmailAdresse, 0, y, SpB, 18); y += 20; }
                 if (lEmailStand.Text.Length > 0) { lege(lEmailStand, 0, y, SpB, 18); y += 26; }
@@ -367,17 +367,17 @@ namespace BrataDex
                 bKontoAktion.Text = "CODE SENDEN";
                 lege(bKontoAktion, 0, y + 4, SpB, 46);
                 y += 62;
-                if (mitAdresse && !w.EmailBestaetigt)
+                if (mitAdresse && !sitzung.EmailBestaetigt)
                 {
                     vAdresse.Text = "Code eingeben";
                     lege(vAdresse, 0, y, SpB, 22);
                     y += 24;
                 }
-                vWechsel.Text = (w != null && w.EmailBekannt && w.EmailBestaetigt)
-                    ? "Zurück" : (EmailJetztNoetig(w) ? "Zurück" : "Später");
+                vWechsel.Text = (sitzung != null && sitzung.EmailBekannt && sitzung.EmailBestaetigt)
+                    ? "Zurück" : (EmailJetztNoetig(sitzung) ? "Zurück" : "Später");
                 lege(vWechsel, 0, y, SpB, 22);
                 y += 30;
-                lPflicht.Text = PflichtSatz(w);
+                lPflicht.Text = PflichtSatz(sitzung);
                 if (lPflicht.Text.Length > 0) y += Absatz(lPflicht, y, SpB) + 6;
                 Fuss(y, SpB);
             }

@@ -269,7 +269,7 @@ namespace BrataDex
         };
         Dev.Sitzung = null; ZeigeAnzeige(Anzeige.Anmelden); alle("anmelden-");
         Dev.Sitzung = new KontoSitzung { Name = "Beispielname", Konto = 1000000001L, Token = "x" }; ZeigeAnzeige(Anzeige.Angemeldet); alle("konto-");
-        Action<Aktualisierer.Bild, string> update = delegate(Aktualisierer.Bild b, string ort)
+        Action<Aktualisierer.Bild, string> pruefeBericht = delegate(Aktualisierer.Bild b, string ort)
         {
             pruefe(b, ort);
             if (uTitel.WunschBreite(g) > uTitel.Width) { fehler.Add("update-" + ort + ": \"" + uTitel.Text + "\" zu schmal, braucht " + uTitel.WunschBreite(g) + ", hat " + uTitel.Width); }
@@ -279,11 +279,11 @@ namespace BrataDex
         };
         Reparaturbericht voll = BeispielBericht(901, 1);
         voll.Befunde.AddRange(Enumerable.Range(0, 99996).Select(i => new Befund { Pfad = "a/" + i, Grund = "missing", Groesse = 1L << 20 }));
-        update(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Bericht = BeispielBericht(902, 0) }, "bericht-gut");
-        update(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Laedt, Bericht = voll }, "bericht-laedt");
-        update(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Wartet, Bericht = voll }, "bericht-wartet");
-        update(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Bericht = BeispielBericht(903, 2) }, "bericht-fertig");
-        foreach (UpdateArt art in Enum.GetValues(typeof(UpdateArt))) { update(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = art, NotigMb = 99999, FreiMb = 99999, Bericht = BeispielBericht(904, 3) }, "bericht-fehler-" + art); }
+        pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Bericht = BeispielBericht(902, 0) }, "bericht-gut");
+        pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Laedt, Bericht = voll }, "bericht-laedt");
+        pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Wartet, Bericht = voll }, "bericht-wartet");
+        pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Bericht = BeispielBericht(903, 2) }, "bericht-fertig");
+        foreach (UpdateArt art in Enum.GetValues(typeof(UpdateArt))) { pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = art, NotigMb = 99999, FreiMb = 99999, Bericht = BeispielBericht(904, 3) }, "bericht-fehler-" + art); }
         foreach (Knopf knopf in new Knopf[] { bReparieren, bBerichtKopieren, bBerichtDatei, bBerichtZu })
         {
             foreach (string wort in knopf == bBerichtKopieren ? new[] { "Copy list", "Copied" } : new[] { knopf.Text })
