@@ -52,7 +52,7 @@ namespace BrataDex
             public UpdateArt Art;
             public bool Erstinstallation;
             public long Geladen, Gesamt, DateienFertig, DateienGesamt;
-            public long NotigMb, FreiMb;
+            public long NoetigMb, FreiMb;
             public double MbProSekunde;
             public int SekundenRest;
 
@@ -148,7 +148,7 @@ namespace BrataDex
                     Gesamt = gesamt,
                     DateienFertig = Interlocked.Read(ref fertig),
                     DateienGesamt = alle,
-                    NotigMb = noetig / (1024 * 1024),
+                    NoetigMb = noetig / (1024 * 1024),
                     FreiMb = frei / (1024 * 1024),
                     Bericht = bericht,
                     NeuigkeitenNummer = Volatile.Read(ref neuigkeitenNummer),
@@ -289,7 +289,7 @@ namespace BrataDex
             {
                 // Den Reparaturwunsch atomar abholen, vor der Prüfung.
                 bool reparieren = Interlocked.Exchange(ref reparaturWunsch, 0) == 1;
-                var rand = Abfrage + TimeSpan.FromSeconds(new Random().Next(-60, 60));
+                var pause = Abfrage + TimeSpan.FromSeconds(new Random().Next(-60, 60));
                 try
                 {
                     Durchlauf(reparieren);
@@ -305,27 +305,27 @@ namespace BrataDex
                     else
                     {
                         fehlschlaege++;
-                        rand = TimeSpan.FromSeconds(Math.Min(120, 5 << Math.Min(fehlschlaege - 1, 5)));
+                        pause = TimeSpan.FromSeconds(Math.Min(120, 5 << Math.Min(fehlschlaege - 1, 5)));
                         lock (sperre)
                         {
                             noetig = e.Noetig;
                             frei = e.Frei;
                         }
                         Setze(Lage.Fehler, e.Art, e.Message.Length > 0 ? e.Message : e.Art.ToString());
-                        lock (sperre) nochmalUm = DateTime.UtcNow + rand;
+                        lock (sperre) nochmalUm = DateTime.UtcNow + pause;
                     }
                 }
                 catch (Exception e)
                 {
                     fehlschlaege++;
-                    rand = TimeSpan.FromSeconds(Math.Min(120, 5 << Math.Min(fehlschlaege - 1, 5)));
+                    pause = TimeSpan.FromSeconds(Math.Min(120, 5 << Math.Min(fehlschlaege - 1, 5)));
                     if (reparieren) Interlocked.Exchange(ref reparaturWunsch, 1);
                     Schreibe("Unerwartet: " + e);
                     Setze(Lage.Fehler, UpdateArt.Server, e.GetType().Name);
-                    lock (sperre) nochmalUm = DateTime.UtcNow + rand;
+                    lock (sperre) nochmalUm = DateTime.UtcNow + pause;
                 }
 
-                anstoss.WaitOne(rand);
+                anstoss.WaitOne(pause);
             }
         }
 
@@ -350,7 +350,7 @@ namespace BrataDex
             Kopf k;
             try
             {
-                k = Kopf.Lies(HoleAlles("/spiel/stand.txt", 8192, false));
+                k = Kopf.Lies(HoleAlles("/spiel/stand.txt", Kopf.GroesseMax, false));
             }
             catch (UpdateFehler e)
             {
@@ -359,9 +359,9 @@ namespace BrataDex
                 // Wer keine Verbindung hat und nichts braucht, wartet nicht
                 // auf den Server. Fehlt etwas, muss man hin.
                 if (lage == Lage.Bereit && !ersterLauf) return;
-                var liste0 = Dateiliste.Lies(LiesWennDa(ListenDatei()) ?? new byte[0], voriger);
-                var v0 = Vergleiche(liste0, false);
-                if (v0.Fehlt.Count > 0) throw;
+                var vorigeListe = Dateiliste.Lies(LiesWennDa(ListenDatei()) ?? new byte[0], voriger);
+                var vorigerVergleich = Vergleiche(vorigeListe, false);
+                if (vorigerVergleich.Fehlt.Count > 0) throw;
                 Schreibe("Offline, die Installation ist vollständig: " + voriger.Version);
                 ersterLauf = false;
                 Setze(Lage.Bereit);
@@ -405,14 +405,14 @@ namespace BrataDex
             var liste = Dateiliste.Lies(ListeHolen(k), k);
             Setze(Lage.Prueft);
 
-            var schon = Stopwatch.StartNew();
+            var pruefUhr = Stopwatch.StartNew();
             var v = Vergleiche(liste, reparieren);
             int repariert = reparieren ? v.Fehlt.Count : 0;
 
             // Bericht sofort aufschreiben und zeigen: bei Reparatur oder wenn
             // bei gleichem Stand etwas fehlt.
             var wirdGeladen = reparieren || (gleich && v.Fehlt.Count > 0);
-            var br = wirdGeladen ? BerichtBeginnen(k, liste, v, schon.Elapsed.TotalSeconds, reparieren) : null;
+            var laufBericht = wirdGeladen ? BerichtBeginnen(k, liste, v, pruefUhr.Elapsed.TotalSeconds, reparieren) : null;
             if (v.Fehlt.Count > 0 || v.Fremd.Count > 0) WarteAufSpielende();
             UpdateFehler abbruch = null;
             ladeFehler.Clear();
@@ -422,7 +422,7 @@ namespace BrataDex
                 if (v.Fehlt.Count > 0) Laden(v);
             }
             catch (UpdateFehler e) { abbruch = e; throw; }
-            finally { if (br != null && !br.Fertig) BerichtAbschliessen(br, v, abbruch); }
+            finally { if (laufBericht != null && !laufBericht.Fertig) BerichtAbschliessen(laufBericht, v, abbruch); }
             Merken(liste, v, k);
             ersterLauf = false;
 
@@ -449,7 +449,7 @@ namespace BrataDex
             try
             {
                 if (KontoDienst.PruefeUrl(Orte.Quelle) != null) return false;
-                var roh = HoleAlles("/spiel/launcher/neuigkeiten.txt", 512 * 1024, false);
+                var roh = HoleAlles(SignierteNeuigkeiten.Weg, SignierteNeuigkeiten.GroesseMax, false);
                 var server = SignierteNeuigkeiten.Lies(roh);
 
                 var alte = LiesWennDa(SignierteNeuigkeiten.Datei);
@@ -820,7 +820,7 @@ namespace BrataDex
                 a.Ziele.Add(e.Pfad);
             }
 
-            long benoetigt = arbeit.Values.Sum(a => a.Groesse * (long)a.Ziele.Count) + Reserve;
+            long benoetigt = arbeit.Values.Sum(a => a.Groesse * a.Ziele.Count) + Reserve;
             long frei = FreierPlatz();
             if (frei < benoetigt)
             {
@@ -841,8 +841,8 @@ namespace BrataDex
             Directory.CreateDirectory(Orte.Teile);
             geprueft.Clear();
 
-            var gleichzeitig = ServicePointManager.FindServicePoint(new Uri(Orte.Quelle));
-            gleichzeitig.ConnectionLimit = 10;
+            var dienstPunkt = ServicePointManager.FindServicePoint(new Uri(Orte.Quelle));
+            dienstPunkt.ConnectionLimit = 10;
 
             var warteschlange = new ConcurrentQueue<Auftrag>(arbeit.Values.OrderBy(a => a.Sha, StringComparer.Ordinal));
             UpdateFehler ersterFehler = null;
@@ -896,14 +896,14 @@ namespace BrataDex
                 }
             };
 
-            var fäden = new Thread[Faeden];
+            var faeden = new Thread[Faeden];
             for (int i = 0; i < Faeden; i++)
             {
-                fäden[i] = new Thread(arbeite)
+                faeden[i] = new Thread(arbeite)
                 { IsBackground = true, Name = "Laden " + i };
-                fäden[i].Start();
+                faeden[i].Start();
             }
-            foreach (var t in fäden) t.Join();
+            foreach (var t in faeden) t.Join();
             lock (merkSperre) merkNeu.Dispose();
             if (ersterFehler != null) throw ersterFehler;
         }
@@ -1168,10 +1168,10 @@ namespace BrataDex
                 LoescheStill(MerkDatei + ".neu");
 
                 // Erst die Liste, dann der Stand, denn "stand.txt" ist der Schalter.
-                var list = LiesWennDa(ListenDatei() + ".neu");
-                if (list != null && list.Length == k.ListeGroesse && Kopf.Sha(list) == k.ListeSha)
+                var neueListe = LiesWennDa(ListenDatei() + ".neu");
+                if (neueListe != null && neueListe.Length == k.ListeGroesse && Kopf.Sha(neueListe) == k.ListeSha)
                 {
-                    SchreibeAtomar(ListenDatei(), list);
+                    SchreibeAtomar(ListenDatei(), neueListe);
                     LoescheStill(ListenDatei() + ".neu");
                 }
                 SchreibeAtomar(Path.Combine(Orte.Stand, "stand.txt"), k.Roh);
@@ -1266,24 +1266,24 @@ namespace BrataDex
                 using (var antwort = new EventWaitHandle(false, EventResetMode.ManualReset,
                     StartZeichen(k.LauncherSha)))
                 {
-                    Process fend = null;
+                    Process neuerLauncher = null;
                     bool da = false;
-                    try { fend = Process.Start(start); da = antwort.WaitOne(30000); }
+                    try { neuerLauncher = Process.Start(start); da = antwort.WaitOne(30000); }
                     catch (Win32Exception) { /* wird als Nichtgestartet behandelt */ }
                     if (!da)
                     {
-                        if (fend != null)
+                        if (neuerLauncher != null)
                         {
-                            try { if (!fend.HasExited) fend.Kill(); fend.WaitForExit(5000); }
+                            try { if (!neuerLauncher.HasExited) neuerLauncher.Kill(); neuerLauncher.WaitForExit(5000); }
                             catch (InvalidOperationException) { /* schon weg */ }
                             catch (Win32Exception) { }
-                            fend.Dispose();
+                            neuerLauncher.Dispose();
                         }
                         File.Delete(Orte.Exe);
                         File.Move(alt, Orte.Exe);
                         throw new UpdateFehler(UpdateArt.Schreiben, "Neuer Launcher meldet sich nicht");
                     }
-                    if (fend != null) fend.Dispose();
+                    if (neuerLauncher != null) neuerLauncher.Dispose();
                 }
             }
             catch (IOException e) { throw AlsSchreibfehler(e); }

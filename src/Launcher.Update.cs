@@ -30,8 +30,8 @@ namespace BrataDex
             case UpdateArt.Beschaedigt:
                 return "Eine Datei ist beschädigt angekommen. Sie wird neu geladen.";
             case UpdateArt.PlatteVoll:
-                return b.NotigMb > 0
-                    ? "Nicht genug Platz auf der Festplatte: " + b.NotigMb + " MB nötig, " + b.FreiMb + " MB frei."
+                return b.NoetigMb > 0
+                    ? "Nicht genug Platz auf der Festplatte: " + b.NoetigMb + " MB nötig, " + b.FreiMb + " MB frei."
                     : "Die Festplatte ist voll. Bitte mache Platz frei.";
             case UpdateArt.Schreiben:
                 return "Eine Spieldatei lässt sich nicht schreiben. Bitte schließe andere Programme, die sie benutzen.";
@@ -261,7 +261,7 @@ namespace BrataDex
             pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Laedt, Geladen = 1024L << 20, Gesamt = 4096L << 20, MbProSekunde = 12.3, SekundenRest = 30 }, ansicht + "laedt");
             pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Wartet }, ansicht + "wartet");
             pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.LauncherNeu }, ansicht + "launcher");
-            foreach (UpdateArt art in Enum.GetValues(typeof(UpdateArt))) { pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = art, NochmalIn = 120, NotigMb = 99999, FreiMb = 99999 }, ansicht + "fehler-" + art); }
+            foreach (UpdateArt art in Enum.GetValues(typeof(UpdateArt))) { pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = art, NochmalIn = 120, NoetigMb = 99999, FreiMb = 99999 }, ansicht + "fehler-" + art); }
             pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = UpdateArt.PlatteVoll, NochmalIn = 120 }, ansicht + "fehler-voll");
             pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Ergebnis = "Das Spiel ist in Ordnung." }, ansicht + "repariert");
             pruefe(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Ergebnis = "12345 Dateien wurden repariert." }, ansicht + "repariert-zahl");
@@ -283,7 +283,7 @@ namespace BrataDex
         pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Laedt, Bericht = voll }, "bericht-laedt");
         pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Wartet, Bericht = voll }, "bericht-wartet");
         pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Bereit, Bericht = BeispielBericht(903, 2) }, "bericht-fertig");
-        foreach (UpdateArt art in Enum.GetValues(typeof(UpdateArt))) { pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = art, NotigMb = 99999, FreiMb = 99999, Bericht = BeispielBericht(904, 3) }, "bericht-fehler-" + art); }
+        foreach (UpdateArt art in Enum.GetValues(typeof(UpdateArt))) { pruefeBericht(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = art, NoetigMb = 99999, FreiMb = 99999, Bericht = BeispielBericht(904, 3) }, "bericht-fehler-" + art); }
         foreach (Knopf knopf in new Knopf[] { bReparieren, bBerichtKopieren, bBerichtDatei, bBerichtZu })
         {
             foreach (string wort in knopf == bBerichtKopieren ? new[] { "Copy list", "Copied" } : new[] { knopf.Text })
@@ -325,7 +325,7 @@ namespace BrataDex
             "Zurück", NeuigkeitenLeerText, NeuigkeitenFehlenText
         };
         satz.AddRange(DesignTexte());
-        foreach (UpdateArt a in Enum.GetValues(typeof(UpdateArt))) { satz.Add(Grundtext(new Aktualisierer.Bild { Art = a, NotigMb = 12, FreiMb = 34 })); }
+        foreach (UpdateArt a in Enum.GetValues(typeof(UpdateArt))) { satz.Add(Grundtext(new Aktualisierer.Bild { Art = a, NoetigMb = 12, FreiMb = 34 })); }
         return satz.Distinct().ToArray();
     }
 
@@ -372,7 +372,7 @@ namespace BrataDex
         Foto(datei, "11_keine_verbindung");
         setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = UpdateArt.Signatur, NochmalIn = 40 });
         Foto(datei, "12_signatur_falsch");
-        setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = UpdateArt.PlatteVoll, NotigMb = 3920, FreiMb = 812, NochmalIn = 60 });
+        setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.Fehler, Art = UpdateArt.PlatteVoll, NoetigMb = 3920, FreiMb = 812, NochmalIn = 60 });
         Foto(datei, "13_platte_voll");
         setze(new Aktualisierer.Bild { Lage = Aktualisierer.Lage.LauncherNeu });
         Foto(datei, "14_launcher_neu");

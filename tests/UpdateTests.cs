@@ -288,8 +288,8 @@ namespace BrataDex.Tests
             var a = Starte(frei: 1000);
             var b = Warte(a, x => x.Lage == Aktualisierer.Lage.Fehler, "Fehler");
             Assert.Equal(UpdateArt.PlatteVoll, b.Art);
-            Assert.True(b.NotigMb >= 100 && b.FreiMb == 0);
-            Assert.Equal("Nicht genug Platz auf der Festplatte: " + b.NotigMb + " MB nötig, 0 MB frei.", Launcher.Grundtext(b));
+            Assert.True(b.NoetigMb >= 100 && b.FreiMb == 0);
+            Assert.Equal("Nicht genug Platz auf der Festplatte: " + b.NoetigMb + " MB nötig, 0 MB frei.", Launcher.Grundtext(b));
             Assert.False(File.Exists(Im("dro_client.exe")));
 
             a.PruefFrei = -1;
