@@ -16,10 +16,10 @@ namespace BrataDex
         // Ein bisschen Spielraum fuer die Uhren und das Einschreiben der Datei:
         // Dateien, die bis zu diesem Wert vor dem Start geschrieben wurden, zaehlen
         // noch als frisch.
-        private static readonly TimeSpan Spiel = TimeSpan.FromSeconds(3);
+        private static readonly TimeSpan Spielraum = TimeSpan.FromSeconds(3);
 
         // Die Muster, an denen ein Fehlereintrag im Spiellog erkannt wird.
-        private static readonly string[] Zeichen = { "NEBULA ASSERTION", "Application Error" };
+        private static readonly string[] Muster = { "NEBULA ASSERTION", "Application Error" };
 
         // Gelesen werden nur die letzten 64 KB des Spiellogs.
         private const int Fenster = 64 * 1024;
@@ -40,7 +40,7 @@ namespace BrataDex
             try
             {
                 return new DirectoryInfo(heim).GetFiles("dro_client_*.dmp")
-                    .Any(f => f.LastWriteTime >= start - Spiel);
+                    .Any(f => f.LastWriteTime >= start - Spielraum);
             }
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }
@@ -53,16 +53,16 @@ namespace BrataDex
             try
             {
                 var datei = new FileInfo(Spiellog.Datei(heim));
-                if (!datei.Exists || datei.LastWriteTime < start - Spiel) return false;
+                if (!datei.Exists || datei.LastWriteTime < start - Spielraum) return false;
                 string text;
                 using (var s = new FileStream(datei.FullName, FileMode.Open, FileAccess.Read,
                                               FileShare.ReadWrite | FileShare.Delete))
                 {
                     if (s.Length > Fenster) s.Seek(-Fenster, SeekOrigin.End);
-                    var byteListe = new byte[Math.Max(0, s.Length - s.Position)];
-                    int y = 0, rest;
-                    while (y < byteListe.Length && (rest = s.Read(byteListe, y, byteListe.Length - y)) > 0) y += rest;
-                    text = Encoding.UTF8.GetString(byteListe, 0, y);
+                    var roh = new byte[Math.Max(0, s.Length - s.Position)];
+                    int gelesen = 0, stueck;
+                    while (gelesen < roh.Length && (stueck = s.Read(roh, gelesen, roh.Length - gelesen)) > 0) gelesen += stueck;
+                    text = Encoding.UTF8.GetString(roh, 0, gelesen);
                 }
                 var zeilen = text.Replace("\r\n", "\n").Split('\n');
                 int von = Math.Max(0, zeilen.Length - LogZeilen);
@@ -78,7 +78,7 @@ namespace BrataDex
                     }
                 }
 
-                return zeilen.Skip(von).Any(z => Zeichen.Any(m => z.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0));
+                return zeilen.Skip(von).Any(z => Muster.Any(m => z.IndexOf(m, StringComparison.OrdinalIgnoreCase) >= 0));
             }
             catch (IOException) { return false; }
             catch (UnauthorizedAccessException) { return false; }

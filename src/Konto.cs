@@ -62,30 +62,30 @@ namespace BrataDex
                     return KontoUrl.Trim().TrimEnd('/');
                 string a = (Adresse ?? "").Trim();
                 IPAddress ip;
-                bool dererAufDiesemRechner = String.Equals(a, "localhost",
+                bool aufDiesemRechner = String.Equals(a, "localhost",
                     StringComparison.OrdinalIgnoreCase) ||
                     (IPAddress.TryParse(a, out ip) && IPAddress.IsLoopback(ip));
-                if (!dererAufDiesemRechner)
+                if (!aufDiesemRechner)
                     return "https://" + a;
                 return "http://127.0.0.1:" + KontoPort;
             }
         }
         public string ClientAdresse()
         {
-            string wort = (Adresse ?? "").Trim();
+            string adresse = (Adresse ?? "").Trim();
             IPAddress ip;
-            if (IPAddress.TryParse(wort, out ip))
-                return wort;
+            if (IPAddress.TryParse(adresse, out ip))
+                return adresse;
             try
             {
-                foreach (IPAddress a in Dns.GetHostAddresses(wort))
+                foreach (IPAddress a in Dns.GetHostAddresses(adresse))
                     if (a.AddressFamily == AddressFamily.InterNetwork)
                         return a.ToString();
             }
             catch (SocketException) { }
             catch (ArgumentException) { }
             throw new InvalidOperationException(
-                "Die Adresse " + wort + " lässt sich nicht auflösen.");
+                "Die Adresse " + adresse + " lässt sich nicht auflösen.");
         }
         public void LadePorts()
         {
@@ -96,11 +96,11 @@ namespace BrataDex
             {
                 // Nur, wenn der Host der eigene Rechner ist, steht ein Ziel im
                 // Eintrag.
-                bool mir = Adresse == "127.0.0.1" || Adresse == "localhost";
-                Konsole = (mir && File.Exists(KonfigDatei))
+                bool eigenerRechner = Adresse == "127.0.0.1" || Adresse == "localhost";
+                Konsole = (eigenerRechner && File.Exists(KonfigDatei))
                           ? k.Zahl("service", "console_port", Standard[3]) : 0;
-                Figuren = mir ? k.Zahl("service", "character_port", Standard[1]) : 0;
-                Karten = mir ? k.Zahl("service", "map_port", Standard[2]) : 0;
+                Figuren = eigenerRechner ? k.Zahl("service", "character_port", Standard[1]) : 0;
+                Karten = eigenerRechner ? k.Zahl("service", "map_port", Standard[2]) : 0;
                 return;
             }
             Login = ProbeLogin > 0 ? ProbeLogin
@@ -305,15 +305,15 @@ namespace BrataDex
                     byte[] daten = new UTF8Encoding(false).GetBytes(Json.Serialize(inhalt));
                     r.ContentType = "application/json";
                     r.ContentLength = daten.Length;
-                    using (var korb = r.GetRequestStream())
-                        korb.Write(daten, 0, daten.Length);
+                    using (var strom = r.GetRequestStream())
+                        strom.Write(daten, 0, daten.Length);
                 }
                 using (HttpWebResponse antwort = (HttpWebResponse)r.GetResponse())
                     Lies(antwort, a);
             }
-            catch (WebException fehler2)
+            catch (WebException webFehler)
             {
-                var antwort = fehler2.Response as HttpWebResponse;
+                var antwort = webFehler.Response as HttpWebResponse;
                 if (antwort != null)
                 {
                     using (antwort)
@@ -325,9 +325,9 @@ namespace BrataDex
                 else
                 {
                     a.KeineVerbindung = true;
-                    a.Fehler = fehler2.Status == WebExceptionStatus.TrustFailure
+                    a.Fehler = webFehler.Status == WebExceptionStatus.TrustFailure
                         ? "Das Zertifikat des Kontodienstes ist nicht gültig. Nichts wurde gesendet."
-                        : fehler2.Status == WebExceptionStatus.SecureChannelFailure
+                        : webFehler.Status == WebExceptionStatus.SecureChannelFailure
                             ? "Keine sichere Verbindung zum Kontodienst. Nichts wurde gesendet."
                             : "Der Kontodienst ist nicht erreichbar.";
                 }
@@ -373,7 +373,7 @@ namespace BrataDex
                         a.Code = a.Fehler;
                         a.Fehler = a.Text("text");
                     }
-                    a.Warte = (int)Math.Max(0, Math.Min((long)int.MaxValue, a.Zahl("warte")));
+                    a.Warte = (int)Math.Max(0, Math.Min(int.MaxValue, a.Zahl("warte")));
                     int sekunden;
                     if (a.Warte == 0 && int.TryParse(antwort.Headers["Retry-After"],
                         NumberStyles.Integer, CultureInfo.InvariantCulture, out sekunden)
@@ -397,19 +397,19 @@ namespace BrataDex
         public static KontoLage Lage(string basis)
         {
             KontoAntwort a = Rufe(basis, "/status", null, null, 4000);
-            bool dader = a.Ok && a.Text("dienst") == "konten";
+            bool dienstDa = a.Ok && a.Text("dienst") == "konten";
             return new KontoLage
             {
-                Da = dader,
-                Email = dader && a.Wahr("email"),
-                EmailPflichtAb = dader ? a.Zahl("email_pflicht_ab") : 0,
-                Registrierung = dader && a.Daten.ContainsKey("registrierung")
+                Da = dienstDa,
+                Email = dienstDa && a.Wahr("email"),
+                EmailPflichtAb = dienstDa ? a.Zahl("email_pflicht_ab") : 0,
+                Registrierung = dienstDa && a.Daten.ContainsKey("registrierung")
                     && a.Daten["registrierung"] is bool && (bool)a.Daten["registrierung"],
-                Einladung = dader && a.Daten.ContainsKey("einladung")
+                Einladung = dienstDa && a.Daten.ContainsKey("einladung")
                     && a.Daten["einladung"] is bool && (bool)a.Daten["einladung"],
-                Zugang = dader ? a.Text("zugang") : "",
-                Warteliste = dader && a.Wahr("warteliste"),
-                Spieler = dader && a.Daten.ContainsKey("spieler")
+                Zugang = dienstDa ? a.Text("zugang") : "",
+                Warteliste = dienstDa && a.Wahr("warteliste"),
+                Spieler = dienstDa && a.Daten.ContainsKey("spieler")
                     && a.Daten["spieler"] is int ? (int)a.Daten["spieler"] : -1
             };
         }
@@ -462,17 +462,17 @@ namespace BrataDex
                     Konto = Convert.ToInt64(wert["konto"]),
                     Url = Convert.ToString(wert["url"])
                 };
-                object zuletzt;
-                if (wert.TryGetValue("email_bekannt", out zuletzt)
-                    && zuletzt is bool && (bool)zuletzt)
+                object feld;
+                if (wert.TryGetValue("email_bekannt", out feld)
+                    && feld is bool && (bool)feld)
                 {
                     s.EmailBekannt = true;
-                    s.Email = wert.TryGetValue("email", out zuletzt) && zuletzt != null
-                        ? Convert.ToString(zuletzt) : "";
-                    s.EmailBestaetigt = wert.TryGetValue("email_bestaetigt", out zuletzt)
-                        && zuletzt is bool && (bool)zuletzt;
-                    s.EmailPflichtAb = wert.TryGetValue("email_pflicht_ab", out zuletzt)
-                        && zuletzt != null ? Convert.ToInt64(zuletzt,
+                    s.Email = wert.TryGetValue("email", out feld) && feld != null
+                        ? Convert.ToString(feld) : "";
+                    s.EmailBestaetigt = wert.TryGetValue("email_bestaetigt", out feld)
+                        && feld is bool && (bool)feld;
+                    s.EmailPflichtAb = wert.TryGetValue("email_pflicht_ab", out feld)
+                        && feld != null ? Convert.ToInt64(feld,
                         CultureInfo.InvariantCulture) : 0;
                 }
                 if (String.Equals(s.Url, url, StringComparison.OrdinalIgnoreCase))
@@ -592,12 +592,12 @@ namespace BrataDex
         // wird nichts bestätigt.
         public static string SchluesselXml()
         {
-            using (Stream korb = System.Reflection.Assembly.GetExecutingAssembly()
+            using (Stream strom = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream("RtD.SpielerSchluessel"))
             {
-                if (korb == null) return null;
-                using (var lese = new StreamReader(korb, new UTF8Encoding(false)))
-                    return lese.ReadToEnd();
+                if (strom == null) return null;
+                using (var leser = new StreamReader(strom, new UTF8Encoding(false)))
+                    return leser.ReadToEnd();
             }
         }
         public static bool Stimmt(byte[] daten, byte[] unterschrift)

@@ -41,12 +41,12 @@ namespace BrataDex {
         // dem schliessenden Zeichen.
         static void Teile(string text, out string wert, out string rest) {
             int pos = text.Length;
-            string i = text.TrimStart();
-            int rand = text.Length - i.Length;
-            if (i.StartsWith("\"") || i.StartsWith("'")) { Match s = Regex.Match(i, i[0] == '"' ? "^" + Zeichenkette : "^'[^']*'"); pos = s.Success ? rand + s.Length : text.Length; }
-            else if (i.StartsWith("[")) {
+            string getrimmt = text.TrimStart();
+            int rand = text.Length - getrimmt.Length;
+            if (getrimmt.StartsWith("\"") || getrimmt.StartsWith("'")) { Match s = Regex.Match(getrimmt, getrimmt[0] == '"' ? "^" + Zeichenkette : "^'[^']*'"); pos = s.Success ? rand + s.Length : text.Length; }
+            else if (getrimmt.StartsWith("[")) {
                 // Die Klammer, die die erste schliesst; Klammern in Zeichenketten zaehlen nicht.
-                string ohne = Regex.Replace(i, Zeichenkette + "|'[^']*'", s => new string('x', s.Length));
+                string ohne = Regex.Replace(getrimmt, Zeichenkette + "|'[^']*'", s => new string('x', s.Length));
                 int ende = -1, tiefe = 0;
                 for (int j = 0; j < ohne.Length && ende < 0; j++) if (ohne[j] == '[') tiefe++; else if (ohne[j] == ']' && --tiefe == 0) ende = j;
                 pos = ende > 0 ? rand + ende + 1 : text.Length;
@@ -69,7 +69,7 @@ namespace BrataDex {
             int kopf = zeilen.FindIndex(z => z.Split('#')[0].Trim() == "[" + tabelle + "]");
             if (kopf < 0) { zeilen.Add(""); zeilen.Add("[" + tabelle + "]"); kopf = zeilen.Count - 1; }
             zeilen.Insert(kopf + 1, name + " = " + roh);
-            foreach (Regel other in Regeln) if (other.Zeile > kopf) other.Zeile++;
+            foreach (Regel andere in Regeln) if (andere.Zeile > kopf) andere.Zeile++;
             Regeln.Add(new Regel { Tabelle = tabelle, Name = name, Roh = roh, Vorher = roh, Zeile = kopf + 1 });
         }
 

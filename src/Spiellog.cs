@@ -69,9 +69,9 @@ namespace BrataDex {
             if (ordner == null) return "";
             string v = "";
             try {
-                string rest = Lies(Datei(ordner), false, 4096);
-                Match m = Regex.Match(rest, @"App Version:[ \t]*([^\r\n]+)");
-                if (m.Success) v = m.Groups[1].Value.Trim() + (Regex.Match(rest, @"App Timestamp:\s*([^\r\n]+)").Success? " ("+Regex.Match(rest,@"App Timestamp:\s*([^\r\n]+)").Groups[1].Value.Trim()+")" : "");
+                string kopf = Lies(Datei(ordner), false, 4096);
+                Match m = Regex.Match(kopf, @"App Version:[ \t]*([^\r\n]+)");
+                if (m.Success) v = m.Groups[1].Value.Trim() + (Regex.Match(kopf, @"App Timestamp:\s*([^\r\n]+)").Success? " ("+Regex.Match(kopf,@"App Timestamp:\s*([^\r\n]+)").Groups[1].Value.Trim()+")" : "");
             } catch (IOException) { } catch (UnauthorizedAccessException) { }
             try {
                 using (var sha = SHA256.Create())
@@ -84,8 +84,8 @@ namespace BrataDex {
 
         // Eine Zeile ohne Startaufruf, Zugangsnummern, Kennungen und Benutzernamen.
         public static string Saeubern(string zeile) {
-            int stumm = zeile.IndexOf("Command Line", StringComparison.OrdinalIgnoreCase);
-            if (stumm >= 0) zeile = zeile.Substring(0, stumm) + "Command Line Args: [removed]";
+            int befehl = zeile.IndexOf("Command Line", StringComparison.OrdinalIgnoreCase);
+            if (befehl >= 0) zeile = zeile.Substring(0, befehl) + "Command Line Args: [removed]";
             zeile = Schalter.Replace(zeile, "$1[removed]");
             zeile = Traeger.Replace(zeile, "$1[removed]");
             zeile = Kennung.Replace(zeile, "[id]");
