@@ -19,8 +19,8 @@ namespace BrataDex
             {
                 throw new UpdateFehler(UpdateArt.Beschaedigt, "Liste passt nicht zum Stand");
             }
-            List<Eintrag> e = new List<Eintrag>((int)Math.Min(k.Dateien, 1000000));
-            HashSet<string> s = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            List<Eintrag> eintraege = new List<Eintrag>((int)Math.Min(k.Dateien, 1000000));
+            HashSet<string> pfade = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             long gesamt = 0;
             bool haupt = false;
             try
@@ -38,38 +38,38 @@ namespace BrataDex
                         {
                             throw new UpdateFehler(UpdateArt.Liste, "Zeile unlesbar");
                         }
-                        Eintrag x = new Eintrag();
-                        x.Sha = zeile.Substring(0, a);
-                        x.Pfad = zeile.Substring(c + 1);
-                        if (!long.TryParse(zeile.Substring(a + 1, b - a - 1), NumberStyles.None, CultureInfo.InvariantCulture, out x.Groesse)
-                                || !long.TryParse(zeile.Substring(b + 1, c - b - 1), NumberStyles.None, CultureInfo.InvariantCulture, out x.Laenge)
-                                || x.Laenge > x.Groesse)
+                        Eintrag eintrag = new Eintrag();
+                        eintrag.Sha = zeile.Substring(0, a);
+                        eintrag.Pfad = zeile.Substring(c + 1);
+                        if (!long.TryParse(zeile.Substring(a + 1, b - a - 1), NumberStyles.None, CultureInfo.InvariantCulture, out eintrag.Groesse)
+                                || !long.TryParse(zeile.Substring(b + 1, c - b - 1), NumberStyles.None, CultureInfo.InvariantCulture, out eintrag.Laenge)
+                                || eintrag.Laenge > eintrag.Groesse)
                         {
                             throw new UpdateFehler(UpdateArt.Liste, "Zahl unlesbar");
                         }
-                        foreach (char ch in x.Sha)
+                        foreach (char ch in eintrag.Sha)
                         {
                             if ((ch < '0' || ch > '9') && (ch < 'a' || ch > 'f'))
                             {
                                 throw new UpdateFehler(UpdateArt.Liste, "Prüfsumme unlesbar");
                             }
                         }
-                        string fehler = ListenPfad.Fehler(x.Pfad);
+                        string fehler = ListenPfad.Fehler(eintrag.Pfad);
                         if (fehler != null)
                         {
-                            throw new UpdateFehler(UpdateArt.Liste, "Pfad " + x.Pfad + ": " + fehler);
+                            throw new UpdateFehler(UpdateArt.Liste, "Pfad " + eintrag.Pfad + ": " + fehler);
                         }
-                        ListenPfad.Voll(Orte.Spiel, x.Pfad);
-                        if (!s.Add(x.Pfad))
+                        ListenPfad.Voll(Orte.Spiel, eintrag.Pfad);
+                        if (!pfade.Add(eintrag.Pfad))
                         {
-                            throw new UpdateFehler(UpdateArt.Liste, "Pfad doppelt: " + x.Pfad);
+                            throw new UpdateFehler(UpdateArt.Liste, "Pfad doppelt: " + eintrag.Pfad);
                         }
-                        if (string.Equals(x.Pfad, "dro_client.exe", StringComparison.OrdinalIgnoreCase))
+                        if (string.Equals(eintrag.Pfad, "dro_client.exe", StringComparison.OrdinalIgnoreCase))
                         {
                             haupt = true;
                         }
-                        gesamt += x.Groesse;
-                        e.Add(x);
+                        gesamt += eintrag.Groesse;
+                        eintraege.Add(eintrag);
                     }
                 }
             }
@@ -81,19 +81,19 @@ namespace BrataDex
             {
                 throw new UpdateFehler(UpdateArt.Liste, "Liste nicht UTF-8");
             }
-            foreach (string p in s)
+            foreach (string p in pfade)
             {
                 int i = p.IndexOf('/');
                 while (i >= 0)
                 {
-                    if (s.Contains(p.Substring(0, i)))
+                    if (pfade.Contains(p.Substring(0, i)))
                     {
                         throw new UpdateFehler(UpdateArt.Liste, "Pfad ist zugleich Ordner: " + p);
                     }
                     i = p.IndexOf('/', i + 1);
                 }
             }
-            if (e.Count != k.Dateien || gesamt != k.Bytes)
+            if (eintraege.Count != k.Dateien || gesamt != k.Bytes)
             {
                 throw new UpdateFehler(UpdateArt.Liste, "Anzahl oder Größe passt nicht zum Stand");
             }
@@ -101,7 +101,7 @@ namespace BrataDex
             {
                 throw new UpdateFehler(UpdateArt.Liste, "dro_client.exe fehlt");
             }
-            return e;
+            return eintraege;
         }
     }
 }
