@@ -101,16 +101,16 @@ namespace BrataDex
     {
         public Lampe Zustand;
         public bool Knapp;
-        string under = "";
+        string unterzeile = "";
         public string Unter
         {
-            get { return under; }
-            set { if (under != value) { under = value ?? ""; Invalidate(); } }
+            get { return unterzeile; }
+            set { if (unterzeile != value) { unterzeile = value ?? ""; Invalidate(); } }
         }
         public void Setze(Lampe zustand, string text, string unter)
         {
             if (Zustand == zustand && Text == text && Unter == (unter ?? "")) return;
-            Zustand = zustand; Text = text; under = unter ?? ""; Invalidate();
+            Zustand = zustand; Text = text; unterzeile = unter ?? ""; Invalidate();
         }
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -128,12 +128,12 @@ namespace BrataDex
                 Theme.Schrift(g, Text, Theme.Text(12, FontStyle.Bold), Theme.LabelHell,
                     new Rectangle(x, 0, Width - x, Height),
                     StringAlignment.Near, StringAlignment.Center, true, false, false);
-                Theme.Schrift(g, under, Theme.Text(11, FontStyle.Regular), Theme.LabelMatt,
+                Theme.Schrift(g, unterzeile, Theme.Text(11, FontStyle.Regular), Theme.LabelMatt,
                     new Rectangle(x, 0, Width - x, Height),
                     StringAlignment.Far, StringAlignment.Center, true, false, false);
                 return;
             }
-            if (under.Length == 0)
+            if (unterzeile.Length == 0)
             {
                 // Eine Zeile: mittig neben der Leuchte.
                 Theme.Schrift(g, Text, Theme.Text(13, FontStyle.Bold), Theme.Pergament,
@@ -144,7 +144,7 @@ namespace BrataDex
             Theme.Schrift(g, Text, Theme.Text(13, FontStyle.Bold), Theme.Pergament,
                 new Rectangle(x, 0, Width - x, Height / 2 + Theme.S(1)),
                 StringAlignment.Near, StringAlignment.Far, true, false, false);
-            Theme.Schrift(g, under, Theme.Text(11.5f), Theme.Matt,
+            Theme.Schrift(g, unterzeile, Theme.Text(11.5f), Theme.Matt,
                 new Rectangle(x, Height / 2 + Theme.S(2), Width - x, Height / 2 - Theme.S(2)),
                 StringAlignment.Near, StringAlignment.Near, true, false, false);
         }
@@ -254,11 +254,11 @@ namespace BrataDex
     // Haken: ein von Hand gemaltes Ankreuzfeld mit Beschriftung — Maus und Tastatur
     internal class Haken : Flaeche
     {
-        bool on;
+        bool an;
         public bool An
         {
-            get { return on; }
-            set { if (on != value) { on = value; Invalidate(); if (Geaendert != null) Geaendert(this, EventArgs.Empty); } }
+            get { return an; }
+            set { if (an != value) { an = value; Invalidate(); if (Geaendert != null) Geaendert(this, EventArgs.Empty); } }
         }
         public event EventHandler Geaendert;
         public Haken() { Cursor = Cursors.Hand; Tastatur(true); }
@@ -274,11 +274,11 @@ namespace BrataDex
             Theme.Quality(g);
             int groesse = Theme.S(18);
             // bei Rechtslauf steht das Kaestchen rechts
-            bool links = Sprache.Rechtslaeufig;
-            Theme.Kasten(g, new Rectangle(links ? Width - groesse : 0, (Height - groesse) / 2,
-                groesse, groesse), on, Hover, Enabled);
+            bool kastenRechts = Sprache.Rechtslaeufig;
+            Theme.Kasten(g, new Rectangle(kastenRechts ? Width - groesse : 0, (Height - groesse) / 2,
+                groesse, groesse), an, Hover, Enabled);
             Theme.Schrift(g, Text, Theme.Text(13f), Enabled ? (Hover ? Theme.LabelHell : Theme.Pergament) : Theme.Matt,
-                new Rectangle(links ? 0 : Theme.S(28), 0, Width - Theme.S(28), Height),
+                new Rectangle(kastenRechts ? 0 : Theme.S(28), 0, Width - Theme.S(28), Height),
                 StringAlignment.Near, StringAlignment.Center, false, false, false);
         }
         public override int WunschBreite(Graphics g)
@@ -428,11 +428,11 @@ namespace BrataDex
         public override int WunschBreite(Graphics g)
         {
             if (!Modern) return 0;
-            int ins = 0;
+            int breitester = 0;
             foreach (string w in Werte)
-                ins = Math.Max(ins, (int)Theme.Mass(g,
+                breitester = Math.Max(breitester, (int)Theme.Mass(g,
                     Anzeige != null ? Anzeige(w) : w, PillenSchrift, 100000).Width);
-            return Theme.S(12) + Globus + Theme.S(8) + ins + Theme.S(24) + Theme.S(4);
+            return Theme.S(12) + Globus + Theme.S(8) + breitester + Theme.S(24) + Theme.S(4);
         }
         void MaleInhalt(PaintEventArgs e)
         {
@@ -445,8 +445,8 @@ namespace BrataDex
                 float ax = Width - Theme.S(22);
                 float cy = Height / 2f;
                 float ar = Theme.S(4);
-                using (Brush puk = new SolidBrush(Hover ? Theme.Gold : Theme.Bronze))
-                    g.FillPolygon(puk, new PointF[]
+                using (Brush pinsel = new SolidBrush(Hover ? Theme.Gold : Theme.Bronze))
+                    g.FillPolygon(pinsel, new PointF[]
                     {
                         new PointF(ax - ar, cy + ar * 0.6f), new PointF(ax + ar, cy + ar * 0.6f), new PointF(ax, cy - ar * 0.8f)
                     });

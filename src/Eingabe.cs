@@ -35,7 +35,7 @@ namespace BrataDex
         /// </summary>
         bool erzwungen;
         public bool FokusErzwungen { get => erzwungen; set { erzwungen = value; Invalidate(); } }
-        bool Hat => Feld.Focused || erzwungen;
+        bool Leuchtet => Feld.Focused || erzwungen;
 
         /// <summary>Bestätigung nach außen – etwa für den Enter im zweiten Feld eines Paars.</summary>
         public void Bestaetigen()
@@ -108,9 +108,9 @@ namespace BrataDex
         protected override void OnLayout(LayoutEventArgs e)
         {
             base.OnLayout(e);
-            int fuss = Theme.S(gross ? 21 : 17);
-            Feld.Bounds = new Rectangle(Theme.S(gross ? 12 : 15), (Height - fuss) / 2,
-                Width - Theme.S(gross ? 24 : 30), fuss);
+            int hoehe = Theme.S(gross ? 21 : 17);
+            Feld.Bounds = new Rectangle(Theme.S(gross ? 12 : 15), (Height - hoehe) / 2,
+                Width - Theme.S(gross ? 24 : 30), hoehe);
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -119,11 +119,11 @@ namespace BrataDex
             Theme.Quality(g);
             if (gross)
             {
-                Theme.Eingabefeld(g, ClientRectangle, Hat, Hover);
+                Theme.Eingabefeld(g, ClientRectangle, Leuchtet, Hover);
                 return;
             }
             Theme.Male(g, Theme.Neun("banner", Width, Height, 22, 14, 22, 14, 0.8f), ClientRectangle, 1f, false);
-            if (Hat) Theme.Fokus(g, Rectangle.Inflate(ClientRectangle, -Theme.S(3), -Theme.S(3)));
+            if (Leuchtet) Theme.Fokus(g, Rectangle.Inflate(ClientRectangle, -Theme.S(3), -Theme.S(3)));
         }
 
         protected override void OnClick(EventArgs e)

@@ -126,27 +126,27 @@ namespace BrataDex
                         Theme.Eingepasst(g, Symbol, new Rectangle(Theme.S(11), Theme.S(9) + d, sd, sd), Enabled ? 1f : 0.5f, !Enabled);
                         x = sd + Theme.S(7);
                     }
-                    Color t = !Enabled ? Color.FromArgb(120, 110, 92) : (Gewaehlt ? Theme.Gold : Color.FromArgb(244, 214, 150));
+                    Color schriftFarbe = !Enabled ? Color.FromArgb(120, 110, 92) : (Gewaehlt ? Theme.Gold : Color.FromArgb(244, 214, 150));
                     if (Pfeil)
                     {
                         int pfeilfeld = Theme.S(22);
                         Font passend = Passend(g, r.Width - Theme.S(18) - pfeilfeld);  // wo das Wort nicht passt: kleinere Schrift
                         int breite = (int)Math.Ceiling(Theme.Mass(g, Text, passend, 100000, false).Width) + Theme.S(2);
                         int tx = Math.Max(Theme.S(8), (r.Width - breite - pfeilfeld) / 2);   // Schrift und Winkel gemeinsam zentriert
-                        Theme.Schrift(g, Text, passend, t, new Rectangle(tx, d, breite, r.Height),
+                        Theme.Schrift(g, Text, passend, schriftFarbe, new Rectangle(tx, d, breite, r.Height),
                             StringAlignment.Near, StringAlignment.Center, true, false, false);
                         Theme.Winkel(g, new PointF(tx + breite + pfeilfeld / 2f + Theme.S(2), r.Height / 2f + d),
                             Theme.S(4), Offen ? 1 : 0, Enabled ? ((lichtKante || Offen) ? Theme.Gold : Theme.Bronze) : Color.FromArgb(120, 110, 92),
                             Math.Max(1.5f, Theme.S(1.7)));
                     }
-                    else Theme.Schrift(g, Text, Einpassen ? Passend(g, r.Width - x - Theme.S(18)) : TextFont, t, new Rectangle(x, d, r.Width - x, r.Height),
+                    else Theme.Schrift(g, Text, Einpassen ? Passend(g, r.Width - x - Theme.S(18)) : TextFont, schriftFarbe, new Rectangle(x, d, r.Width - x, r.Height),
                         StringAlignment.Center, StringAlignment.Center, true, false, false);
                     break;
             }
         }
 
         // Die Goldplatte mit ihrem Hof rundum - beide folgen dem Glanz.
-        private void MaleGold(Graphics g, int nudge)
+        private void MaleGold(Graphics g, int versatz)
         {
             Rectangle r = Platte;
             float w = Takt.Erlaubt ? glanz : GlanzZiel;
@@ -156,33 +156,33 @@ namespace BrataDex
                 Theme.Hof(g, r, eck, Color.FromArgb(255, 206, 110), Down ? 0.35f : w, Theme.S(Hof) - 1);
             Theme.GoldKnopf(g, r, w, Down && Enabled, Enabled, eck);
             Color f = Theme.GoldKnopfSchrift(Enabled);
-            int w2 = r.Width - Theme.S(28);
+            int platz = r.Width - Theme.S(28);
             if (Dreieck)
             {
                 // Spitze und Schrift gemeinsam mittig im Knopf
-                int spd = DreieckBreite; int spi = Theme.S(12);
-                Font sf = Passend(g, w2 - spd - spi);
-                int sb = (int)Math.Ceiling(Theme.Mass(g, Text, sf, 100000, false).Width) + Theme.S(2);
-                spd = (int)(sf.Size * 0.55f);  // die Spitze folgt der eingepassten Schrift
-                int x = r.X + (r.Width - sb - spd - spi) / 2;
-                int my = r.Y + r.Height / 2 + nudge;
+                int spitze = DreieckBreite; int luft = Theme.S(12);
+                Font schrift = Passend(g, platz - spitze - luft);
+                int textBreite = (int)Math.Ceiling(Theme.Mass(g, Text, schrift, 100000, false).Width) + Theme.S(2);
+                spitze = (int)(schrift.Size * 0.55f);  // die Spitze folgt der eingepassten Schrift
+                int x = r.X + (r.Width - textBreite - spitze - luft) / 2;
+                int my = r.Y + r.Height / 2 + versatz;
                 SmoothingMode sm = g.SmoothingMode; g.SmoothingMode = SmoothingMode.AntiAlias;  // die Pfeilspitze glaettet ihren Rand
-                using (Brush tbr = new SolidBrush(f)) g.FillPolygon(tbr, new[] { new PointF(x, my - spd * 0.6f), new PointF(x + spd, my), new PointF(x, my + spd * 0.6f) });
+                using (Brush pinsel = new SolidBrush(f)) g.FillPolygon(pinsel, new[] { new PointF(x, my - spitze * 0.6f), new PointF(x + spitze, my), new PointF(x, my + spitze * 0.6f) });
                 g.SmoothingMode = sm;
-                Theme.Schrift(g, Text, sf, f, new Rectangle(x + spd + spi, r.Y + nudge, sb + Theme.S(4), r.Height),
+                Theme.Schrift(g, Text, schrift, f, new Rectangle(x + spitze + luft, r.Y + versatz, textBreite + Theme.S(4), r.Height),
                     StringAlignment.Near, StringAlignment.Center, false, false, false);
             }
-            else Theme.Schrift(g, Text, Passend(g, w2), f, new Rectangle(r.X, r.Y + nudge, r.Width, r.Height),
+            else Theme.Schrift(g, Text, Passend(g, platz), f, new Rectangle(r.X, r.Y + versatz, r.Width, r.Height),
                 StringAlignment.Center, StringAlignment.Center, false, false, false);
         }
 
         public override int WunschBreite(Graphics g)
         {
             if (Art == KnopfArt.Schliessen || Art == KnopfArt.Ring || string.IsNullOrEmpty(Text)) return 0;
-            int zu = Art == KnopfArt.Gold ? Theme.S(24) + (Dreieck ? DreieckBreite + Theme.S(12) : 0) + Theme.S(Hof) * 2
+            int zusatz = Art == KnopfArt.Gold ? Theme.S(24) + (Dreieck ? DreieckBreite + Theme.S(12) : 0) + Theme.S(Hof) * 2
                      : (Symbol != null ? Height - Theme.S(18) + Theme.S(30) : Theme.S(18) + (Pfeil ? Theme.S(22) : 0));
             float w = Theme.Mass(g, Text, TextFont, 100000, false).Width;
-            return (int)(Einpassen ? Math.Ceiling(w * EinpassenMin) : w) + zu;
+            return (int)(Einpassen ? Math.Ceiling(w * EinpassenMin) : w) + zusatz;
         }
     }
 }

@@ -205,13 +205,13 @@ namespace BrataDex
             }
             for (int i = 0; i < Eintraege.Count; i++)
             {
-                Eintrag en = Eintraege[i];
+                Eintrag eintrag = Eintraege[i];
                 Rectangle r = Ort(i);
-                if (en.Trenner) Theme.Haarlinie(g, new Rectangle(r.X + Theme.S(8), r.Y - TrennerHoch / 2 - 1, r.Width - Theme.S(16), Math.Max(1, Theme.S(1))));
+                if (eintrag.Trenner) Theme.Haarlinie(g, new Rectangle(r.X + Theme.S(8), r.Y - TrennerHoch / 2 - 1, r.Width - Theme.S(16), Math.Max(1, Theme.S(1))));
                 if (i == gewaehlt)
                     using (GraphicsPath p = Theme.Rund(new RectangleF(r.X + 0.5f, r.Y + 0.5f, r.Width - 1f, r.Height - 1f), Theme.S(5)))
                     using (Brush b = new SolidBrush(Color.FromArgb(64, 48, 24))) g.FillPath(b, p);
-                Theme.Schrift(g, en.Text, Schrift, i == gewaehlt && en.Farbe == Theme.LabelHell ? Theme.Gold : en.Farbe,
+                Theme.Schrift(g, eintrag.Text, Schrift, i == gewaehlt && eintrag.Farbe == Theme.LabelHell ? Theme.Gold : eintrag.Farbe,
                     Spiegel.R(this, new Rectangle(r.X + Theme.S(16), r.Y, r.Width - Theme.S(32), r.Height)), StringAlignment.Near, StringAlignment.Center, true, false, false);
                 if (i == gewaehlt) MaleFokus(g, Rectangle.Inflate(r, -Theme.S(1), -Theme.S(1)));
             }

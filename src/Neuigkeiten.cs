@@ -50,12 +50,12 @@ internal class Sprachraster : Flaeche {
 	}
 	private static Font SchriftFuer(string code, bool fett) {
 		string fam = code == "ko" ? "Malgun Gothic" : code == "zh" ? "Microsoft YaHei" : code == "tw" ? "Microsoft JhengHei" : "Segoe UI";
-		Font dickt = Theme.Text(13.5f, fett ? FontStyle.Bold : FontStyle.Regular);
-		if (fam == dickt.Name) return dickt;
-		string schl = fam + "|" + dickt.Size + "|" + dickt.Style;
-		Font teil;
-		if (!schriften.TryGetValue(schl, out teil)) { teil = new Font(fam, dickt.Size, dickt.Style, GraphicsUnit.Pixel); schriften[schl] = teil; }
-		return teil;
+		Font grund = Theme.Text(13.5f, fett ? FontStyle.Bold : FontStyle.Regular);
+		if (fam == grund.Name) return grund;
+		string schluessel = fam + "|" + grund.Size + "|" + grund.Style;
+		Font ersatz;
+		if (!schriften.TryGetValue(schluessel, out ersatz)) { ersatz = new Font(fam, grund.Size, grund.Style, GraphicsUnit.Pixel); schriften[schluessel] = ersatz; }
+		return ersatz;
 	}
 
 	public void Nimm(int i) { if (i >= 0 && i < Werte.Count && Werte[i] != wert) { wert = Werte[i]; Invalidate(); if (Geaendert != null) Geaendert(this, EventArgs.Empty); } }
@@ -84,11 +84,11 @@ internal class Sprachraster : Flaeche {
 		for (int i = 0; i < Werte.Count; i++) {
 			Rectangle r = Ort(i); bool ist = Werte[i] == wert;
 			Theme.RandFlaeche(g, r, ist || i == warm, ist, true);
-			string namk = Sprache.NameVon(Werte[i]);
+			string name = Sprache.NameVon(Werte[i]);
 			Font f = SchriftFuer(Werte[i], ist);
 			using (StringFormat sf = new StringFormat(StringFormat.GenericTypographic) { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
 			using (Brush tb = new SolidBrush(ist ? Theme.Gold : (i == warm ? Theme.LabelHell : Color.FromArgb(232, 218, 186))))
-				g.DrawString(namk, f, tb, new RectangleF(r.X + Theme.S(6), r.Y, r.Width - Theme.S(12), r.Height), sf);
+				g.DrawString(name, f, tb, new RectangleF(r.X + Theme.S(6), r.Y, r.Width - Theme.S(12), r.Height), sf);
 			if (FokusSichtbar && i == marke) Theme.Fokus(g, Rectangle.Inflate(r, -Theme.S(2), -Theme.S(2)));
 		}
 	}
@@ -169,13 +169,13 @@ internal class Hinweisband : Flaeche {
 		}
 		g.SmoothingMode = alt;
 		// Punkt und Titel tragen die Akzentfarbe, Zusatz und Satz bleiben in ruhigen Tönen.
-		int punkt = Theme.S(16), titelHoch = Theme.S(10), zeile = Theme.S(20);
-		Theme.Punkt(g, Spiegel.R(this, new Rectangle(Theme.S(15), titelHoch + (zeile - punkt) / 2, punkt, punkt)), Farbe);
+		int punkt = Theme.S(16), titelOben = Theme.S(10), zeile = Theme.S(20);
+		Theme.Punkt(g, Spiegel.R(this, new Rectangle(Theme.S(15), titelOben + (zeile - punkt) / 2, punkt, punkt)), Farbe);
 		int zusatzB = ZusatzBreite(g);
-		Theme.Schrift(g, Text, TitelSchrift, Farbe, Spiegel.R(this, new Rectangle(Links, titelHoch, Width - Links - Rechts - zusatzB, zeile)), StringAlignment.Near, StringAlignment.Center);
+		Theme.Schrift(g, Text, TitelSchrift, Farbe, Spiegel.R(this, new Rectangle(Links, titelOben, Width - Links - Rechts - zusatzB, zeile)), StringAlignment.Near, StringAlignment.Center);
 		if (zusatzB > 0)
-			Theme.Schrift(g, Zusatz, ZusatzSchrift, Theme.LabelMatt, Spiegel.R(this, new Rectangle(Width - Rechts - zusatzB, titelHoch, zusatzB, zeile)), StringAlignment.Far, StringAlignment.Center, false, false, false);
-		if (Satz.Length > 0) Theme.Schrift(g, Satz, SatzSchrift, Theme.LabelHell, Spiegel.R(this, new Rectangle(Links, titelHoch + zeile, SatzBreite, Height - titelHoch - zeile - Theme.S(6))), StringAlignment.Near, StringAlignment.Near, false, true, false);
+			Theme.Schrift(g, Zusatz, ZusatzSchrift, Theme.LabelMatt, Spiegel.R(this, new Rectangle(Width - Rechts - zusatzB, titelOben, zusatzB, zeile)), StringAlignment.Far, StringAlignment.Center, false, false, false);
+		if (Satz.Length > 0) Theme.Schrift(g, Satz, SatzSchrift, Theme.LabelHell, Spiegel.R(this, new Rectangle(Links, titelOben + zeile, SatzBreite, Height - titelOben - zeile - Theme.S(6))), StringAlignment.Near, StringAlignment.Near, false, true, false);
 	}
 }
 
@@ -227,8 +227,8 @@ internal static class Neuigkeiten {
 		catch (UnauthorizedAccessException) { return liste; }
 		catch (ArgumentException) { return liste; }
 		Neuigkeit aktuelle = null;
-		foreach (string ro in zeilen) {
-			string zeile = ro.Trim();
+		foreach (string roh in zeilen) {
+			string zeile = roh.Trim();
 			if (zeile.StartsWith("#")) continue;                        // Kommentar
 			if (zeile.Length == 0) { aktuelle = null; continue; }       // Blocktrenner
 			Match m = Kopf.Match(zeile);
@@ -275,42 +275,42 @@ internal static class SignierteNeuigkeiten {
 		byte[] sig;
 		try { sig = Convert.FromBase64String(kopf.Substring(9)); }
 		catch (FormatException) { throw new UpdateFehler(UpdateArt.Signatur, "Signatur nicht lesbar"); }
-		byte[] gekl = new byte[roh.Length - getrennt - 1];
-		Array.Copy(roh, getrennt + 1, gekl, 0, gekl.Length);
+		byte[] inhalt = new byte[roh.Length - getrennt - 1];
+		Array.Copy(roh, getrennt + 1, inhalt, 0, inhalt.Length);
 		// Erst nach der Signaturprüfung wird der Inhalt gelesen.
-		if (!Signatur.Stimmt(gekl, sig)) throw new UpdateFehler(UpdateArt.Signatur, "Signatur der Neuigkeiten falsch");
+		if (!Signatur.Stimmt(inhalt, sig)) throw new UpdateFehler(UpdateArt.Signatur, "Signatur der Neuigkeiten falsch");
 		string text;
-		try { text = new UTF8Encoding(false, true).GetString(gekl); }
+		try { text = new UTF8Encoding(false, true).GetString(inhalt); }
 		catch (DecoderFallbackException) { throw new UpdateFehler(UpdateArt.Format, "Neuigkeiten nicht UTF-8"); }
 		string[] zeilen = text.Split(new char[] { '\n' }, 4);
 		long folge;
 		if (zeilen.Length < 4 || zeilen[0] != "art neuigkeiten" || zeilen[1] != "format 1" || !zeilen[2].StartsWith("folge ") || !long.TryParse(zeilen[2].Substring(6), NumberStyles.None, CultureInfo.InvariantCulture, out folge))
 			throw new UpdateFehler(UpdateArt.Format, "Kopf der Neuigkeiten");
 		JavaScriptSerializer ser = new JavaScriptSerializer() { MaxJsonLength = GroesseMax, RecursionLimit = 12 };
-		object wurf;
-		try { wurf = ser.DeserializeObject(zeilen[3]); }
+		object json;
+		try { json = ser.DeserializeObject(zeilen[3]); }
 		catch (ArgumentException) { throw new UpdateFehler(UpdateArt.Format, "JSON der Neuigkeiten"); }
 		catch (InvalidOperationException) { throw new UpdateFehler(UpdateArt.Format, "JSON der Neuigkeiten"); }
-		Dictionary<string, object> wurzel = wurf as Dictionary<string, object>;
+		Dictionary<string, object> wurzel = json as Dictionary<string, object>;
 		object[] liste = wurzel != null && wurzel.ContainsKey("neuigkeiten") ? wurzel["neuigkeiten"] as object[] : null;
 		if (liste == null) throw new UpdateFehler(UpdateArt.Format, "Neuigkeiten ohne Liste");
 		NeuigkeitenStand stand = new NeuigkeitenStand() { Folge = folge };
 		foreach (object r in liste.Take(EintraegeMax)) {
 			Dictionary<string, object> d = r as Dictionary<string, object>;
 			if (d == null) continue;
-			Neuigkeit nw = new Neuigkeit() { Titel = Rein(Feld(d, "titel"), TitelMax), Text = Rein(Feld(d, "text"), TextMax), Art = Neuigkeit.Kennung(Feld(d, "art")) };
+			Neuigkeit neuigkeit = new Neuigkeit() { Titel = Rein(Feld(d, "titel"), TitelMax), Text = Rein(Feld(d, "text"), TextMax), Art = Neuigkeit.Kennung(Feld(d, "art")) };
 			string dat = Feld(d, "datum");
-			nw.Datum = Datum.IsMatch(dat) ? dat : "";
+			neuigkeit.Datum = Datum.IsMatch(dat) ? dat : "";
 			object[] abs = d.ContainsKey("abschnitte") ? d["abschnitte"] as object[] : null;
 			foreach (object s in (abs ?? new object[0]).Take(AbschnitteMax)) {
 				Dictionary<string, object> sd = s as Dictionary<string, object>;
 				if (sd == null) continue;
-				Abschnitt abw = new Abschnitt() { Name = Rein(Feld(sd, "name"), NameMax), Farbe = Lesbar(Feld(sd, "farbe")) };
-				object[] zl = sd.ContainsKey("zeilen") ? sd["zeilen"] as object[] : null;
-				foreach (object z in (zl ?? new object[0]).Take(ZeilenMax)) { string zz = Rein(z as string, ZeileMax); if (zz.Length > 0) abw.Zeilen.Add(zz); }
-				if (abw.Name.Length > 0 || abw.Zeilen.Count > 0) nw.Abschnitte.Add(abw);
+				Abschnitt abschnitt = new Abschnitt() { Name = Rein(Feld(sd, "name"), NameMax), Farbe = Lesbar(Feld(sd, "farbe")) };
+				object[] zeilenListe = sd.ContainsKey("zeilen") ? sd["zeilen"] as object[] : null;
+				foreach (object z in (zeilenListe ?? new object[0]).Take(ZeilenMax)) { string zeile = Rein(z as string, ZeileMax); if (zeile.Length > 0) abschnitt.Zeilen.Add(zeile); }
+				if (abschnitt.Name.Length > 0 || abschnitt.Zeilen.Count > 0) neuigkeit.Abschnitte.Add(abschnitt);
 			}
-			if (nw.Titel.Length > 0 || nw.Text.Length > 0 || nw.Abschnitte.Count > 0) stand.Liste.Add(nw);
+			if (neuigkeit.Titel.Length > 0 || neuigkeit.Text.Length > 0 || neuigkeit.Abschnitte.Count > 0) stand.Liste.Add(neuigkeit);
 		}
 		// Neueste zuerst; ohne Datum hinten.
 		stand.Liste = stand.Liste.OrderByDescending(n => n.Datum, StringComparer.Ordinal).ToList();
@@ -326,8 +326,8 @@ internal static class SignierteNeuigkeiten {
 			using (FileStream fs = new FileStream(pfad, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
 				if (fs.Length > GroesseMax) return new List<Neuigkeit>();
 				roh = new byte[fs.Length];
-				int had = 0, ein;
-				while (had < roh.Length && (ein = fs.Read(roh, had, roh.Length - had)) > 0) had += ein;
+				int gelesen = 0, ein;
+				while (gelesen < roh.Length && (ein = fs.Read(roh, gelesen, roh.Length - gelesen)) > 0) gelesen += ein;
 			}
 			return SignierteNeuigkeiten.Lies(roh).Liste;
 		} catch (UpdateFehler) { return new List<Neuigkeit>(); }

@@ -30,8 +30,8 @@ namespace BrataDex {
 
         Rectangle Innen {
             get {
-                int inset = Karte ? Theme.S(22) : 0, handof = Karte ? Theme.S(14) : 0;
-                return new Rectangle(inset, handof, Width - inset * 2, Height - handof * 2);
+                int randSeite = Karte ? Theme.S(22) : 0, randOben = Karte ? Theme.S(14) : 0;
+                return new Rectangle(randSeite, randOben, Width - randSeite * 2, Height - randOben * 2);
             }
         }
         int Breite { get { return Innen.Width - Schiene - Theme.S(10); } }
@@ -69,28 +69,28 @@ namespace BrataDex {
 
         int Hoch(Graphics g, string text, Font f, int breite) { return (int)Math.Ceiling(Theme.Mass(g, text, f, breite, true).Height); }
 
-        int Inhalt(Graphics g, Neuigkeit n, int x0, int y, int B, bool malen) {
+        int Inhalt(Graphics g, Neuigkeit n, int x0, int y, int breite, bool malen) {
             if (n.Text.Length > 0) {
-                int t = Hoch(g, n.Text, TextFont, B) + Theme.S(Neu ? 4 : 3);
-                if (malen && y + t > 0 && y < Height) Theme.Schrift(g, n.Text, TextFont, Theme.NewsText, new Rectangle(x0, y, B, t), StringAlignment.Near, StringAlignment.Near, false, true, true);
+                int t = Hoch(g, n.Text, TextFont, breite) + Theme.S(Neu ? 4 : 3);
+                if (malen && y + t > 0 && y < Height) Theme.Schrift(g, n.Text, TextFont, Theme.NewsText, new Rectangle(x0, y, breite, t), StringAlignment.Near, StringAlignment.Near, false, true, true);
                 y += t;
             }
             foreach (Abschnitt a in n.Abschnitte) {
                 y += Theme.S(6);
                 if (a.Name.Length > 0) {
-                    int h = Math.Max(Theme.S(20), Hoch(g, a.Name, AbschnittFont, B - Theme.S(14)));
+                    int h = Math.Max(Theme.S(20), Hoch(g, a.Name, AbschnittFont, breite - Theme.S(14)));
                     if (malen && y + h > 0 && y < Height) {
                         using (var paint = new SolidBrush(a.Farbe)) g.FillRectangle(paint, x0, y + Theme.S(3), Theme.S(4), h - Theme.S(6));
-                        Theme.Schrift(g, a.Name.ToUpperInvariant(), AbschnittFont, a.Farbe, new Rectangle(x0 + Theme.S(12), y, B - Theme.S(12), h), StringAlignment.Near, StringAlignment.Center, true, true, true);
+                        Theme.Schrift(g, a.Name.ToUpperInvariant(), AbschnittFont, a.Farbe, new Rectangle(x0 + Theme.S(12), y, breite - Theme.S(12), h), StringAlignment.Near, StringAlignment.Center, true, true, true);
                     }
                     y += h + Theme.S(2);
                 }
                 foreach (string line in a.Zeilen) {
-                    int h = Hoch(g, line, TextFont, B - Einzug) + Theme.S(3);
+                    int h = Hoch(g, line, TextFont, breite - Einzug) + Theme.S(3);
                     if (malen && y + h > 0 && y < Height) {
                         int p = Theme.S(5), py = y + Theme.S(Gross ? 10 : 9);
                         using (var paint = new SolidBrush(a.Farbe)) g.FillEllipse(paint, x0 + Theme.S(12), py - p / 2, p, p);
-                        Theme.Schrift(g, line, TextFont, Theme.NewsText, new Rectangle(x0 + Einzug, y, B - Einzug, h), StringAlignment.Near, StringAlignment.Near, false, true, true);
+                        Theme.Schrift(g, line, TextFont, Theme.NewsText, new Rectangle(x0 + Einzug, y, breite - Einzug, h), StringAlignment.Near, StringAlignment.Near, false, true, true);
                     }
                     y += h;
                 }
@@ -113,9 +113,9 @@ namespace BrataDex {
         static string Tagestext(string datum) { return Sprache.Code == "de" && datum.Length == 10 && datum[4] == '-' && datum[7] == '-' ? datum.Substring(8, 2) + "." + datum.Substring(5, 2) + "." + datum.Substring(0, 4) : datum; }
         static string Vorschau(Neuigkeit n) {
             if (n.Text.Length > 0) return n.Text;
-            var stellen = new List<string>();
-            foreach (Abschnitt a in n.Abschnitte) foreach (string c in a.Zeilen) if (stellen.Count < 8) stellen.Add(c);
-            return string.Join("  ·  ", stellen.ToArray());
+            var zeilen = new List<string>();
+            foreach (Abschnitt a in n.Abschnitte) foreach (string c in a.Zeilen) if (zeilen.Count < 8) zeilen.Add(c);
+            return string.Join("  ·  ", zeilen.ToArray());
         }
 
         int LaufKarten(Graphics g, bool malen) {
@@ -232,15 +232,15 @@ namespace BrataDex {
         }
 
         void MaleLeer(Graphics g, Rectangle innen) {
-            int baer = Theme.S(Gross ? 52 : 40), gap = Theme.S(12);
+            int blatt = Theme.S(Gross ? 52 : 40), gap = Theme.S(12);
             Font schrift = Theme.Serif(Gross ? 19.0f : 16.5f, FontStyle.Bold), hinweis = Theme.Text(13.0f, FontStyle.Regular);
             int breite = Math.Min(innen.Width - Theme.S(20), Theme.S(420));
             int tz = (int)Math.Ceiling(Theme.Mass(g, LeerText, schrift, breite, false).Height);
             int hz = leerHinweis.Length > 0 ? (int)Math.Ceiling(Theme.Mass(g, leerHinweis, hinweis, breite, false).Height) : 0;
-            int gesamt = baer + gap + tz + (hz > 0 ? Theme.S(6) + hz : 0);
+            int gesamt = blatt + gap + tz + (hz > 0 ? Theme.S(6) + hz : 0);
             int y = innen.Y + Math.Max(0, (innen.Height - gesamt) / 2), x = innen.X + (innen.Width - breite) / 2;
-            Theme.Blatt(g, new Rectangle(innen.X + (innen.Width - baer * 4 / 5) / 2, y, baer * 4 / 5, baer), Color.FromArgb(170, 128, 70));
-            y += baer + gap;
+            Theme.Blatt(g, new Rectangle(innen.X + (innen.Width - blatt * 4 / 5) / 2, y, blatt * 4 / 5, blatt), Color.FromArgb(170, 128, 70));
+            y += blatt + gap;
             Theme.Schrift(g, LeerText, schrift, Theme.LabelHell, new Rectangle(x, y, breite, tz), StringAlignment.Center, StringAlignment.Near, true, true, false);
             y += tz + Theme.S(6);
             if (hz > 0) Theme.Schrift(g, leerHinweis, hinweis, Theme.LabelMatt, new Rectangle(x, y, breite, hz), StringAlignment.Center, StringAlignment.Near, true, true, false);

@@ -142,12 +142,12 @@ namespace BrataDex
         /// </summary>
         public Func<int, int, Color?> Zellfarbe;
 
-        public void Fuelle(System.Collections.Generic.IEnumerable<string[]> rows, bool keepSelection = true)
+        public void Fuelle(System.Collections.Generic.IEnumerable<string[]> neueZeilen, bool auswahlHalten = true)
         {
             int alt = gewaehlt;
             Zeilen.Clear();
-            Zeilen.AddRange(rows);
-            gewaehlt = keepSelection && alt < Zeilen.Count ? alt : -1;
+            Zeilen.AddRange(neueZeilen);
+            gewaehlt = auswahlHalten && alt < Zeilen.Count ? alt : -1;
             Begrenze();
             Invalidate();
         }
@@ -205,9 +205,9 @@ namespace BrataDex
             {
                 breiten[i] = i == Spalten.Count - 1 ? rest : Theme.S(Spalten[i].Breite);
                 rest -= breiten[i];
-                int g1 = Abstand(i);
+                int luft = Abstand(i);
                 Theme.Schrift(g, Spalten[i].Titel, Theme.Titel(11.5f), Color.FromArgb(255, 234, 190),
-                    new Rectangle(x + g1, 0, breiten[i] - Theme.S(6) - g1, Kopf),
+                    new Rectangle(x + luft, 0, breiten[i] - Theme.S(6) - luft, Kopf),
                     Spalten[i].Ausrichtung, StringAlignment.Center, true, false, false);
                 x += breiten[i];
             }
@@ -239,9 +239,9 @@ namespace BrataDex
                 for (int c = 0; c < Spalten.Count && c < z.Length; c++)
                 {
                     Color? farbe = Zellfarbe == null ? (Color?)null : Zellfarbe(i, c);
-                    int g1 = Abstand(c);
+                    int luft = Abstand(c);
                     Theme.Schrift(g, z[c], Theme.Text(12.5f), farbe ?? Theme.Pergament,
-                        new Rectangle(x + g1, y, breiten[c] - Theme.S(6) - g1, ZH), Spalten[c].Ausrichtung, StringAlignment.Center, true, false, false);
+                        new Rectangle(x + luft, y, breiten[c] - Theme.S(6) - luft, ZH), Spalten[c].Ausrichtung, StringAlignment.Center, true, false, false);
                     x += breiten[c];
                 }
             }

@@ -91,12 +91,12 @@ internal class WeltZeile : Flaeche {
         g.SmoothingMode = sm;
 
         // Punkt
-        int q = Theme.S(24), qy = (r.Height - q) / 2;
-        Theme.Punkt(g, new Rectangle(Theme.S(20), qy, q, q), Zustand == Lampe.An ? Theme.ZustandBereit : (Zustand == Lampe.Fehler ? Theme.ZustandFehler : (Zustand == Lampe.Warten ? Theme.ZustandWarten : Theme.Matt)));
+        int punkt = Theme.S(24), punktY = (r.Height - punkt) / 2;
+        Theme.Punkt(g, new Rectangle(Theme.S(20), punktY, punkt, punkt), Zustand == Lampe.An ? Theme.ZustandBereit : (Zustand == Lampe.Fehler ? Theme.ZustandFehler : (Zustand == Lampe.Warten ? Theme.ZustandWarten : Theme.Matt)));
         // Name
-        int x0 = Theme.S(58), name_b = Theme.S(588) - x0;
-        Theme.Schrift(g, Text, Theme.Titel(23f, true), Gewaehlt ? Theme.Gold : Theme.LabelHell, new Rectangle(x0, 0, name_b, r.Height * 56 / 100), StringAlignment.Near, StringAlignment.Far, true, false, false);
-        Theme.Schrift(g, Unter, Theme.Text(14f, FontStyle.Regular), Color.FromArgb(206, 192, 158), new Rectangle(x0, r.Height * 60 / 100, name_b, r.Height * 40 / 100), StringAlignment.Near, StringAlignment.Near, true, false, false);
+        int x0 = Theme.S(58), nameBreite = Theme.S(588) - x0;
+        Theme.Schrift(g, Text, Theme.Titel(23f, true), Gewaehlt ? Theme.Gold : Theme.LabelHell, new Rectangle(x0, 0, nameBreite, r.Height * 56 / 100), StringAlignment.Near, StringAlignment.Far, true, false, false);
+        Theme.Schrift(g, Unter, Theme.Text(14f, FontStyle.Regular), Color.FromArgb(206, 192, 158), new Rectangle(x0, r.Height * 60 / 100, nameBreite, r.Height * 40 / 100), StringAlignment.Near, StringAlignment.Near, true, false, false);
         // Status-Kapsel
         int kx = Theme.S(600), kr = Theme.S(800), kh = Theme.S(28);
         int kb = Math.Min(kr - kx - Theme.S(10), (int)Theme.Mass(g, Status ?? "", StatusSchrift, 100000, false).Width + Theme.S(28));
@@ -116,12 +116,12 @@ internal class WeltZeile : Flaeche {
     }
 
     public override int WunschBreite(Graphics g) {
-        int techts = Theme.S(58) + (int)Math.Max(Theme.Mass(g, Text ?? "", Theme.Titel(23f, true), 100000, false).Width, Theme.Mass(g, Unter ?? "", Theme.Text(14f, FontStyle.Regular), 100000, false).Width) + Theme.S(12) + Width - Theme.S(600);
-        int ttext = Theme.S(600) + (int)Theme.Mass(g, Status ?? "", StatusSchrift, 100000, false).Width + Theme.S(28) + Theme.S(10) + Width - Theme.S(800);
-        int tsp = Theme.S(800) + Theme.S(14);
-        if (Zahl.Length > 0) tsp += (int)Theme.Mass(g, Zahl, ZahlSchrift, 100000, false).Width + Theme.S(6) + (int)Theme.Mass(g, "Spieler", Theme.Text(13f, FontStyle.Regular), 100000, false).Width;
-        else tsp += (int)Theme.Mass(g, Spieler ?? "", Theme.Text(16f, FontStyle.Regular), 100000, false).Width;
-        return Math.Max(techts, Math.Max(ttext, tsp));
+        int breiteName = Theme.S(58) + (int)Math.Max(Theme.Mass(g, Text ?? "", Theme.Titel(23f, true), 100000, false).Width, Theme.Mass(g, Unter ?? "", Theme.Text(14f, FontStyle.Regular), 100000, false).Width) + Theme.S(12) + Width - Theme.S(600);
+        int breiteStatus = Theme.S(600) + (int)Theme.Mass(g, Status ?? "", StatusSchrift, 100000, false).Width + Theme.S(28) + Theme.S(10) + Width - Theme.S(800);
+        int breiteSpieler = Theme.S(800) + Theme.S(14);
+        if (Zahl.Length > 0) breiteSpieler += (int)Theme.Mass(g, Zahl, ZahlSchrift, 100000, false).Width + Theme.S(6) + (int)Theme.Mass(g, "Spieler", Theme.Text(13f, FontStyle.Regular), 100000, false).Width;
+        else breiteSpieler += (int)Theme.Mass(g, Spieler ?? "", Theme.Text(16f, FontStyle.Regular), 100000, false).Width;
+        return Math.Max(breiteName, Math.Max(breiteStatus, breiteSpieler));
     }
 }
 }

@@ -67,8 +67,8 @@ namespace BrataDex
         static void Laden()
         {
             if (tafel != null) return;  // nur einmal laden
-            Dictionary<string, Dictionary<string, string>> nt = new Dictionary<string, Dictionary<string, string>>();
-            List<Muster> nm = new List<Muster>();
+            Dictionary<string, Dictionary<string, string>> neueTafel = new Dictionary<string, Dictionary<string, string>>();
+            List<Muster> neueMuster = new List<Muster>();
             using (Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream("RtD.Sprachen"))
             {
                 if (s != null)
@@ -82,30 +82,30 @@ namespace BrataDex
                             if (zeile.StartsWith("= "))
                             {
                                 aktuell = new Dictionary<string, string>();
-                                nt[zeile.Substring(2)] = aktuell;
+                                neueTafel[zeile.Substring(2)] = aktuell;
                                 continue;
                             }
                             if (zeile.StartsWith("=en "))
                             {
                                 aktuell = new Dictionary<string, string>();
-                                nt[zeile.Substring(4)] = aktuell;
+                                neueTafel[zeile.Substring(4)] = aktuell;
                                 englisch.Add(zeile.Substring(4));
                                 continue;
                             }
-                            int gleich = zeile.IndexOf(' ');
-                            if (aktuell != null && gleich > 0) aktuell[zeile.Substring(0, gleich)] = zeile.Substring(gleich + 1);
+                            int trenner = zeile.IndexOf(' ');
+                            if (aktuell != null && trenner > 0) aktuell[zeile.Substring(0, trenner)] = zeile.Substring(trenner + 1);
                         }
                     }
             }
             // Muster mit Platzhaltern, die längsten Schlüssel zuerst
-            foreach (KeyValuePair<string, Dictionary<string, string>> art in nt.OrderByDescending(kv => kv.Key.Length))
+            foreach (KeyValuePair<string, Dictionary<string, string>> eintrag in neueTafel.OrderByDescending(kv => kv.Key.Length))
             {
-                if (art.Key.IndexOf('{') < 0) continue;  // {0} {1} steht fuer ein Teilstueck
-                string[] reihenfolge = Regex.Matches(art.Key, @"\{(\d)\}").Cast<Match>().Select(m => m.Value).ToArray();
-                string ausdruck = "^" + Regex.Replace(Regex.Escape(art.Key).Replace(@"\{", "{"), @"\{\d}", "(.+?)") + "$";
-                nm.Add(new Muster { Regel = new Regex(ausdruck, RegexOptions.Compiled), Reihenfolge = reihenfolge, Texte = art.Value });
+                if (eintrag.Key.IndexOf('{') < 0) continue;  // {0} {1} steht fuer ein Teilstueck
+                string[] reihenfolge = Regex.Matches(eintrag.Key, @"\{(\d)\}").Cast<Match>().Select(m => m.Value).ToArray();
+                string ausdruck = "^" + Regex.Replace(Regex.Escape(eintrag.Key).Replace(@"\{", "{"), @"\{\d}", "(.+?)") + "$";
+                neueMuster.Add(new Muster { Regel = new Regex(ausdruck, RegexOptions.Compiled), Reihenfolge = reihenfolge, Texte = eintrag.Value });
             }
-            muster = nm; tafel = nt;
+            muster = neueMuster; tafel = neueTafel;
         }
 
         public static string T(string deutsch)
@@ -150,22 +150,22 @@ namespace BrataDex
         {
             string[] saetze = Regex.Split(deutsch, @"(?<=[.!?]) ");
             if (saetze.Length < 2) return null;
-            List<string> ubrig = new List<string>();
+            List<string> uebersetzt = new List<string>();
             foreach (string satz in saetze)
             {
                 string gefunden = Genau(satz);
                 if (gefunden == null) return null;  // ein Satz ohne Übersetzung: der ganze Text bleibt
-                ubrig.Add(gefunden);
+                uebersetzt.Add(gefunden);
             }
-            return string.Join(code == "zh" || code == "tw" ? "" : " ", ubrig.ToArray());  // Chinesisch ohne Wortabstände
+            return string.Join(code == "zh" || code == "tw" ? "" : " ", uebersetzt.ToArray());  // Chinesisch ohne Wortabstände
         }
 
         static string Genau(string deutsch)
         {
-            Dictionary<string, string> art;
+            Dictionary<string, string> texte;
             string gefunden;
-            if (tafel.TryGetValue(deutsch, out art))
-                return art.TryGetValue(code, out gefunden) ? gefunden : null;
+            if (tafel.TryGetValue(deutsch, out texte))
+                return texte.TryGetValue(code, out gefunden) ? gefunden : null;
             foreach (Muster m in muster)
             {
                 Match treffer = m.Regel.Match(deutsch);
@@ -185,17 +185,17 @@ namespace BrataDex
             Laden();
             List<string> fehlt = new List<string>();
             if (tafel.Count == 0) fehlt.Add("Die Tabelle ist leer");
-            foreach (KeyValuePair<string, Dictionary<string, string>> art in tafel)
+            foreach (KeyValuePair<string, Dictionary<string, string>> eintrag in tafel)
             {
-                string[] platzhalter = Regex.Matches(art.Key, @"\{\d\}").Cast<Match>().Select(m => m.Value).OrderBy(v => v).ToArray();
-                string leit = englisch.Contains(art.Key) ? "en" : "de";  // die Ausgangssprache selbst wird nicht geprüft
+                string[] platzhalter = Regex.Matches(eintrag.Key, @"\{\d\}").Cast<Match>().Select(m => m.Value).OrderBy(v => v).ToArray();
+                string leit = englisch.Contains(eintrag.Key) ? "en" : "de";  // die Ausgangssprache selbst wird nicht geprüft
                 foreach (string[] spr in Namen)
                 {
                     if (spr[0] == leit) continue;
                     string text;
-                    if (!art.Value.TryGetValue(spr[0], out text) || text.Trim().Length == 0) { fehlt.Add(spr[0] + " fehlt: " + art.Key); continue; }
+                    if (!eintrag.Value.TryGetValue(spr[0], out text) || text.Trim().Length == 0) { fehlt.Add(spr[0] + " fehlt: " + eintrag.Key); continue; }
                     string[] p = Regex.Matches(text, @"\{\d\}").Cast<Match>().Select(m => m.Value).OrderBy(v => v).ToArray();
-                    if (!platzhalter.SequenceEqual(p)) fehlt.Add(spr[0] + " Platzhalter: " + art.Key);
+                    if (!platzhalter.SequenceEqual(p)) fehlt.Add(spr[0] + " Platzhalter: " + eintrag.Key);
                 }
             }
             return fehlt;

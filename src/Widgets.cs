@@ -121,11 +121,11 @@ namespace BrataDex
             Theme.Quality(g);
             Rectangle r = ClientRectangle;
 
-            using (LinearGradientBrush rahm = new LinearGradientBrush(new Rectangle(r.X, r.Y - 1, r.Width, r.Height + 2),
-                Color.FromArgb(34, 27, 19), Color.FromArgb(16, 13, 10), LinearGradientMode.Vertical)) g.FillRectangle(rahm, r);
+            using (LinearGradientBrush grund = new LinearGradientBrush(new Rectangle(r.X, r.Y - 1, r.Width, r.Height + 2),
+                Color.FromArgb(34, 27, 19), Color.FromArgb(16, 13, 10), LinearGradientMode.Vertical)) g.FillRectangle(grund, r);
             Theme.Rahmen(g, r, Color.FromArgb(168, 126, 62));
-            using (LinearGradientBrush temmen = new LinearGradientBrush(new Rectangle(r.X - 1, r.Y, r.Width + 2, Theme.S(2)),
-                Color.Transparent, Color.Transparent, LinearGradientMode.Horizontal)) { temmen.InterpolationColors = new ColorBlend { Colors = new[] { Color.FromArgb(0, Theme.Gold), Color.FromArgb(220, Theme.Gold), Color.FromArgb(0, Theme.Gold) }, Positions = new[] { 0f, .5f, 1f } }; g.FillRectangle(temmen, new Rectangle(r.X + 1, r.Y + 1, r.Width - 2, Math.Max(1, Theme.S(2))));}
+            using (LinearGradientBrush licht = new LinearGradientBrush(new Rectangle(r.X - 1, r.Y, r.Width + 2, Theme.S(2)),
+                Color.Transparent, Color.Transparent, LinearGradientMode.Horizontal)) { licht.InterpolationColors = new ColorBlend { Colors = new[] { Color.FromArgb(0, Theme.Gold), Color.FromArgb(220, Theme.Gold), Color.FromArgb(0, Theme.Gold) }, Positions = new[] { 0f, .5f, 1f } }; g.FillRectangle(licht, new Rectangle(r.X + 1, r.Y + 1, r.Width - 2, Math.Max(1, Theme.S(2))));}
             Theme.Schrift(g, titel, Theme.Titel(18f),
                 Theme.Gold, new Rectangle(Theme.S(32), Theme.S(22), r.Width - Theme.S(64), Theme.S(32)), StringAlignment.Center, StringAlignment.Center, true, false, false);
             Theme.Haarlinie(g, new Rectangle(Theme.S(60), Theme.S(64), r.Width - Theme.S(120), Math.Max(1, Theme.S(1))));
