@@ -277,7 +277,6 @@ namespace BrataDex
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             Theme.LoadFonts();
-            Wert(argv, "--basis");
             string skRoh = Wert(argv, "--skalierung");
             float skWert;
             if (skRoh != null && float.TryParse(skRoh, NumberStyles.Float, CultureInfo.InvariantCulture, out skWert))

@@ -346,7 +346,6 @@ namespace BrataDex
 			Bereich aktiv = this.Aktiv;
 			bool weltenOffen = this.weltenSichtbar;
 			Bereich anmeldeWelt = this.startSichtbar ? this.AnmeldeWelt() : null;
-			this.ServerVon(zustand, aktiv);
 			foreach (Bereich welt in new Bereich[] { this.Test, this.Live, this.Dev })
 			{
 				if (welt == aktiv || weltenOffen || welt == anmeldeWelt)
@@ -654,7 +653,6 @@ namespace BrataDex
 			this.WeltenKopfSetzen(z);
 			this.RegistrierungSetzen(z);
 			this.ServerzeileSetzen(z);
-			Launcher.Spielerzeile(z.Status);
 			this.LeisteSetzen(z, server, chat);
 			this.KnoepfeSetzen();
 		}
@@ -691,8 +689,6 @@ namespace BrataDex
 		{
 			bool frei = this.beschaeftigt == 0;
 			bool eingerichtet = this.Aktiv.Eingerichtet;
-			this.ServerVon(this.zustand, this.Aktiv);
-			this.ChatVon(this.zustand, this.Aktiv);
 			Launcher.WeltLage weltLage = this.LageVon(this.Aktiv, this.zustand);
 			this.bSpielen.Enabled = frei;
 			if (Launcher.SpielerFassung)
