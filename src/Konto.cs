@@ -675,7 +675,7 @@ namespace BrataDex
                 Bytes = zahl("bytes"),
                 LadenBytes = zahl("laden_bytes")
             };
-            if (!Hash.IsMatch(k.LauncherSha) || !Hash.IsMatch(k.ListeSha) || !Name.IsMatch(k.Version))
+            if (!Hash.IsMatch(k.LauncherSha) || !Hash.IsMatch(k.ListeSha) || !VersionForm.IsMatch(k.Version))
                 throw new UpdateFehler(UpdateArt.Format, "Feld unlesbar");
             return k;
         }
@@ -705,7 +705,7 @@ namespace BrataDex
         private static readonly System.Text.RegularExpressions.Regex Hash =
             new System.Text.RegularExpressions.Regex(@"^[0-9a-f]{64}$",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
-        private static readonly System.Text.RegularExpressions.Regex Name =
+        private static readonly System.Text.RegularExpressions.Regex VersionForm =
             new System.Text.RegularExpressions.Regex(@"^[A-Za-z0-9._-]{1,40}$",
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
     }

@@ -15,9 +15,9 @@ namespace BrataDex {
     static class Spielfenster {
         const uint GA_ROOT = 2;
         const uint PW_CLIENTONLY = 1, PW_RENDERFULLCONTENT = 2;
-        const long MAX = 1945600;
+        const long JpegMax = 1945600;
 
-        [DllImport("user32.dll")] static extern bool EnumWindows(Je je, IntPtr wert);
+        [DllImport("user32.dll")] static extern bool EnumWindows(EnumWindowsProc je, IntPtr wert);
         [DllImport("user32.dll")] static extern uint GetWindowThreadProcessId(IntPtr fenster, out uint pid);
         [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr fenster);
         // Verkleinert = das Spiel hat nichts zu zeigen.
@@ -120,7 +120,7 @@ namespace BrataDex {
                         using (var p = new EncoderParameters(1)) {
                             p.Param[0] = new EncoderParameter(Encoder.Quality, q);
                             b.Save(m, codec, p);
-                            if (m.Length < MAX) return m.ToArray();
+                            if (m.Length < JpegMax) return m.ToArray();
                         }
                     }
                 }
@@ -129,7 +129,7 @@ namespace BrataDex {
             finally { if (!ReferenceEquals(b, quelle)) b.Dispose(); }
         }
 
-        delegate bool Je(IntPtr fenster, IntPtr wert);
+        delegate bool EnumWindowsProc(IntPtr fenster, IntPtr wert);
         [StructLayout(LayoutKind.Sequential)] struct RECT { public int Left, Top, Right, Bottom; }
     }
 }
