@@ -621,17 +621,6 @@ namespace BrataDex
 			return false;
 		}
 
-		private static string Spielerzeile(string status)
-		{
-			Match match = Regex.Match(status ?? "", "players\\s+(\\d+) known, (\\d+) in the world");
-			if (!match.Success)
-			{
-				return "";
-			}
-
-			return match.Groups[2].Value + " in der Welt";
-		}
-
 		private static string Kreaturenzeile(string status)
 		{
 			Match match = Regex.Match(status ?? "", "creatures\\s+(\\d+) alive of (\\d+)");
